@@ -1,0 +1,3 @@
+namespace SolvaDor.Client.Core.Routing;
+
+public sealed record LaunchTargetView(string Bind);
