@@ -22,3 +22,12 @@ public sealed record RelayedHttpRequest(
     string Body);
 
 public sealed record RelayedHttpResponse(int Status, string ContentType, string Body);
+
+/// <summary>A relayed request: From and FromAddress are set by the server, Payload is a sealed envelope in base64.</summary>
+public sealed record RelayRequestMessage(string Id, string To, string Payload, string? From = null, string? FromAddress = null) : ConnectMessage;
+
+/// <summary>The answer to a relayed request, routed back by Id to the device it came from.</summary>
+public sealed record RelayResponseMessage(string Id, string To, string Payload, string? From = null) : ConnectMessage;
+
+/// <summary>The server could not deliver a relayed request; Code is one of ConnectErrors.</summary>
+public sealed record RelayFailedMessage(string Id, string Code, string Message) : ConnectMessage;
