@@ -1,7 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using SolvaDor.Core.WireGuard;
 
 namespace SolvaDor.Core.Control;
 
@@ -26,6 +28,32 @@ public sealed record PairingCode(string Host, int Port, string CertificatePin, s
         // small.
         byte[] json = JsonSerializer.SerializeToUtf8Bytes(new Wire(Host, Port, CertificatePin, Secret));
         return Prefix + Base64Url(json);
+    }
+
+    /// <summary>
+    /// Reads a pasted or scanned code. False for anything that is not a complete pvpn1: code
+    /// with a host name or address, a port, a valid pin and a secret.
+    /// </summary>
+    public static bool TryParse(string? text, [NotNullWhen(true)] out PairingCode? code)
+    {
+        code = null;
+        text = text?.Trim();
+        // The length cap is checked before any decoding, like the other pasted codes.
+        if (text is null || !text.StartsWith(Prefix, StringComparison.Ordinal) || text.Length > 4096)
+            return false;
+        try
+        {
+            var wire = JsonSerializer.Deserialize<Wire>(FromBase64Url(text[Prefix.Length..]));
+            if (wire is null || !Endpoints.IsValidHost(wire.Host2) || wire.Port2 is < 1 or > 65535
+                || !CertificatePins.IsValid(wire.CertificatePin2) || string.IsNullOrWhiteSpace(wire.Secret2))
+                return false;
+            code = new PairingCode(wire.Host2, wire.Port2, wire.CertificatePin2, wire.Secret2);
+            return true;
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException)
+        {
+            return false;
+        }
     }
 
     /// <summary>The hash a manager stores per pending secret (the secret itself
