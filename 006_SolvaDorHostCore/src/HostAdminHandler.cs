@@ -134,15 +134,15 @@ public sealed class HostAdminHandler
         return new HostStatusView(
             Endpoint: Endpoints.Format(state.EndpointHost, state.ListenPort),
             ControlPort: state.ControlPort,
-            HostAddress: state.HostAddress.ToString(),
+            TunnelAddress: state.HostAddress.ToString(),
             Subnet: state.Subnet,
-            TunnelState: tunnelState,
-            CurrentSession: session,
+            Tunnel: tunnelState,
+            Session: session,
             DeviceCount: state.Devices.Count(d => d.Status != DeviceStatus.Revoked),
-            PendingPairingCodes: _services.Pairing.PendingCount,
-            PortForwarding: _ports?.Status,
+            PendingPairings: _services.Pairing.PendingCount,
+            Ports: _ports?.Status,
             DataPlane: _services.ActiveDataPlane?.ToString() ?? state.DataPlane.ToString(),
-            ConfiguredDataPlane: state.DataPlane.ToString());
+            DataPlaneSetting: state.DataPlane.ToString());
     }
 
     /// <summary>

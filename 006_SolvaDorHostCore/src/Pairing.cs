@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using SolvaDor.Core.Control;
+using SolvaDor.Core.Crypto;
 using SolvaDor.Core.Net;
 using SolvaDor.Core.Profiles;
 
@@ -51,6 +52,68 @@ public sealed class PairingService
     }
 
     public int PendingCount { get { Prune(); return pending.Count; } }
+
+    /// <summary>
+    /// Completes a pairing the device asked for with a code's secret. The code is spent on first
+    /// use, whatever follows; anything wrong throws <see cref="PairingException"/> and is recorded
+    /// as PairingFailed.
+    /// </summary>
+    public (Device Device, ClientBundle Bundle) Complete(PairRequest request, string? remoteAddress)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var now = timeProvider.GetUtcNow();
+        if (string.IsNullOrEmpty(request.Secret)
+            || !pending.TryRemove(PairingCode.HashSecret(request.Secret), out var code)
+            || code.ExpiresUtc <= now)
+            throw Failed(request, remoteAddress, "The pairing code is not valid, already used or expired.");
+        if (!WireGuardKeys.IsValidKey(request.WireGuardPublicKey)
+            || !DeviceSigningKey.IsValidPublicKey(request.SigningPublicKey))
+            throw Failed(request, remoteAddress, "The device's keys are not valid.");
+
+        // The name the administrator gave the code wins over the one the device suggests.
+        var name = (code.SuggestedName ?? request.DeviceName)?.Trim() ?? string.Empty;
+        try
+        {
+            DeviceRegistry.ValidateName(name);
+        }
+        catch (ArgumentException ex)
+        {
+            throw Failed(request, remoteAddress, ex.Message);
+        }
+
+        var (device, bundle) = repository.Update(s =>
+        {
+            if (s.Devices.Any(d => d.Status != DeviceStatus.Revoked
+                                   && string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase)))
+                throw Failed(request, remoteAddress, $"A device named '{name}' is already paired.");
+            var address = AddressPool.NextFree(s.SubnetNetwork, s.Devices.Select(d => d.Address));
+            var added = new Device
+            {
+                Id = Guid.NewGuid().ToString("N"),
+                Name = name,
+                WireGuardPublicKey = request.WireGuardPublicKey,
+                SigningPublicKey = request.SigningPublicKey,
+                Address = address.ToString(),
+                Status = DeviceStatus.Active,
+                CreatedUtc = now,
+            };
+            // The bundle is built before the device is added, so a bundle that fails validation
+            // leaves no device behind.
+            var built = HostSetup.BuildBundle(s, added, now);
+            s.Devices.Add(added);
+            return (added, built);
+        });
+        events.Write(new HostEvent(now, HostEventType.DevicePaired, device.Id, device.Name,
+                                   null, remoteAddress));
+        return (device, bundle);
+    }
+
+    private PairingException Failed(PairRequest request, string? remoteAddress, string reason)
+    {
+        events.Write(new HostEvent(timeProvider.GetUtcNow(), HostEventType.PairingFailed, null,
+                                   request.DeviceName is { Length: <= 40 } n ? n : null, reason, remoteAddress));
+        return new PairingException(reason);
+    }
 
     private void Prune()
     {
