@@ -94,7 +94,7 @@ public sealed class RelayedControlHandler : IDisposable
 
     /// <summary>
     /// Passes the request body to the local control API unchanged, along
-    /// with the caller's X-Pilot headers. The body is the exact bytes the
+    /// with the caller's X-SolvaDor headers. The body is the exact bytes the
     /// signature covers.
     /// </summary>
     private async Task<RelayedHttpResponse> ForwardAsync(
@@ -113,9 +113,9 @@ public sealed class RelayedControlHandler : IDisposable
             forward.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             foreach (var (name, value) in request.Headers)
             {
-                // Only X-Pilot headers pass through; these carry the device signature fields, and
+                // Only X-SolvaDor headers pass through; these carry the device signature fields, and
                 // other headers are dropped.
-                if (name.StartsWith("X-Pilot", StringComparison.OrdinalIgnoreCase)
+                if (name.StartsWith("X-SolvaDor", StringComparison.OrdinalIgnoreCase)
                     && !name.Equals(RelayFromHeader, StringComparison.OrdinalIgnoreCase))
                 {
                     forward.Headers.TryAddWithoutValidation(name, value);
