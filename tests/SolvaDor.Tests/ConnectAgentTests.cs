@@ -15,6 +15,8 @@ internal sealed class AgentBed : IDisposable
 
     public AgentBed(string? serverCode, DeviceKind kind = DeviceKind.Client, Action<AgentBed>? setup = null)
     {
+        // The signing key is protected with keys kept under the data root.
+        StubEnvironment.Use();
         Settings = new ConnectSettingsStore(Directory, secureDirectory: false);
         if (serverCode is not null) Settings.SetServer(serverCode);
         Agent = new ConnectAgent(Settings, kind, () => "test-" + kind, "1.0.0", TimeProvider.System, m => { lock (Log) Log.Add(m); });

@@ -16,7 +16,7 @@ namespace SolvaDor.Tests;
 /// </summary>
 public sealed class RelayTests : IAsyncLifetime
 {
-    private readonly HostTestBed host = new();
+    private readonly HostTestBed host;
     private ConnectServer server = null!;
     private X509Certificate2 certificate = null!;
     private WebApplication app = null!;
@@ -24,6 +24,12 @@ public sealed class RelayTests : IAsyncLifetime
     private AgentBed device = null!;
     private RelayedControlHandler relayed = null!;
     private string homeKey = null!;
+
+    public RelayTests()
+    {
+        StubEnvironment.Use();
+        host = new HostTestBed();
+    }
 
     public async Task InitializeAsync()
     {
@@ -68,7 +74,9 @@ public sealed class RelayTests : IAsyncLifetime
         var control = new ControlClient(TimeProvider.System, relay: device.Agent.RequestAsync, clockOffset: () => device.Agent.ClockOffset);
         var key = DeviceSigningKey.Generate();
 
-        var paired = await control.PairViaRelayAsync(route, HostTestBed.NewDevice(HostTestBed.Decode(parsed.PairingCode).Secret, "Ignored", key));
+        Assert.True(PairingCode.TryParse(parsed.PairingCode, out var pairing));
+
+        var paired = await control.PairViaRelayAsync(route, HostTestBed.NewDevice(pairing.Secret, "Ignored", key));
         await control.AcquireAsync(new ControlTarget("relay.invalid", 443, "", paired.DeviceId, key, route));
 
         Assert.Equal(("Phone", paired.DeviceId), (host.Services.Devices.List().Single().Name, host.Services.Sessions.Current?.DeviceId));
