@@ -315,7 +315,7 @@ public sealed class PipeClientProxy : IClientProxy
         (await Send("diagnostics", TimeSpan.FromSeconds(30))).DataAs<string>();
 
     public Task SetModeAsync(RoutingMode mode) =>
-        Send("mode", ("mode", mode == RoutingMode.PerApp ? "per-app" : "full"));
+        Send("mode", ("mode", mode == RoutingMode.PerApplication ? "per-app" : "full"));
 
     public Task SetDnsViaHomeAsync(bool viaHome) =>
         Send("dns", ("via", viaHome ? "home" : "local"));

@@ -97,7 +97,7 @@ public sealed partial class AppsViewModel : ObservableObject
         homes = status;
         // Over an empty list All returns true, so with no homes the mode can always be changed.
         CanChangeMode = status.All(h =>
-            h.Phase is ConnectionPhase.Disconnected or ConnectionPhase.Failed);
+            h.Phase is ConnectionPhase.Off or ConnectionPhase.Problem);
         OnPropertyChanged(nameof(ModeLockedHint));
 
         // The "Choose at launch" entry with an empty id is kept at index 0, so an app whose
@@ -148,7 +148,7 @@ public sealed partial class AppsViewModel : ObservableObject
             else
             {
                 List<ConnectionStatus> connected = homes
-                    .Where(h => h.Phase == ConnectionPhase.Connected)
+                    .Where(h => h.Phase == ConnectionPhase.Tunnelled)
                     .ToList();
 
                 // A non-empty connection is a fixed home id; an empty one means the user picks at
@@ -158,7 +158,7 @@ public sealed partial class AppsViewModel : ObservableObject
                     ConnectionStatus? fixedHome = homes.FirstOrDefault(h => h.HomeId == item.Connection);
                     // A home that was removed gives null here and is reported the same way as a
                     // disconnected one.
-                    if (fixedHome is not { Phase: ConnectionPhase.Connected })
+                    if (fixedHome is not { Phase: ConnectionPhase.Tunnelled })
                     {
                         Error = $"{item.Name} always uses {fixedHome?.HomeName ?? "a removed home"}, " +
                                 "which is not connected. Connect it on the Dashboard, or set the app to " +
@@ -213,7 +213,7 @@ public sealed partial class AppsViewModel : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(view);
         applying = true;
-        PerApp = view.Mode == RoutingMode.PerApp;
+        PerApp = view.Mode == RoutingMode.PerApplication;
         FullTunnel = !PerApp;
         DnsViaHome = view.DnsViaHome;
         DnsLocal = !view.DnsViaHome;
@@ -279,7 +279,7 @@ public sealed partial class AppsViewModel : ObservableObject
     {
         AppRouteState.Routed => via is null ? "Via home" : "Via " + via,
         AppRouteState.Blocked => "Blocked",
-        AppRouteState.Bypass => "Direct",
+        AppRouteState.Unrouted => "Direct",
         AppRouteState.NotRunning => "Not running",
         _ => "Off",
     };
@@ -289,7 +289,7 @@ public sealed partial class AppsViewModel : ObservableObject
     {
         AppRouteState.Routed => "ok",
         AppRouteState.Blocked => "warn",
-        AppRouteState.Bypass => "info",
+        AppRouteState.Unrouted => "info",
         _ => "neutral",
     };
 
@@ -360,7 +360,7 @@ public sealed partial class AppsViewModel : ObservableObject
         {
             // Fire-and-forget: RunAsync catches InvalidOperationException itself and puts it in
             // Error.
-            _ = RunAsync(() => proxy.SetModeAsync(RoutingMode.PerApp));
+            _ = RunAsync(() => proxy.SetModeAsync(RoutingMode.PerApplication));
         }
     }
 

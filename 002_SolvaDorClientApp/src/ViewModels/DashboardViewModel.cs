@@ -251,7 +251,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     public void ApplyApps(AppsView apps)
     {
         ArgumentNullException.ThrowIfNull(apps);
-        ModeText = apps.Mode is RoutingMode.PerApp ? "Per-app routing" : "Full tunnel";
+        ModeText = apps.Mode is RoutingMode.PerApplication ? "Per-app routing" : "Full tunnel";
         LockOn = apps.ConnectionLock;
 
         // Only the first four apps are summarised; the full list is on the Applications page.
@@ -298,8 +298,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             (VerificationText, VerificationKind) = report.Outcome switch
             {
                 VerificationOutcome.Verified => ($"Verified: tunnel traffic exits from {SelectedHomeName}'s IP", "ok"),
-                VerificationOutcome.Mismatch => ($"Mismatch: {report.Explanation}", "danger"),
-                VerificationOutcome.TunnelUnusable => ($"Tunnel not working: {report.Explanation}", "danger"),
+                VerificationOutcome.Unprotected => ($"Unprotected: {report.Explanation}", "danger"),
                 _ => ($"Not confirmed: {report.Explanation}", "warn"),
             };
 
@@ -318,7 +317,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 HomeIp = report.ExpectedHomeIps.Count > 0 ? report.ExpectedHomeIps[0].ToString() : "—";
                 HomeIpDetail = "Not verified";
                 // Indeterminate is a warning; a mismatch or an unusable tunnel is shown as danger.
-                HomeIpKind = report.Outcome is VerificationOutcome.Indeterminate ? "warn" : "danger";
+                HomeIpKind = report.Outcome is VerificationOutcome.Inconclusive ? "warn" : "danger";
             }
         }
         catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)

@@ -49,7 +49,7 @@ public sealed partial class HomeItemViewModel : ObservableObject
         (State, Kind) = DashboardViewModel.PhaseText(s.Phase);
         // Reads Name after it was set above, so the session line always uses the fallback "Home"
         // when the status has no name.
-        Session = s.Phase == ConnectionPhase.Connected
+        Session = s.Phase == ConnectionPhase.Tunnelled
             ? "This PC holds " + Name + "'s connection · since " +
               (s.ConnectedSinceUtc is { } since ? Format.LocalTime(since, now) : "—")
             : s.ActiveElsewhere is not null

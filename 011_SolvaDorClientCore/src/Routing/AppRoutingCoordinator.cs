@@ -53,8 +53,8 @@ public sealed class AppRoutingCoordinator
         this.setDns = setDns;
         this.launchHelperInstalled = launchHelperInstalled;
         view = new AppsView(
-            lockOn: false, lockActive: false, engine.Name, engine.IsAvailable, engine.UnavailableReason,
-            Array.Empty<AppStatusView>(), lastError: null);
+            ConnectionLock: false, LockEnforced: false, engine.Name, engine.IsAvailable, engine.UnavailableReason,
+            Array.Empty<AppStatusView>(), LastError: null);
     }
 
     /// <summary>Whether per-launch starts go through the elevated launch helper instead.</summary>
@@ -292,19 +292,19 @@ public sealed class AppRoutingCoordinator
         }).ToList();
         view = new AppsView(
             state.ConnectionLock,
-            lockActive: applied is not null && !applied.IsOff,
-            engine: UsesLaunchHelper ? "launch helper" : engine.Name,
-            engineAvailable: engine.IsAvailable,
-            engineUnavailableReason: engine.UnavailableReason,
+            LockEnforced: applied is not null && !applied.IsOff,
+            Engine: UsesLaunchHelper ? "launch helper" : engine.Name,
+            EngineAvailable: engine.IsAvailable,
+            EngineUnavailableReason: engine.UnavailableReason,
             statuses,
-            lastError: error,
-            routingMode: mode,
+            LastError: error,
+            Mode: mode,
             // The status says "routed" whether the process was routed from here or
             // by the helper.
-            routingActive: routingActive || helperHomes.Count > 0,
-            dnsViaHome: state.DnsViaHome,
-            dns: dnsApplied is null ? null : up.FirstOrDefault(h => h.HostTunnelAddress.Equals(dnsApplied))?.Name,
-            usesLaunchHelper: UsesLaunchHelper);
+            RoutingActive: routingActive || helperHomes.Count > 0,
+            DnsViaHome: state.DnsViaHome,
+            DnsHome: dnsApplied is null ? null : up.FirstOrDefault(h => h.HostTunnelAddress.Equals(dnsApplied))?.Name,
+            LaunchHelper: UsesLaunchHelper);
     }
 
     /// <summary>
@@ -442,7 +442,7 @@ public sealed class AppRoutingCoordinator
         var processRoutes = homeOf
             .Select(kv => new ProcessRoute(
                 kv.Key,
-                InheritChildren: includeChildren.GetValueOrDefault(kv.Key, true),
+                IncludeChildren: includeChildren.GetValueOrDefault(kv.Key, true),
                 Tunnel: kv.Value?.TunnelAddress))
             .ToList();
         var plan = new AppRoutingPlan(apps, processRoutes);

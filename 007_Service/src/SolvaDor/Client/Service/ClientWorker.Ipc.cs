@@ -87,7 +87,7 @@ partial class ClientWorker
                 return PipeResponse.Success(await supervisor.GetStatusAsync(cancellationToken).ConfigureAwait(false));
 
             case "connect":
-                return PipeResponse.Success(new { Code = await supervisor.ConnectAsync(RequireHomeArg(request), request.Arg("wait") == "true", cancellationToken).ConfigureAwait(false) });
+                return PipeResponse.Success(new { Note = await supervisor.ConnectAsync(RequireHomeArg(request), request.Arg("wait") == "true", cancellationToken).ConfigureAwait(false) });
 
             case "disconnect":
             {
@@ -173,7 +173,7 @@ partial class ClientWorker
                 RoutingMode mode = request.Arg("mode") switch
                 {
                     "full" => RoutingMode.FullTunnel,
-                    "per-app" => RoutingMode.PerApp,
+                    "per-app" => RoutingMode.PerApplication,
                     _ => throw new ArgumentException("Mode must be 'full' or 'per-app'."),
                 };
                 apps.SetRoutingMode(mode);
