@@ -2,6 +2,7 @@ using System.Text.Json.Serialization;
 using SolvaDor.Core.Control;
 using SolvaDor.Core.Profiles;
 using SolvaDor.Core.Security;
+using SolvaDor.Core.WireGuard;
 
 namespace SolvaDor.Client.Core;
 
@@ -46,7 +47,7 @@ public sealed class HomeProfile
     public bool AutoConnect { get; set; }
 
     [JsonIgnore]
-    public string Endpoint => $"{Bundle.EndpointHost}:{Bundle.EndpointPort}";
+    public string Endpoint => Endpoints.Format(Bundle.EndpointHost, Bundle.EndpointPort);
 
     public string UnprotectPrivateKey() => SecretProtector.Unprotect(ProtectedPrivateKey, PrivateKeyPurpose);
 
