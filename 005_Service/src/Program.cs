@@ -30,7 +30,7 @@ await ControlServer.Build(
         // one name.
         builder.Host.UseWindowsService(o => o.ServiceName = HostWorker.ServiceName);
         builder.Logging.AddConsole();
-        builder.Logging.AddEventLog(o => o.SourceName = "solvador-host");
+        if (OperatingSystem.IsWindows()) builder.Logging.AddEventLog(o => o.SourceName = "solvador-host");
         builder.Logging.SetMinimumLevel(LogLevel.Information);
         builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
         // The same instances built above are registered, so the control API and the worker share

@@ -92,7 +92,7 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
         // lookup until restart.
         var tunnelName = services.Repository.Read(s => s.TunnelName);
         ports = new PortForwarder(
-            () => services.Repository.Read(s => (s.AutoPortForwarding, s.ListenPort, s.ControlPort)),
+            () => services.Repository.Read(s => (s.AutoPortForwarding, s.ControlPort, s.ListenPort)),
             () => GatewayInfo.Find(tunnelName),
             (gw, ct) => PortForwarder.DiscoverAsync(gw, portsHttp, ct),
             services.Time,
@@ -208,7 +208,7 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
             }
         }
 
-        LogStarted(logger, runtime.Mode == HostDataPlane.UserspaceWinDivert ? "userspace network engine" : "WinNAT");
+        LogStarted(logger, runtime.Mode == HostDataPlane.Userspace ? "userspace network engine" : "WinNAT");
     }
 
     public async Task StopAsync(CancellationToken cancellationToken)

@@ -1,0 +1,268 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using SolvaDor.Core.Control;
+using SolvaDor.Core.Crypto;
+using SolvaDor.Core.Diagnostics;
+using SolvaDor.Core.Ipc;
+using SolvaDor.Core.Net;
+using SolvaDor.Core.Processes;
+using SolvaDor.Core.Storage;
+using SolvaDor.Core.WireGuard;
+using SolvaDor.Host.Core;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace SolvaDor.Tests;
+
+/// <summary>
+/// Tests that point process-wide settings (SOLVADOR_DATA_DIR, PATH) at their own host, or use the
+/// host service's fixed pipe name, run one at a time.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class HostProcessCollection
+{
+    public const string Name = "host process";
+}
+
+[Collection(HostProcessCollection.Name)]
+public sealed class HostServiceTests(ITestOutputHelper output)
+{
+    private const string PipeName = "solvaDor.host.v1";
+
+    [Fact]
+    public async Task TheServiceRunsTheTunnelServesAPairedDeviceAndRemovesTheTunnelWhenStopped()
+    {
+        using var host = new TestHost();
+        Process? router = null;
+        Process? service = null;
+        try
+        {
+            router = TestHost.StartRouter();
+            service = host.StartService();
+            var status = await WaitForAsync(async () =>
+            {
+                var reply = await TryPipeAsync("status");
+                return reply?.Result?.GetProperty("tunnel").ToString() == "Running" ? reply.Result : null;
+            }, "the tunnel running", service);
+            // The powershell stand-in answers like a PC with WinNAT, so Auto picks it.
+            Assert.Equal("WinNat", status.Value.GetProperty("dataPlane").GetString());
+
+            // A device pairs with a code from the admin pipe, then acquires over the control port.
+            var code = (await PipeAsync("pair", ("name", "laptop"))).GetField("code")!;
+            var (port, pin, secret) = DecodePairingCode(code);
+            using var signing = DeviceSigningKey.Generate();
+            var control = new ControlClient(TimeProvider.System);
+            var paired = await control.PairAsync("127.0.0.1", port, pin,
+                new PairRequest(secret, "laptop", WireGuardKeyPair.Generate().PublicKey, signing.PublicKey));
+            var target = new ControlTarget("127.0.0.1", port, pin, paired.DeviceId, signing);
+            var grant = await control.AcquireAsync(target);
+            await control.HeartbeatAsync(target, grant.SessionId);
+
+            var session = (await PipeAsync("status")).Result!.Value.GetProperty("session");
+            Assert.Equal(paired.DeviceId, session.GetProperty("deviceId").GetString());
+
+            // Released by the device, the seat is free; taken again, the administrator's disconnect
+            // ends it and the device's next heartbeat is refused.
+            await control.ReleaseAsync(target, grant.SessionId);
+            Assert.Equal(JsonValueKind.Null, (await PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
+            grant = await control.AcquireAsync(target);
+            Assert.True((await PipeAsync("disconnect")).Result!.Value.GetProperty("ended").GetBoolean());
+            Assert.Equal(JsonValueKind.Null, (await PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
+            var lost = await Assert.ThrowsAsync<ControlException>(() => control.HeartbeatAsync(target, grant.SessionId));
+            Assert.Equal(HttpStatusCode.Gone, lost.Status);
+
+            // The port-forwarding loop opened both ports on the router stand-in.
+            var ports = await WaitForAsync(async () =>
+            {
+                var reply = await PipeAsync("ports");
+                return reply.Result!.Value.GetProperty("state").ToString() == "Open" ? reply.Result : null;
+            }, "the ports open", service);
+            Assert.Equal(2, ports.Value.GetProperty("opened").GetArrayLength());
+
+            // Stopped the way a service manager or Ctrl+C stops it, the service takes the tunnel down.
+            host.Stop(service);
+            Assert.True(service.WaitForExit(TimeSpan.FromSeconds(30)), "the service did not stop");
+            var tunnel = new WireGuardTunnelService(new ProcessRunner(), WireGuardInstallation.Locate());
+            Assert.Equal(TunnelServiceState.NotInstalled, await tunnel.GetStateAsync(host.State.TunnelName));
+        }
+        finally
+        {
+            foreach (var process in new[] { service, router })
+            {
+                if (process is { HasExited: false })
+                {
+                    process.Kill(entireProcessTree: true);
+                    process.WaitForExit(5_000);
+                }
+                process?.Dispose();
+            }
+            output.WriteLine(host.Output.ToString());
+        }
+    }
+
+    private static async Task<PipeResponse> PipeAsync(string command, params (string Key, string Value)[] args)
+    {
+        var response = await PipeIpc.SendAsync(PipeName,
+            new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(10));
+        Assert.True(response.Ok, response.Error);
+        return response;
+    }
+
+    /// <summary>Null while the service's pipe is not there yet.</summary>
+    private static async Task<PipeResponse?> TryPipeAsync(string command)
+    {
+        try
+        {
+            return await PipeIpc.SendAsync(PipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
+        }
+        catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Polls for up to a minute; fails early when the service exits.</summary>
+    private static async Task<JsonElement?> WaitForAsync(Func<Task<JsonElement?>> probe, string what, Process service)
+    {
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+        while (DateTime.UtcNow < deadline && !service.HasExited)
+        {
+            if (await probe() is { } found)
+            {
+                return found;
+            }
+            await Task.Delay(250);
+        }
+        Assert.Fail($"Waited in vain for {what}; the service {(service.HasExited ? $"exited with {service.ExitCode}" : "still runs")}.");
+        return null;
+    }
+
+    /// <summary>The port, pin and secret inside a "pvpn1:" code (base64url of {"H","P","C","S"}).</summary>
+    private static (int Port, string Pin, string Secret) DecodePairingCode(string code)
+    {
+        Assert.StartsWith(PairingCode.Prefix, code);
+        var body = code[PairingCode.Prefix.Length..].Replace('-', '+').Replace('_', '/');
+        body += (body.Length % 4) switch { 2 => "==", 3 => "=", _ => string.Empty };
+        using var json = JsonDocument.Parse(Convert.FromBase64String(body));
+        var root = json.RootElement;
+        return (root.GetProperty("P").GetInt32(), root.GetProperty("C").GetString()!, root.GetProperty("S").GetString()!);
+    }
+}
+
+/// <summary>
+/// An initialised host in a data directory of its own. For the test's duration SOLVADOR_DATA_DIR
+/// points at it and PATH starts with stubs/windows, as for a run by hand; both are put back after.
+/// </summary>
+internal sealed class TestHost : IDisposable
+{
+    public static readonly string RepoRoot = FindRepoRoot();
+    public static readonly string StubsWindows = Path.Combine(RepoRoot, "stubs", "windows");
+
+    private static readonly string[] Settings =
+        [PilotPaths.DataDirectoryVariable, "PATH", GatewayInfo.RouterAddressVariable, PublicIpProbe.ServicesVariable];
+
+    private readonly Dictionary<string, string?> old = Settings.ToDictionary(s => s, Environment.GetEnvironmentVariable);
+
+    public TestHost()
+    {
+        DataDir = Directory.CreateTempSubdirectory("solvador-host-test-").FullName;
+        Environment.SetEnvironmentVariable(PilotPaths.DataDirectoryVariable, DataDir);
+        Environment.SetEnvironmentVariable("PATH", StubsWindows + Path.PathSeparator + old["PATH"]);
+        Environment.SetEnvironmentVariable(GatewayInfo.RouterAddressVariable, "127.0.0.1");
+        // Two public-IP services on loopback ports where nothing answers.
+        Environment.SetEnvironmentVariable(PublicIpProbe.ServicesVariable,
+            $"http://127.0.0.1:{FreePort(SocketType.Stream)}/,http://127.0.0.1:{FreePort(SocketType.Stream)}/");
+        Store = HostStateStore.Default();
+        State = HostSetup.Init(Store, new HostInitOptions("127.0.0.1", FreePort(SocketType.Dgram), FreePort(SocketType.Stream)), false);
+    }
+
+    public string DataDir { get; }
+    public HostStateStore Store { get; }
+    public HostState State { get; }
+
+    /// <summary>
+    /// Starts the built service as a user would: its own executable, with the settings in the
+    /// environment (data dir, stand-ins first on PATH, the router stand-in's address, the public-IP
+    /// services on loopback).
+    /// </summary>
+    public Process StartService()
+    {
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!);
+        var exe = Path.Combine(RepoRoot, "005_Service", "bin", configuration, "net10.0",
+            OperatingSystem.IsWindows() ? "solvador-host-service.exe" : "solvador-host-service");
+        var start = new ProcessStartInfo(exe)
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = true,
+        };
+        foreach (var setting in Settings)
+        {
+            start.Environment[setting] = Environment.GetEnvironmentVariable(setting);
+        }
+        var process = Process.Start(start)!;
+        // The output is drained so the service never blocks on a full pipe; it is kept for a failure.
+        process.OutputDataReceived += (_, e) => Output.AppendLine(e.Data);
+        process.ErrorDataReceived += (_, e) => Output.AppendLine(e.Data);
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    public StringBuilder Output { get; } = new();
+
+    /// <summary>SIGTERM, what a service manager sends; the host then runs its stop.</summary>
+    public void Stop(Process service)
+    {
+        using var kill = Process.Start("kill", ["-TERM", service.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        kill.WaitForExit();
+    }
+
+    /// <summary>The NAT-PMP router stand-in on 127.0.0.1:5351, where the port forwarder looks for it.</summary>
+    public static Process StartRouter()
+    {
+        var start = new ProcessStartInfo("python3", [Path.Combine(RepoRoot, "stubs", "router", "natpmp.py")])
+        {
+            RedirectStandardOutput = true,
+        };
+        var router = Process.Start(start)!;
+        // It prints one line once it answers; a router that never does is not waited for long.
+        router.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromSeconds(10));
+        return router;
+    }
+
+    public void Dispose()
+    {
+        foreach (var (setting, value) in old)
+        {
+            Environment.SetEnvironmentVariable(setting, value);
+        }
+        try
+        {
+            Directory.Delete(DataDir, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+
+    private static int FreePort(SocketType type)
+    {
+        using var socket = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.LocalEndPoint!).Port;
+    }
+
+    private static string FindRepoRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "SolvaDor.slnx")))
+        {
+            directory = directory.Parent;
+        }
+        return directory?.FullName ?? throw new InvalidOperationException("The repository root was not found.");
+    }
+}
