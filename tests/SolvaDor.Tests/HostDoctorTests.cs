@@ -6,7 +6,6 @@ using Xunit;
 
 namespace SolvaDor.Tests;
 
-[Collection(HostProcessCollection.Name)]
 public sealed class HostDoctorTests
 {
     [Fact]

@@ -17,21 +17,8 @@ using Xunit.Abstractions;
 
 namespace SolvaDor.Tests;
 
-/// <summary>
-/// Tests that point process-wide settings (SOLVADOR_DATA_DIR, PATH) at their own host, or use the
-/// host service's fixed pipe name, run one at a time.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class HostProcessCollection
-{
-    public const string Name = "host process";
-}
-
-[Collection(HostProcessCollection.Name)]
 public sealed class HostServiceTests(ITestOutputHelper output)
 {
-    private const string PipeName = "solvaDor.host.v1";
-
     [Fact]
     public async Task TheServiceRunsTheTunnelServesAPairedDeviceAndRemovesTheTunnelWhenStopped()
     {
@@ -51,13 +38,12 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             Assert.Equal("WinNat", status.Value.GetProperty("dataPlane").GetString());
 
             // A device pairs with a code from the admin pipe, then acquires over the control port.
-            var code = (await PipeAsync("pair", ("name", "laptop"))).GetField("code")!;
-            var (port, pin, secret) = DecodePairingCode(code);
+            Assert.True(PairingCode.TryParse((await PipeAsync("pair", ("name", "laptop"))).GetField("code"), out var code));
             using var signing = DeviceSigningKey.Generate();
             var control = new ControlClient(TimeProvider.System);
-            var paired = await control.PairAsync("127.0.0.1", port, pin,
-                new PairRequest(secret, "laptop", WireGuardKeyPair.Generate().PublicKey, signing.PublicKey));
-            var target = new ControlTarget("127.0.0.1", port, pin, paired.DeviceId, signing);
+            var paired = await control.PairAsync("127.0.0.1", code.Port, code.CertificatePin,
+                new PairRequest(code.Secret, "laptop", WireGuardKeyPair.Generate().PublicKey, signing.PublicKey));
+            var target = new ControlTarget("127.0.0.1", code.Port, code.CertificatePin, paired.DeviceId, signing);
             var grant = await control.AcquireAsync(target);
             await control.HeartbeatAsync(target, grant.SessionId);
 
@@ -105,7 +91,7 @@ public sealed class HostServiceTests(ITestOutputHelper output)
 
     private static async Task<PipeResponse> PipeAsync(string command, params (string Key, string Value)[] args)
     {
-        var response = await PipeIpc.SendAsync(PipeName,
+        var response = await PipeIpc.SendAsync(PipeIpc.HostPipeName,
             new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(10));
         Assert.True(response.Ok, response.Error);
         return response;
@@ -116,7 +102,7 @@ public sealed class HostServiceTests(ITestOutputHelper output)
     {
         try
         {
-            return await PipeIpc.SendAsync(PipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
+            return await PipeIpc.SendAsync(PipeIpc.HostPipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
         {
@@ -139,22 +125,12 @@ public sealed class HostServiceTests(ITestOutputHelper output)
         Assert.Fail($"Waited in vain for {what}; the service {(service.HasExited ? $"exited with {service.ExitCode}" : "still runs")}.");
         return null;
     }
-
-    /// <summary>The port, pin and secret inside a "pvpn1:" code (base64url of {"H","P","C","S"}).</summary>
-    private static (int Port, string Pin, string Secret) DecodePairingCode(string code)
-    {
-        Assert.StartsWith(PairingCode.Prefix, code);
-        var body = code[PairingCode.Prefix.Length..].Replace('-', '+').Replace('_', '/');
-        body += (body.Length % 4) switch { 2 => "==", 3 => "=", _ => string.Empty };
-        using var json = JsonDocument.Parse(Convert.FromBase64String(body));
-        var root = json.RootElement;
-        return (root.GetProperty("P").GetInt32(), root.GetProperty("C").GetString()!, root.GetProperty("S").GetString()!);
-    }
 }
 
 /// <summary>
 /// An initialised host in a data directory of its own. For the test's duration SOLVADOR_DATA_DIR
-/// points at it and PATH starts with stubs/windows, as for a run by hand; both are put back after.
+/// points at it, PATH starts with stubs/windows and the router and public-IP settings point at
+/// loopback, as for a run by hand; all are put back after (tests run one at a time).
 /// </summary>
 internal sealed class TestHost : IDisposable
 {
