@@ -31,14 +31,15 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             service = host.StartService();
             var status = await WaitForAsync(async () =>
             {
-                var reply = await TryPipeAsync("status");
+                var reply = await TryPipeAsync(host, "status");
                 return reply?.Result?.GetProperty("tunnel").ToString() == "Running" ? reply.Result : null;
             }, "the tunnel running", service);
+            Assert.Equal(host.State.Subnet, status.Value.GetProperty("subnet").GetString());
             // The powershell stand-in answers like a PC with WinNAT, so Auto picks it.
             Assert.Equal("WinNat", status.Value.GetProperty("dataPlane").GetString());
 
             // A device pairs with a code from the admin pipe, then acquires over the control port.
-            Assert.True(PairingCode.TryParse((await PipeAsync("pair", ("name", "laptop"))).GetField("code"), out var code));
+            Assert.True(PairingCode.TryParse((await PipeAsync(host, "pair", ("name", "laptop"))).GetField("code"), out var code));
             using var signing = DeviceSigningKey.Generate();
             var control = new ControlClient(TimeProvider.System);
             var paired = await control.PairAsync("127.0.0.1", code.Port, code.CertificatePin,
@@ -47,23 +48,23 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             var grant = await control.AcquireAsync(target);
             await control.HeartbeatAsync(target, grant.SessionId);
 
-            var session = (await PipeAsync("status")).Result!.Value.GetProperty("session");
+            var session = (await PipeAsync(host, "status")).Result!.Value.GetProperty("session");
             Assert.Equal(paired.DeviceId, session.GetProperty("deviceId").GetString());
 
             // Released by the device, the seat is free; taken again, the administrator's disconnect
             // ends it and the device's next heartbeat is refused.
             await control.ReleaseAsync(target, grant.SessionId);
-            Assert.Equal(JsonValueKind.Null, (await PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
+            Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
             grant = await control.AcquireAsync(target);
-            Assert.True((await PipeAsync("disconnect")).Result!.Value.GetProperty("ended").GetBoolean());
-            Assert.Equal(JsonValueKind.Null, (await PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
+            Assert.True((await PipeAsync(host, "disconnect")).Result!.Value.GetProperty("ended").GetBoolean());
+            Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
             var lost = await Assert.ThrowsAsync<ControlException>(() => control.HeartbeatAsync(target, grant.SessionId));
             Assert.Equal(HttpStatusCode.Gone, lost.Status);
 
             // The port-forwarding loop opened both ports on the router stand-in.
             var ports = await WaitForAsync(async () =>
             {
-                var reply = await PipeAsync("ports");
+                var reply = await PipeAsync(host, "ports");
                 return reply.Result!.Value.GetProperty("state").ToString() == "Open" ? reply.Result : null;
             }, "the ports open", service);
             Assert.Equal(2, ports.Value.GetProperty("opened").GetArrayLength());
@@ -89,20 +90,20 @@ public sealed class HostServiceTests(ITestOutputHelper output)
         }
     }
 
-    private static async Task<PipeResponse> PipeAsync(string command, params (string Key, string Value)[] args)
+    private static async Task<PipeResponse> PipeAsync(TestHost host, string command, params (string Key, string Value)[] args)
     {
-        var response = await PipeIpc.SendAsync(PipeIpc.HostPipeName,
+        var response = await PipeIpc.SendAsync(host.PipeName,
             new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(10));
         Assert.True(response.Ok, response.Error);
         return response;
     }
 
     /// <summary>Null while the service's pipe is not there yet.</summary>
-    private static async Task<PipeResponse?> TryPipeAsync(string command)
+    private static async Task<PipeResponse?> TryPipeAsync(TestHost host, string command)
     {
         try
         {
-            return await PipeIpc.SendAsync(PipeIpc.HostPipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
+            return await PipeIpc.SendAsync(host.PipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
         {
@@ -156,6 +157,11 @@ internal sealed class TestHost : IDisposable
     }
 
     public string DataDir { get; }
+
+    /// <summary>The service's admin pipe: under this host's TMPDIR off Windows.</summary>
+    public string PipeName => OperatingSystem.IsWindows()
+        ? PipeIpc.HostPipeName
+        : Path.Combine(DataDir, "CoreFxPipe_" + PipeIpc.HostPipeName);
     public HostStateStore Store { get; }
     public HostState State { get; }
 
@@ -179,6 +185,9 @@ internal sealed class TestHost : IDisposable
         {
             start.Environment[setting] = Environment.GetEnvironmentVariable(setting);
         }
+        // Pipes live in the temporary directory here, so the service's pipe is this host's own even
+        // when another host service runs on the machine; PipeName finds it there.
+        start.Environment["TMPDIR"] = DataDir;
         var process = Process.Start(start)!;
         // The output is drained so the service never blocks on a full pipe; it is kept for a failure.
         process.OutputDataReceived += (_, e) => Output.AppendLine(e.Data);
