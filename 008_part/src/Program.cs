@@ -1,10 +1,13 @@
 using System.Text.Json;
-using SolvaDor.Core.Auth;
+using SolvaDor.Connect.Protocol;
+using SolvaDor.Core.Connect;
 using SolvaDor.Core.Cli;
+using SolvaDor.Core.Diagnostics;
 using SolvaDor.Core.Ipc;
 using SolvaDor.Core.Paths;
+using SolvaDor.Core.Processes;
 using SolvaDor.Core.Services;
-using SolvaDor.Core.Tls;
+using SolvaDor.Core.WireGuard;
 using SolvaDor.Host.Core;
 
 if (args.Length == 0) { HostHelp.WriteHelp(); return 0; }
@@ -19,7 +22,7 @@ if (args[0] == WindowsServiceInstaller.ServiceVerb)
     var logIdx = Array.IndexOf(args, "--log");
     if (logIdx < 0 || logIdx + 1 >= args.Length)
         return Fail("internal: __service-run is missing --log <path>");
-    return await HostServiceMain.RunAsync(new HostPipeServer(paths), args[logIdx + 1]);
+    return await HostServiceMain.RunAsync(args[logIdx + 1]);
 }
 
 CliArgs cli;
@@ -36,12 +39,9 @@ Task<PipeResponse> Send(string command, IReadOnlyList<(string, string?)> fields)
 
 (string, string?)[] connectFields =
 [
-    ("username", cli.Get("username")),
-    ("password-base64", cli.Get("password-base64")),
     ("server-ip", cli.Get("server-ip")),
     ("server-port", cli.Get("server-port")),
-    ("pin", cli.Get("pin")),
-    ("domain", cli.Get("domain"))
+    ("pin", cli.Get("pin"))
 ];
 
 switch (cli.Verb)
@@ -49,37 +49,34 @@ switch (cli.Verb)
     case "init":
     {
         var opts = new HostInitOptions(
-            ServerIp: Require(cli.Get("server-ip")),
-            ServerPort: cli.GetInt("server-port") ?? 443,
-            Username: Require(cli.Get("username")),
-            Password: Require(cli.Get("password")),
-            PinnedLeafSha256: Require(cli.Get("pin")),
-            Domain: cli.Get("domain") ?? "");
+            EndpointHost: Require(cli.Get("endpoint")),
+            ListenPort: cli.GetInt("listen-port") ?? 51_820,
+            ControlPort: cli.GetInt("control-port") ?? 51_821,
+            Subnet: cli.Get("subnet"),
+            ClientDns: cli.Get("dns")?.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries),
+            Mtu: cli.GetInt("mtu") ?? 1420);
         var store = new HostStateStore(paths.State);
-        // Loads the existing state and overwrites only these fields, so AutoConnect and any other
-        // saved values survive a re-init.
-        store.Save(store.Load() with
-        {
-            LastServer = $"{opts.ServerIp}:{opts.ServerPort}",
-            Username = opts.Username,
-            PinSha256 = PinnedTlsFlow.Normalize(opts.PinnedLeafSha256),
-            Domain = opts.Domain
-        });
+        // An initialised host is replaced (new keys, devices pair again) only with --force.
+        var state = HostSetup.Init(store, opts, force: cli.Has("--force"));
         PrintJson(new
         {
-            server = $"{opts.ServerIp}:{opts.ServerPort}",
-            username = opts.Username,
-            pinSha256 = PinnedTlsFlow.Normalize(opts.PinnedLeafSha256)
+            endpoint = state.EndpointHost,
+            listenPort = state.ListenPort,
+            controlPort = state.ControlPort,
+            subnet = state.Subnet,
+            publicKey = state.PublicKey,
+            pinSha256 = state.TlsCertificatePin
         });
         return 0;
     }
 
     case "check":
     {
-        var checks = await HostChecks.RunAllAsync(
-            paths,
-            pinnedTls: PinnedTlsFactory.FromEnvironment(),
-            cancellationToken: cts.Token);
+        var checks = await new HostDoctor(
+            WireGuardInstallation.Locate(),
+            new HostNetworkManager(new PowerShell(new ProcessRunner())),
+            new PublicIpProbe(),
+            new HostStateStore(paths.State)).RunAsync(cts.Token);
         PrintJson(checks);
         // Exit code 1 if any check fails; other statuses still exit 0.
         return checks.Any(r => r.Status == SolvaDor.Core.Diagnostics.CheckStatus.Fail) ? 1 : 0;
@@ -103,9 +100,9 @@ switch (cli.Verb)
                 break;
             case "status":
             {
-                var store = new HostStateStore(paths.State);
+                var store = new ConnectSettingsStore(paths.State, true, ConnectSettingsStore.InstalledDefaultServerFile);
                 var s = store.Load();
-                PrintJson(new { enabled = s.AutoConnect, username = s.Username, server = s.LastServer });
+                PrintJson(new { enabled = s.AutoConnect, server = ServerCode.TryParse(s.ServerCode, out var server) ? server.ToString() : null });
                 break;
             }
             default: return FailUsage("--action must be enable, disable, or status");
@@ -116,16 +113,8 @@ switch (cli.Verb)
     case "pair":
     {
         const string subPair = "pair";
-        string? maybePair = null;
-        // A bare positional code starting with "pvpn1." takes precedence over --code.
-        if (args.Length >= 2 && args[1].StartsWith("pvpn1."))
-            maybePair = args[1];
-        else
-            maybePair = cli.Get("code");
-        if (string.IsNullOrWhiteSpace(maybePair))
-            return FailUsage("pair requires a pairing code: solvador-host pair <code>");
-        var code = maybePair;
-        var r = await SendIpc(subPair, args: [("code", code)], ct: cts.Token);
+        // The optional argument names the device the new code is for.
+        var r = await SendIpc(subPair, args: [("name", cli.Positional.FirstOrDefault())], ct: cts.Token);
 
         // Echoes the code and expiry from the service reply, not the code that was typed in.
         PrintJson(new PairView(
@@ -139,17 +128,19 @@ switch (cli.Verb)
         var action = Require(cli.Get("action"));
         var self = Environment.ProcessPath ?? throw new InvalidOperationException("could not resolve host.exe path");
         var installer = new WindowsServiceInstaller();
-        // The native state file sits next to the host state file, sharing its path with a
-        // ".native" suffix.
-        var native = paths.State + ".native";
+        // The service runs this program with __service-run and its log under the data root.
+        var log = Path.Combine(paths.Root, "solvador-host-service.log");
+        const string name = HostDoctor.ServiceName;
         switch (action)
         {
             case "install":
             {
-                // Install returns false when the service already exists, and that is reported as a
-                // failure rather than reinstalling.
-                if (!installer.Install(self, paths.Root, hostStatePath: paths.State, nativeStateFile: native))
+                // A service that already exists is reported as a failure rather than reinstalled.
+                if (await installer.ExistsAsync(name))
                     return Fail("the SolvaDor host service already exists");
+                await installer.InstallAsync(name, "solvaDor Host", "solvaDor home gateway: WireGuard server, NAT and single-session control.",
+                    self, $"{WindowsServiceInstaller.ServiceVerb} --log \"{log}\"");
+                await installer.StartAsync(name);
                 // Install waits until the new service answers a status request, so a zero exit
                 // means the pipe is reachable; CancellationToken.None means Ctrl+C cannot cut this
                 // wait short.
@@ -157,16 +148,18 @@ switch (cli.Verb)
                 PrintJson(new { installed = true });
                 break;
             }
-            case "uninstall": PrintJson(new { installed = installer.Uninstall() }); break;
-            case "start": PrintJson(new { started = installer.Start() }); break;
-            case "stop": PrintJson(new { stopped = installer.Stop() }); break;
-            case "restart": PrintJson(new { restarted = installer.Restart() }); break;
+            case "uninstall":
+                await installer.StopAsync(name);
+                await installer.UninstallAsync(name);
+                PrintJson(new { installed = await installer.ExistsAsync(name) }); break;
+            case "start": await installer.StartAsync(name); PrintJson(new { started = true }); break;
+            case "stop": await installer.StopAsync(name); PrintJson(new { stopped = true }); break;
+            case "restart": await installer.StopAsync(name); await installer.StartAsync(name); PrintJson(new { restarted = true }); break;
             case "status":
                 PrintJson(new
                 {
-                    installed = installer.Exists(),
-                    state = installer.GetState()?.ToString(),
-                    supported = WindowsServiceInstaller.IsSupported()
+                    installed = await installer.ExistsAsync(name),
+                    state = (await installer.GetStateAsync(name)).ToString()
                 });
                 break;
             default:
@@ -175,6 +168,12 @@ switch (cli.Verb)
         return 0;
     }
 
+    case "server":
+        // 'server set <code>', 'server clear' and 'server status': the host service's server commands.
+        if (cli.Positional.FirstOrDefault() is not ("set" or "clear" or "status"))
+            return FailUsage("server needs set <code>, clear or status");
+        PrintJson(await Send("server-" + cli.Positional[0], [("code", cli.Positional.ElementAtOrDefault(1))]));
+        return 0;
     case "connect":
         PrintJson(await Send("connect", connectFields));
         return 0;

@@ -14,6 +14,9 @@ public static class ConnectPipeCommands
     public const string Clear = "server-clear";
     public const string Default = "server-default";
     public const string Status = "server-status";
+    public const string Connect = "connect";
+    public const string AutoConnectEnable = "autoconnect-enable";
+    public const string AutoConnectDisable = "autoconnect-disable";
 
     /// <summary>
     /// The answer to a server command, or null for every other command. A code that does not
@@ -43,6 +46,34 @@ public static class ConnectPipeCommands
         return PipeResponse.Success(View(agent, settings));
     }
 
+    /// <summary>
+    /// The host's commands for its connection, then the server commands: connect (server-ip,
+    /// server-port, pin) sets that server and connects now through <paramref name="connectNow"/>;
+    /// autoconnect-enable and autoconnect-disable choose whether the service connects when it
+    /// starts. Only the host service asks here, as the client service has a "connect" of its own.
+    /// </summary>
+    public static PipeResponse? TryHandleHost(PipeRequest request, ConnectAgent agent, ConnectSettingsStore settings, Action connectNow)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        switch (request.Command)
+        {
+            case Connect:
+                var port = int.TryParse(request.Arg("server-port"), out var number) ? number : throw new ArgumentException("Missing or invalid 'server-port'.");
+                settings.SetServer(new ServerCode(
+                    request.Arg("server-ip") ?? throw new ArgumentException("Missing 'server-ip'."),
+                    port,
+                    request.Arg("pin") ?? throw new ArgumentException("Missing 'pin'.")).Encode());
+                connectNow();
+                break;
+            case AutoConnectEnable or AutoConnectDisable:
+                settings.SetAutoConnect(request.Command == AutoConnectEnable);
+                break;
+            default:
+                return TryHandle(request, agent, settings);
+        }
+        return PipeResponse.Success(View(agent, settings));
+    }
+
     private static object View(ConnectAgent agent, ConnectSettingsStore settings)
     {
         var current = settings.Load();
@@ -54,6 +85,7 @@ public static class ConnectPipeCommands
             code = current.ServerCode,
             server,
             usingDefaultServer = current.UsingDefaultServer,
+            autoConnect = current.AutoConnect,
             deviceId = status.DeviceId,
             observedAddress = status.ObservedAddress,
             onlineSinceUtc = status.OnlineSinceUtc,

@@ -37,6 +37,10 @@ public sealed class ConnectSettings
     /// ordering). Orthogonal to <see cref="UsingDefaultServer"/>.</summary>
     public bool ServerCleared { get; set; }
 
+    /// <summary>Whether the host service connects to its server when it starts (the host's
+    /// autoconnect-enable and autoconnect-disable).</summary>
+    public bool AutoConnect { get; set; } = true;
+
     /// <summary>True when the code in effect is the install-time default
     /// (<c>solvador-server.txt</c>), not one the member typed or adopted from an
     /// invitation — the connect panel offers "use a personal code" only then (D8).
@@ -169,6 +173,8 @@ public sealed class ConnectSettingsStore
         s.ServerCode = null;
         s.ServerCleared = false;
     });
+
+    public void SetAutoConnect(bool enabled) => Update(s => s.AutoConnect = enabled);
 
     /// <summary>The signing key for the CURRENT server code, created on first use and
     /// reused forever after — rotating it would orphan the member's beacon-confirmed

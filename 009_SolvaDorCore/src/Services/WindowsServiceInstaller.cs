@@ -51,13 +51,14 @@ public sealed partial class WindowsServiceInstaller(ProcessRunner runner)
 
     /// <summary>
     /// Registers <paramref name="binaryPath"/> as an automatically started service running as
-    /// LocalSystem. The path is quoted, so a path with spaces is not misread.
+    /// LocalSystem. The path is quoted, so a path with spaces is not misread; <paramref name="arguments"/>
+    /// follow it on the service's command line.
     /// </summary>
-    public async Task InstallAsync(string name, string displayName, string description, string binaryPath, CancellationToken cancellationToken = default)
+    public async Task InstallAsync(string name, string displayName, string description, string binaryPath, string? arguments = null, CancellationToken cancellationToken = default)
     {
         // sc.exe takes each option as "option=" followed by its value as the next argument.
         await ScChecked(
-            ["create", name, "binPath=", "\"" + binaryPath + "\"", "start=", "auto", "DisplayName=", displayName],
+            ["create", name, "binPath=", "\"" + binaryPath + "\"" + (arguments is null ? "" : " " + arguments), "start=", "auto", "DisplayName=", displayName],
             $"Installing service {name}",
             cancellationToken).ConfigureAwait(false);
         await ScChecked(["description", name, description], $"Describing service {name}", cancellationToken).ConfigureAwait(false);
