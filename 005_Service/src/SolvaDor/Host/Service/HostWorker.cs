@@ -154,7 +154,18 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
         // arrives unhandled.
         connect.OnlineHandler = nat.OnlineAsync;
         connect.PunchOrderHandler = nat.PunchAsync;
-        connectLoop = Task.Run(() => connect.RunAsync(stopping.Token));
+        // The agent connects at start only when the host connects to its server at start; the
+        // host's "connect" starts it otherwise, or has a running agent connect again.
+        var connectGate = new object();
+        void ConnectNow()
+        {
+            lock (connectGate)
+            {
+                if (connectLoop != null) { connect.Restart(); return; }
+                connectLoop = Task.Run(() => connect.RunAsync(stopping.Token));
+            }
+        }
+        if (connectSettings.Load().AutoConnect) ConnectNow();
 
         // Created after the port forwarder so admin commands can act on it.
         var admin = new HostAdminHandler(services, tunnel, gate, ports);
@@ -173,7 +184,7 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
                 }
                 // The paired-peer control commands run here, in the service
                 // that owns the key.
-                var handled = ConnectPipeCommands.TryHandle(request, agent, agentSettings);
+                var handled = ConnectPipeCommands.TryHandleHost(request, agent, agentSettings, ConnectNow);
                 // Commands the connect handler does not claim fall through to the admin handler.
                 return handled != null
                     ? Task.FromResult(handled)
