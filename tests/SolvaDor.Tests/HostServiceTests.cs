@@ -17,21 +17,8 @@ using Xunit.Abstractions;
 
 namespace SolvaDor.Tests;
 
-/// <summary>
-/// Tests that point process-wide settings (SOLVADOR_DATA_DIR, PATH) at their own host, or use the
-/// host service's fixed pipe name, run one at a time.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class HostProcessCollection
-{
-    public const string Name = "host process";
-}
-
-[Collection(HostProcessCollection.Name)]
 public sealed class HostServiceTests(ITestOutputHelper output)
 {
-    private const string PipeName = "solvaDor.host.v1";
-
     [Fact]
     public async Task TheServiceRunsTheTunnelServesAPairedDeviceAndRemovesTheTunnelWhenStopped()
     {
@@ -44,40 +31,40 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             service = host.StartService();
             var status = await WaitForAsync(async () =>
             {
-                var reply = await TryPipeAsync("status");
+                var reply = await TryPipeAsync(host, "status");
                 return reply?.Result?.GetProperty("tunnel").ToString() == "Running" ? reply.Result : null;
             }, "the tunnel running", service);
+            Assert.Equal(host.State.Subnet, status.Value.GetProperty("subnet").GetString());
             // The powershell stand-in answers like a PC with WinNAT, so Auto picks it.
             Assert.Equal("WinNat", status.Value.GetProperty("dataPlane").GetString());
 
             // A device pairs with a code from the admin pipe, then acquires over the control port.
-            var code = (await PipeAsync("pair", ("name", "laptop"))).GetField("code")!;
-            var (port, pin, secret) = DecodePairingCode(code);
+            Assert.True(PairingCode.TryParse((await PipeAsync(host, "pair", ("name", "laptop"))).GetField("code"), out var code));
             using var signing = DeviceSigningKey.Generate();
             var control = new ControlClient(TimeProvider.System);
-            var paired = await control.PairAsync("127.0.0.1", port, pin,
-                new PairRequest(secret, "laptop", WireGuardKeyPair.Generate().PublicKey, signing.PublicKey));
-            var target = new ControlTarget("127.0.0.1", port, pin, paired.DeviceId, signing);
+            var paired = await control.PairAsync("127.0.0.1", code.Port, code.CertificatePin,
+                new PairRequest(code.Secret, "laptop", WireGuardKeyPair.Generate().PublicKey, signing.PublicKey));
+            var target = new ControlTarget("127.0.0.1", code.Port, code.CertificatePin, paired.DeviceId, signing);
             var grant = await control.AcquireAsync(target);
             await control.HeartbeatAsync(target, grant.SessionId);
 
-            var session = (await PipeAsync("status")).Result!.Value.GetProperty("session");
+            var session = (await PipeAsync(host, "status")).Result!.Value.GetProperty("session");
             Assert.Equal(paired.DeviceId, session.GetProperty("deviceId").GetString());
 
             // Released by the device, the seat is free; taken again, the administrator's disconnect
             // ends it and the device's next heartbeat is refused.
             await control.ReleaseAsync(target, grant.SessionId);
-            Assert.Equal(JsonValueKind.Null, (await PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
+            Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
             grant = await control.AcquireAsync(target);
-            Assert.True((await PipeAsync("disconnect")).Result!.Value.GetProperty("ended").GetBoolean());
-            Assert.Equal(JsonValueKind.Null, (await PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
+            Assert.True((await PipeAsync(host, "disconnect")).Result!.Value.GetProperty("ended").GetBoolean());
+            Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
             var lost = await Assert.ThrowsAsync<ControlException>(() => control.HeartbeatAsync(target, grant.SessionId));
             Assert.Equal(HttpStatusCode.Gone, lost.Status);
 
             // The port-forwarding loop opened both ports on the router stand-in.
             var ports = await WaitForAsync(async () =>
             {
-                var reply = await PipeAsync("ports");
+                var reply = await PipeAsync(host, "ports");
                 return reply.Result!.Value.GetProperty("state").ToString() == "Open" ? reply.Result : null;
             }, "the ports open", service);
             Assert.Equal(2, ports.Value.GetProperty("opened").GetArrayLength());
@@ -103,20 +90,20 @@ public sealed class HostServiceTests(ITestOutputHelper output)
         }
     }
 
-    private static async Task<PipeResponse> PipeAsync(string command, params (string Key, string Value)[] args)
+    private static async Task<PipeResponse> PipeAsync(TestHost host, string command, params (string Key, string Value)[] args)
     {
-        var response = await PipeIpc.SendAsync(PipeName,
+        var response = await PipeIpc.SendAsync(host.PipeName,
             new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(10));
         Assert.True(response.Ok, response.Error);
         return response;
     }
 
     /// <summary>Null while the service's pipe is not there yet.</summary>
-    private static async Task<PipeResponse?> TryPipeAsync(string command)
+    private static async Task<PipeResponse?> TryPipeAsync(TestHost host, string command)
     {
         try
         {
-            return await PipeIpc.SendAsync(PipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
+            return await PipeIpc.SendAsync(host.PipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
         {
@@ -139,22 +126,12 @@ public sealed class HostServiceTests(ITestOutputHelper output)
         Assert.Fail($"Waited in vain for {what}; the service {(service.HasExited ? $"exited with {service.ExitCode}" : "still runs")}.");
         return null;
     }
-
-    /// <summary>The port, pin and secret inside a "pvpn1:" code (base64url of {"H","P","C","S"}).</summary>
-    private static (int Port, string Pin, string Secret) DecodePairingCode(string code)
-    {
-        Assert.StartsWith(PairingCode.Prefix, code);
-        var body = code[PairingCode.Prefix.Length..].Replace('-', '+').Replace('_', '/');
-        body += (body.Length % 4) switch { 2 => "==", 3 => "=", _ => string.Empty };
-        using var json = JsonDocument.Parse(Convert.FromBase64String(body));
-        var root = json.RootElement;
-        return (root.GetProperty("P").GetInt32(), root.GetProperty("C").GetString()!, root.GetProperty("S").GetString()!);
-    }
 }
 
 /// <summary>
 /// An initialised host in a data directory of its own. For the test's duration SOLVADOR_DATA_DIR
-/// points at it and PATH starts with stubs/windows, as for a run by hand; both are put back after.
+/// points at it, PATH starts with stubs/windows and the router and public-IP settings point at
+/// loopback, as for a run by hand; all are put back after (tests run one at a time).
 /// </summary>
 internal sealed class TestHost : IDisposable
 {
@@ -180,6 +157,11 @@ internal sealed class TestHost : IDisposable
     }
 
     public string DataDir { get; }
+
+    /// <summary>The service's admin pipe: under this host's TMPDIR off Windows.</summary>
+    public string PipeName => OperatingSystem.IsWindows()
+        ? PipeIpc.HostPipeName
+        : Path.Combine(DataDir, "CoreFxPipe_" + PipeIpc.HostPipeName);
     public HostStateStore Store { get; }
     public HostState State { get; }
 
@@ -203,6 +185,9 @@ internal sealed class TestHost : IDisposable
         {
             start.Environment[setting] = Environment.GetEnvironmentVariable(setting);
         }
+        // Pipes live in the temporary directory here, so the service's pipe is this host's own even
+        // when another host service runs on the machine; PipeName finds it there.
+        start.Environment["TMPDIR"] = DataDir;
         var process = Process.Start(start)!;
         // The output is drained so the service never blocks on a full pipe; it is kept for a failure.
         process.OutputDataReceived += (_, e) => Output.AppendLine(e.Data);
