@@ -11,7 +11,6 @@ namespace SolvaDor.Tests;
 /// The built solvador-host run as a user runs it: its own executable, with the data dir, the
 /// stand-ins first on PATH and the router and public-IP settings on loopback in its environment.
 /// </summary>
-[Collection(HostProcessCollection.Name)]
 public sealed class HostCliTests : IDisposable
 {
     private readonly string dataDir = Directory.CreateTempSubdirectory("solvador-host-cli-").FullName;
@@ -106,6 +105,8 @@ public sealed class HostCliTests : IDisposable
             RedirectStandardError = true,
         };
         start.Environment["SOLVADOR_DATA_DIR"] = dataDir;
+        // The host pipe's socket lies under TMPDIR: this one, so no other host service on the machine answers.
+        start.Environment["TMPDIR"] = dataDir;
         start.Environment["PATH"] = TestHost.StubsWindows + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         start.Environment["SOLVADOR_ROUTER_ADDRESS"] = "127.0.0.1";
         start.Environment["SOLVADOR_PUBLIC_IP_URLS"] = $"http://127.0.0.1:{FreePort(SocketType.Stream)}/,http://127.0.0.1:{FreePort(SocketType.Stream)}/";
