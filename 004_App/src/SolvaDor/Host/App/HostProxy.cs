@@ -10,27 +10,6 @@ using System.Net.Sockets;
 
 namespace SolvaDor.Host.App;
 
-public interface IHostProxy
-{
-    Task<HostStatusView> StatusAsync();
-    Task<IReadOnlyList<DeviceView>> DevicesAsync();
-    Task<IReadOnlyList<HostEvent>> HistoryAsync(int count);
-    Task<(string code, DateTimeOffset expiresUtc)> PairAsync(string deviceName);
-    Task RenameAsync(string deviceId, string newName);
-    Task SetDeviceStatusAsync(string deviceId, DeviceStatus status);
-    Task<bool> DisconnectAsync();
-    Task RefreshPortsAsync();
-    Task<TunnelServiceState> ServiceStateAsync();
-    Task StartServiceAsync();
-    Task InitializeAsync(string endpointHost);
-    string? LanAddress();
-    Task StopServiceAsync();
-    Task<IPAddress> PublicIpAsync();
-    Task<IReadOnlyList<IPAddress>> ResolveAsync(string host);
-    Task<IReadOnlyList<CheckResult>> RunChecksAsync();
-    HostConfigView Config();
-}
-
 /// <summary>Thin client of the host service.</summary>
 public sealed class HostProxy : IHostProxy
 {
@@ -52,7 +31,7 @@ public sealed class HostProxy : IHostProxy
         (await Send("history", ("count", count.ToString(System.Globalization.CultureInfo.InvariantCulture))))
         .DataAs<List<HostEvent>>();
 
-    public async Task<(string code, DateTimeOffset expiresUtc)> PairAsync(string deviceName)
+    public async Task<(string Code, DateTimeOffset ExpiresUtc)> PairAsync(string deviceName)
     {
         // A blank or whitespace name sends no "name" argument at all, so the service chooses the
         // name; otherwise the trimmed name is sent.
@@ -69,10 +48,11 @@ public sealed class HostProxy : IHostProxy
             var response = await Send("pair", args);
             result = response.DataAs<PairView>();
         }
-        return (result.Code, result.ExpiresUtc);
+        return (result.Invite ?? result.Code, result.ExpiresAt ?? result.ExpiresUtc);
     }
 
-    private sealed record PairView(string Code, DateTimeOffset ExpiresUtc);
+    /// <summary>"pair" replies code and expiresUtc; "invite" replies invite and expiresAt.</summary>
+    private sealed record PairView(string Code, DateTimeOffset ExpiresUtc, string? Invite = null, DateTimeOffset? ExpiresAt = null);
 
     public Task RenameAsync(string deviceId, string newName) =>
         Send("rename", ("device", deviceId), ("name", newName));
@@ -89,10 +69,10 @@ public sealed class HostProxy : IHostProxy
     public async Task<bool> DisconnectAsync()
     {
         var response = await Send("disconnect");
-        return response.DataAs<DisconnectView>().Disconnected;
+        return response.DataAs<DisconnectView>().Ended;
     }
 
-    private sealed record DisconnectView(bool Disconnected);
+    private sealed record DisconnectView(bool Ended);
 
     public Task RefreshPortsAsync() => Send("ports-refresh");
 
@@ -139,7 +119,7 @@ public sealed class HostProxy : IHostProxy
         return installer.StopAsync(ServiceName);
     }
 
-    public async Task<IPAddress> PublicIpAsync()
+    public async Task<IPAddress?> PublicIpAsync()
     {
         var probe = new PublicIpProbe();
         var observations = await probe.QueryAsync();
@@ -175,7 +155,7 @@ public sealed class HostProxy : IHostProxy
         return await new HostDoctor(installation, network, publicIp, store).RunAsync();
     }
 
-    public HostConfigView Config()
+    public HostConfigView? Config()
     {
         try
         {

@@ -79,7 +79,7 @@ public sealed partial class HostDashboardViewModel : ObservableObject
         (ServiceText, ServiceKind, ServiceDetail) = state switch
         {
             TunnelServiceState.Running => ("Running", "accent", "Starts with Windows"),
-            TunnelServiceState.Starting => ("Starting…", "info", "Setting up the tunnel and NAT"),
+            TunnelServiceState.StartPending => ("Starting…", "info", "Setting up the tunnel and NAT"),
             TunnelServiceState.Stopping => ("Stopping…", "warn", string.Empty),
             TunnelServiceState.NotInstalled => ("Not installed", "danger", "See SETUP.md"),
             _ => ("Stopped", "danger", "No device can connect"),
@@ -109,12 +109,12 @@ public sealed partial class HostDashboardViewModel : ObservableObject
         {
             PortForwardState.Open => ("Open", "accent"),
             PortForwardState.Partial => ("Partly open", "warn"),
-            PortForwardState.NotOpen => ("Not open", "danger"),
+            PortForwardState.Failed => ("Not open", "danger"),
             PortForwardState.Checking => ("Checking…", "info"),
             _ => ("Manual", "neutral"),
         };
         RouterMessage = p.Message;
-        ShowRouterProblem = p.State is PortForwardState.NotOpen or PortForwardState.Partial;
+        ShowRouterProblem = p.State is PortForwardState.Failed or PortForwardState.Partial;
         // Ports text is only replaced when the check confirmed specific open ports; otherwise the
         // configured ports from ApplyConfig stay.
         if (p.State == PortForwardState.Open && p.Opened is { Count: > 0 })
@@ -278,15 +278,15 @@ public sealed partial class HostDashboardViewModel : ObservableObject
 
     internal static string Describe(HostEventType type) => type switch
     {
-        HostEventType.Granted => "Session granted",
-        HostEventType.Rejected => "Rejected",
-        HostEventType.Released => "Session released",
-        HostEventType.Expired => "Session expired",
-        HostEventType.Kicked => "Disconnected by host",
+        HostEventType.SessionGranted => "Session granted",
+        HostEventType.SessionRejected => "Rejected",
+        HostEventType.SessionReleased => "Session released",
+        HostEventType.SessionExpired => "Session expired",
+        HostEventType.SessionTerminated => "Disconnected by host",
         HostEventType.DevicePaired => "Device paired",
         HostEventType.PairingFailed => "Pairing failed",
-        HostEventType.CodeCreated => "Pairing code created",
-        HostEventType.AuthFailed => "Auth failed",
+        HostEventType.PairingCodeCreated => "Pairing code created",
+        HostEventType.AuthenticationFailed => "Auth failed",
         HostEventType.DeviceDisabled => "Device disabled",
         HostEventType.DeviceEnabled => "Device enabled",
         HostEventType.DeviceRevoked => "Device revoked",
@@ -298,9 +298,9 @@ public sealed partial class HostDashboardViewModel : ObservableObject
 
     internal static string KindOf(HostEventType type) => type switch
     {
-        HostEventType.DevicePaired or HostEventType.Granted or HostEventType.HostStarted => "ok",
-        HostEventType.Rejected or HostEventType.Expired => "warn",
-        HostEventType.PairingFailed or HostEventType.AuthFailed or HostEventType.DeviceRevoked => "danger",
+        HostEventType.DevicePaired or HostEventType.SessionGranted or HostEventType.HostStarted => "ok",
+        HostEventType.SessionRejected or HostEventType.SessionExpired => "warn",
+        HostEventType.PairingFailed or HostEventType.AuthenticationFailed or HostEventType.DeviceRevoked => "danger",
         _ => "neutral",
     };
 
