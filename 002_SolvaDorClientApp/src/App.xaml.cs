@@ -257,6 +257,25 @@ public interface IClientProxy
 
     /// <summary>The full support transcript, with everything secret removed. Old services answer nothing.</summary>
     Task<string> DiagnosticsAsync() => Task.FromResult(string.Empty);
+
+    /// <summary>Whether the service answers its "status" on the pipe.</summary>
+    async Task<bool> EnsureReadyAsync() => await ConnectionsAsync().ConfigureAwait(true) is not null;
+
+    /// <summary>The connection of every home (the service's "status"), or null when the service does not answer.</summary>
+    async Task<IReadOnlyList<Core.ConnectionStatus>?> ConnectionsAsync()
+    {
+        try
+        {
+            return await StatusAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>The pipe is opened on this PC ("."), so the service that answers is this PC's own.</summary>
+    bool IsConnectedToOtherPc => false;
 }
 
 public sealed class PipeClientProxy : IClientProxy

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using SolvaDor.Client.Core;
 using SolvaDor.Client.Core.Routing;
 using SolvaDor.UI;
-using SolvaDor.Core.Buildings;
 using SolvaDor.Core.WireGuard;
 
 namespace SolvaDor.Client.App.ViewModels;
@@ -162,6 +161,11 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             ServiceAvailable = await proxy.EnsureReadyAsync();
+            // Asked once: whether this PC is a home too, for the sidebar's way to the host app.
+            if (tick == 0)
+            {
+                IsHomeHost = await proxy.IsHomeHostAsync();
+            }
             // The service is asked for a reason only when it is unavailable; when it is reachable
             // the message is emptied so an old reason does not linger.
             ServiceMessage = ServiceAvailable ? string.Empty : await DescribeServiceProblemAsync();
@@ -193,6 +197,20 @@ public sealed partial class MainViewModel : ObservableObject
         if (Page == ClientPage.Applications)
         {
             await Apps.AfterPollAsync();
+        }
+
+        // The device page shows the same homes as the dashboard, and the recent history.
+        if (Page == ClientPage.Device && ServiceAvailable)
+        {
+            Device.ApplyStatus(Dashboard.Connections);
+            try
+            {
+                await Device.RefreshHistoryAsync();
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)
+            {
+                // The service went away since it answered; the next poll says why.
+            }
         }
     }
 
