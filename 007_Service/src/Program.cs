@@ -10,7 +10,7 @@ builder.Services.AddWindowsService(o => o.ServiceName = "solvador-client");
 // Clearing first drops the default providers, so only console and event log receive output.
 builder.Logging.ClearProviders();
 builder.Logging.AddConsole();
-builder.Logging.AddEventLog(o => o.SourceName = "solvador-client");
+if (OperatingSystem.IsWindows()) builder.Logging.AddEventLog(o => o.SourceName = "solvador-client");
 // Filters categories starting with "Microsoft" to Warning and above; other categories keep default
 // levels.
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);

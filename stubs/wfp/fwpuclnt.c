@@ -7,11 +7,14 @@
  * Windows (CharSet.Unicode). Transactions are serialized across sessions; a commit keeps the
  * changes, an abort restores the table as it was at the begin. Layers known: the four ALE auth
  * connect/recv-accept layers, each listing only the fields solvaDor names (app id, local
- * interface, flags).
+ * interface, flags). When SOLVADOR_DATA_DIR is set, every change that takes effect (a commit, or
+ * a change outside a transaction) rewrites $SOLVADOR_DATA_DIR/wfp-stub.txt with the filter table,
+ * one line per filter, so a test can see what another process installed.
  * Build: stubs/wfp/build.sh (fwpuclnt.dll.so, found by .NET through LD_LIBRARY_PATH=stubs/wfp).
  */
 #include <limits.h>
 #include <pthread.h>
+#include <stdio.h>
 #include <stddef.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -359,6 +362,53 @@ static uint32_t enter_change(void *handle, session **out)
     return rc;
 }
 
+static int put_utf8(char *out, size_t *n, size_t cap, uint32_t c);
+
+/* Writes "<name> | action=.. weight=.. | app=<path> interface=<luid> flags=<bits>" per filter. */
+static void record(void)
+{
+    const char *root = getenv("SOLVADOR_DATA_DIR");
+    char path[PATH_MAX];
+    if (!root || snprintf(path, sizeof path, "%s/wfp-stub.txt", root) >= (int)sizeof path)
+        return;
+    FILE *out = fopen(path, "w");
+    if (!out)
+        return;
+    for (size_t i = 0; i < current.filterCount; i++) {
+        const FWPM_FILTER0 *f = current.filters[i];
+        char name[PATH_MAX];
+        size_t n = 0;
+        for (const uint16_t *c = f->displayData.name; c && *c && put_utf8(name, &n, sizeof name, *c); c++)
+            ;
+        name[n] = 0;
+        fprintf(out, "%s | action=0x%x weight=%u |", name, f->action.type, f->weight.v.uint8);
+        for (uint32_t k = 0; k < f->numFilterConditions; k++) {
+            const FWPM_FILTER_CONDITION0 *c = &f->filterCondition[k];
+            if (c->conditionValue.type == FWP_BYTE_BLOB_TYPE) {
+                const FWP_BYTE_BLOB *blob = c->conditionValue.v.byteBlob;
+                n = 0;
+                for (uint32_t b = 0; b + 1 < blob->size && put_utf8(name, &n, sizeof name, ((const uint16_t *)blob->data)[b / 2]); b += 2)
+                    ;
+                name[n] = 0;
+                fprintf(out, " app=%s", name);
+            } else if (c->conditionValue.type == FWP_UINT64)
+                fprintf(out, " interface=%llu", (unsigned long long)*c->conditionValue.v.uint64);
+            else
+                fprintf(out, " flags=0x%x", c->conditionValue.v.uint32);
+        }
+        fputc('\n', out);
+    }
+    fclose(out);
+}
+
+/* Leaves the lock after a change, recording the table when the change took effect. */
+static uint32_t leave_changed(session *s)
+{
+    if (!s->inTransaction)
+        record();
+    return leave(0);
+}
+
 static void end_transaction(session *s, int commit)
 {
     if (commit)
@@ -369,6 +419,8 @@ static void end_transaction(session *s, int commit)
         memset(&s->before, 0, sizeof s->before);
     }
     s->inTransaction = 0;
+    if (commit)
+        record();
     transactionOwner = NULL;
     pthread_cond_broadcast(&transactionEnded);
 }
@@ -570,7 +622,7 @@ uint32_t FwpmSubLayerAdd0(void *engineHandle, const FWPM_SUBLAYER0 *subLayer, vo
     FWPM_SUBLAYER0 *copy = copy_sublayer(subLayer);
     if (!copy || !append((void ***)&current.sublayers, &current.sublayerCount, copy))
         return free(copy), leave(E_OUTOFMEMORY);
-    return leave(0);
+    return leave_changed(s);
 }
 
 uint32_t FwpmSubLayerGetByKey0(void *engineHandle, const GUID *key, FWPM_SUBLAYER0 **subLayer)
@@ -605,7 +657,7 @@ uint32_t FwpmSubLayerDeleteByKey0(void *engineHandle, const GUID *key)
         if (same_guid(&current.filters[f]->subLayerKey, key))
             return leave(FWP_E_IN_USE);
     remove_at((void **)current.sublayers, &current.sublayerCount, (size_t)i);
-    return leave(0);
+    return leave_changed(s);
 }
 
 static uint32_t check_filter(const FWPM_FILTER0 *filter)
@@ -665,7 +717,7 @@ uint32_t FwpmFilterAdd0(void *engineHandle, const FWPM_FILTER0 *filter, void *sd
     memset(&copy->effectiveWeight, 0, sizeof copy->effectiveWeight);
     if (id)
         *id = copy->filterId;
-    return leave(0);
+    return leave_changed(s);
 }
 
 uint32_t FwpmFilterDeleteByKey0(void *engineHandle, const GUID *key)
@@ -680,7 +732,7 @@ uint32_t FwpmFilterDeleteByKey0(void *engineHandle, const GUID *key)
     if (i < 0)
         return leave(FWP_E_FILTER_NOT_FOUND);
     remove_at((void **)current.filters, &current.filterCount, (size_t)i);
-    return leave(0);
+    return leave_changed(s);
 }
 
 /* The enumeration works on a copy of the filters taken when the handle is made. */

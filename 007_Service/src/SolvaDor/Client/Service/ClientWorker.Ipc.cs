@@ -39,11 +39,11 @@ partial class ClientWorker
         }
         // Polls up to 60 times at 250 ms, about 15 seconds, for the agent to connect; returns at
         // once if it is already connected.
-        for (int attempt = 0; attempt < 60 && agent.Status.State != ConnectState.Connected; attempt++)
+        for (int attempt = 0; attempt < 60 && agent.Status.State != ConnectState.Online; attempt++)
         {
             await Task.Delay(250, cancellationToken).ConfigureAwait(false);
         }
-        if (agent.Status.State != ConnectState.Connected)
+        if (agent.Status.State != ConnectState.Online)
         {
             throw new InvalidOperationException(
                 $"Could not reach the solvaDor server {server.Host} ({agent.Status.LastError ?? agent.Status.State.ToString()}). Check this PC's internet connection and try again.");
@@ -87,7 +87,7 @@ partial class ClientWorker
                 return PipeResponse.Success(await supervisor.GetStatusAsync(cancellationToken).ConfigureAwait(false));
 
             case "connect":
-                return PipeResponse.Success(new { Code = await supervisor.ConnectAsync(RequireHomeArg(request), request.Arg("wait") == "true", cancellationToken).ConfigureAwait(false) });
+                return PipeResponse.Success(new { Note = await supervisor.ConnectAsync(RequireHomeArg(request), request.Arg("wait") == "true", cancellationToken).ConfigureAwait(false) });
 
             case "disconnect":
             {
@@ -173,7 +173,7 @@ partial class ClientWorker
                 RoutingMode mode = request.Arg("mode") switch
                 {
                     "full" => RoutingMode.FullTunnel,
-                    "per-app" => RoutingMode.PerApp,
+                    "per-app" => RoutingMode.PerApplication,
                     _ => throw new ArgumentException("Mode must be 'full' or 'per-app'."),
                 };
                 apps.SetRoutingMode(mode);

@@ -33,12 +33,12 @@ internal sealed partial class ClientWorker(ILogger<ClientWorker> logger) : Backg
         WireGuardTunnelService wireGuard = new(process, WireGuardInstallation.Locate());
         SplitDriverRoutingEngine engine = new();
         ClientHistory history = new(Path.Combine(store.Directory, "history.jsonl"));
-        ConnectSettingsStore connectSettings = new(store.Directory, appDataFallback: true, ConnectSettingsStore.InstalledDefaultServerFile);
-        using ConnectAgent connect = new(connectSettings, DeviceKind.WindowsClient, () => Environment.MachineName,
+        ConnectSettingsStore connectSettings = new(store.Directory, secureDirectory: true, ConnectSettingsStore.InstalledDefaultServerFile);
+        using ConnectAgent connect = new(connectSettings, DeviceKind.Client, () => Environment.MachineName,
             typeof(ClientWorker).Assembly.GetName().Version?.ToString(3) ?? "0", log: m => { LogInfo(logger, m); history.Add(DateTimeOffset.UtcNow, m); });
         // Control traffic goes through the relay session and uses its clock offset, so this client
         // is only useful after the connect agent is running.
-        ControlClient control = new(relay: connect.RequestAsync, clockOffset: () => connect.ClockOffset);
+        ControlClient control = new(TimeProvider.System, relay: connect.RequestAsync, clockOffset: () => connect.ClockOffset);
         PublicIpProbe probe = new();
         using ConnectionSupervisor supervisor = new(store,
             home => new ConnectionManager(home, connectSettings, wireGuard, new HomeRelayClient(connect, home.RelayDevice), control, probe, engine,
