@@ -39,11 +39,11 @@ partial class ClientWorker
         }
         // Polls up to 60 times at 250 ms, about 15 seconds, for the agent to connect; returns at
         // once if it is already connected.
-        for (int attempt = 0; attempt < 60 && agent.Status.State != ConnectState.Connected; attempt++)
+        for (int attempt = 0; attempt < 60 && agent.Status.State != ConnectState.Online; attempt++)
         {
             await Task.Delay(250, cancellationToken).ConfigureAwait(false);
         }
-        if (agent.Status.State != ConnectState.Connected)
+        if (agent.Status.State != ConnectState.Online)
         {
             throw new InvalidOperationException(
                 $"Could not reach the solvaDor server {server.Host} ({agent.Status.LastError ?? agent.Status.State.ToString()}). Check this PC's internet connection and try again.");
