@@ -56,7 +56,7 @@ public sealed class HostAdminHandler
             case "disconnect":
                 return PipeResponse.Success(new
                 {
-                    ended = await _services.Sessions.TerminateAsync(null, "disconnected by host administrator", cancellationToken).ConfigureAwait(false)
+                    disconnected = await _services.Sessions.TerminateAsync(null, "disconnected by host administrator", cancellationToken).ConfigureAwait(false)
                 });
             case "ports":
                 return PipeResponse.Success(_ports?.Status

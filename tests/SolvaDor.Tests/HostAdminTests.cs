@@ -33,8 +33,8 @@ public sealed class HostAdminTests
         Assert.Null(host.Services.Sessions.Current);
         await host.AdminAsync("enable", ("device", device.Id));
         await host.Services.Sessions.AcquireAsync(host.Services.Devices.Find("Desk"), "127.0.0.1");
-        Assert.Equal("True", (await host.AdminAsync("disconnect")).GetField("ended"));
-        Assert.Equal("False", (await host.AdminAsync("disconnect")).GetField("ended"));
+        Assert.Equal("True", (await host.AdminAsync("disconnect")).GetField("disconnected"));
+        Assert.Equal("False", (await host.AdminAsync("disconnect")).GetField("disconnected"));
         await host.AdminAsync("revoke", ("device", "Desk"));
         Assert.Equal(DeviceStatus.Revoked, host.Services.Devices.Find(device.Id).Status);
         await Assert.ThrowsAsync<InvalidOperationException>(() => host.AdminAsync("enable", ("device", device.Id)));

@@ -56,7 +56,7 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             await control.ReleaseAsync(target, grant.SessionId);
             Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
             grant = await control.AcquireAsync(target);
-            Assert.True((await PipeAsync(host, "disconnect")).Result!.Value.GetProperty("ended").GetBoolean());
+            Assert.True((await PipeAsync(host, "disconnect")).Result!.Value.GetProperty("disconnected").GetBoolean());
             Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
             var lost = await Assert.ThrowsAsync<ControlException>(() => control.HeartbeatAsync(target, grant.SessionId));
             Assert.Equal(HttpStatusCode.Gone, lost.Status);

@@ -48,11 +48,10 @@ public sealed class HostProxy : IHostProxy
             var response = await Send("pair", args);
             result = response.DataAs<PairView>();
         }
-        return (result.Invite ?? result.Code, result.ExpiresAt ?? result.ExpiresUtc);
+        return (result.Code, result.ExpiresUtc);
     }
 
-    /// <summary>"pair" replies code and expiresUtc; "invite" replies invite and expiresAt.</summary>
-    private sealed record PairView(string Code, DateTimeOffset ExpiresUtc, string? Invite = null, DateTimeOffset? ExpiresAt = null);
+    private sealed record PairView(string Code, DateTimeOffset ExpiresUtc);
 
     public Task RenameAsync(string deviceId, string newName) =>
         Send("rename", ("device", deviceId), ("name", newName));
@@ -69,10 +68,10 @@ public sealed class HostProxy : IHostProxy
     public async Task<bool> DisconnectAsync()
     {
         var response = await Send("disconnect");
-        return response.DataAs<DisconnectView>().Ended;
+        return response.DataAs<DisconnectView>().Disconnected;
     }
 
-    private sealed record DisconnectView(bool Ended);
+    private sealed record DisconnectView(bool Disconnected);
 
     public Task RefreshPortsAsync() => Send("ports-refresh");
 

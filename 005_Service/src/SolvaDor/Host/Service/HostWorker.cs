@@ -76,7 +76,7 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
         // unused code behind.
         var (code, expiresAt) = services.Pairing.CreateCode(request.Arg("name"));
         var invite = new InviteCode(parsed, hostKey, code).Encode();
-        return PipeResponse.Success(new { invite, expiresAt });
+        return PipeResponse.Success(new { code = invite, expiresUtc = expiresAt });
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)
