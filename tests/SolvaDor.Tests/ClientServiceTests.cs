@@ -1,0 +1,262 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using SolvaDor.Core.Diagnostics;
+using SolvaDor.Core.Ipc;
+using SolvaDor.Stubs.ConnectServer;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace SolvaDor.Tests;
+
+/// <summary>
+/// The built client service and host service as processes, with the public-IP stand-in and the
+/// server stand-in, for the whole class. Both services share one data root (host/ and client/
+/// in it, as on one PC), so the WireGuard stand-in sees both ends of a tunnel.
+/// </summary>
+public sealed class ClientServiceFixture : IAsyncLifetime
+{
+    internal TestHost Host { get; } = new();
+    public ConnectServer Server { get; } = ConnectServer.Start();
+    public StringBuilder Output => Host.Output;
+    public Process? Client { get; private set; }
+    private Process? hostService;
+    private Process? ipecho;
+
+    /// <summary>The client service's pipe: under the shared TMPDIR off Windows.</summary>
+    public string ClientPipe => OperatingSystem.IsWindows()
+        ? PipeIpc.ClientPipeName
+        : Path.Combine(Host.DataDir, "CoreFxPipe_" + PipeIpc.ClientPipeName);
+
+    public async Task InitializeAsync()
+    {
+        ipecho = Process.Start(new ProcessStartInfo("python3", [Path.Combine(TestHost.RepoRoot, "stubs", "ipecho", "ipecho.py")]) { RedirectStandardOutput = true })!;
+        var urls = new List<string>();
+        for (var line = await ipecho.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)); line is not null and not "ready";
+             line = await ipecho.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)))
+        {
+            urls.Add(line.Split(' ')[1]);
+        }
+        Environment.SetEnvironmentVariable(PublicIpProbe.ServicesVariable, string.Join(',', urls));
+        hostService = Host.StartService();
+        await WaitForAsync(async () => (await TrySendAsync(Host.PipeName, "status")) is { Ok: true }, "the host service", hostService);
+        // No router stand-in runs here.
+        await SendAsync(Host.PipeName, "ports-auto", ("on", "false"));
+        await StartClientAsync();
+    }
+
+    /// <summary>Starts the client service as the README does and waits for its pipe.</summary>
+    public async Task StartClientAsync()
+    {
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!);
+        var start = new ProcessStartInfo(Path.Combine(TestHost.RepoRoot, "007_Service", "bin", configuration, "net10.0",
+            OperatingSystem.IsWindows() ? "solvador-client-service.exe" : "solvador-client-service"))
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var setting in new[] { "SOLVADOR_DATA_DIR", "PATH", PublicIpProbe.ServicesVariable })
+        {
+            start.Environment[setting] = Environment.GetEnvironmentVariable(setting);
+        }
+        start.Environment["LD_LIBRARY_PATH"] = Path.Combine(TestHost.RepoRoot, "stubs", "wfp");
+        start.Environment["TMPDIR"] = Host.DataDir;
+        Client = Process.Start(start)!;
+        Client.OutputDataReceived += (_, e) => Output.AppendLine(e.Data);
+        Client.ErrorDataReceived += (_, e) => Output.AppendLine(e.Data);
+        Client.BeginOutputReadLine();
+        Client.BeginErrorReadLine();
+        await WaitForAsync(async () => (await TrySendAsync(ClientPipe, "status")) is { Ok: true }, "the client service", Client);
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var process in new[] { Client, hostService, ipecho })
+        {
+            if (process is { HasExited: false })
+            {
+                process.Kill(entireProcessTree: true);
+                process.WaitForExit(5_000);
+            }
+            process?.Dispose();
+        }
+        await Server.DisposeAsync();
+        Host.Dispose();
+    }
+
+    public static async Task<PipeResponse> SendAsync(string pipe, string command, params (string Key, string Value)[] args) =>
+        await PipeIpc.SendAsync(pipe, new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(60));
+
+    private static async Task<PipeResponse?> TrySendAsync(string pipe, string command)
+    {
+        try
+        {
+            return await PipeIpc.SendAsync(pipe, new PipeRequest(command), TimeSpan.FromSeconds(2));
+        }
+        catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Polls for up to a minute; fails early when the process exits.</summary>
+    public static async Task WaitForAsync(Func<Task<bool>> probe, string what, Process process)
+    {
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+        while (!await probe())
+        {
+            Assert.False(process.HasExited, $"Waiting for {what}: the process exited.");
+            Assert.True(DateTime.UtcNow < deadline, $"Waited in vain for {what}.");
+            await Task.Delay(250);
+        }
+    }
+}
+
+public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutputHelper output) : IClassFixture<ClientServiceFixture>, IDisposable
+{
+    private string Log(string name) => Path.Combine(fixture.Host.DataDir, name);
+
+    [Fact]
+    public async Task APairingCodePairsConnectsVerifiesAndUnpairs()
+    {
+        var code = (await Host("pair", ("name", "laptop"))).GetField("code")!;
+        var home = (await Ok("pair", ("code", code), ("name", "laptop"), ("home", "Cottage"))).GetField("id")!;
+
+        Assert.Equal("Connected to Cottage.", (await Ok("connect", ("home", "Cottage"))).GetField("note"));
+        var status = Single((await Ok("status")).Result!.Value);
+        Assert.Equal("Tunnelled", status.GetProperty("phase").GetString());
+        Assert.Equal("direct", status.GetProperty("path").GetString());
+        // The public-IP stand-in sees 127.0.0.1 with and without the tunnel, which is also the
+        // home's address: the check cannot tell, and says so.
+        Assert.Equal("Inconclusive", (await Ok("verify", ("home", home))).GetField("outcome"));
+
+        var tunnel = "solvador-" + home[..8];
+        var privateKey = File.ReadLines(Path.Combine(fixture.Host.DataDir, "client", tunnel + ".conf"))
+            .Single(l => l.StartsWith("PrivateKey", StringComparison.Ordinal)).Split('=', 2)[1].Trim();
+        var diagnostics = (await Ok("diagnostics")).DataAs<string>()!;
+        Assert.Contains($"Cottage [{home}]", diagnostics);
+        Assert.DoesNotContain(privateKey, diagnostics);
+        Assert.DoesNotContain(code, diagnostics);
+        Assert.DoesNotContain("pvpn1:", diagnostics);
+        var history = (await Ok("history", ("count", "50"))).Result!.Value.EnumerateArray().Select(e => e.GetProperty("message").GetString()).ToList();
+        Assert.Contains("Connected to Cottage.", history);
+        Assert.Contains(history, m => m!.StartsWith("Added Cottage", StringComparison.Ordinal));
+
+        await Ok("disconnect", ("home", home));
+        await ClientServiceFixture.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+        Assert.Equal("Cottage", (await Ok("unpair", ("home", home))).GetField("removed"));
+        Assert.Empty((await Ok("status")).Result!.Value.EnumerateArray());
+    }
+
+    [Fact]
+    public async Task AnInvitePairsThroughTheServer()
+    {
+        await Host("server-set", ("code", fixture.Server.Code));
+        await ClientServiceFixture.WaitForAsync(async () => (await Host("server-status")).GetField("state") == "Online", "the host online", fixture.Client!);
+        var invite = (await Host("invite", ("name", "desk"))).GetField("invite")!;
+
+        var paired = await Ok("pair", ("code", invite), ("name", "desk"), ("home", "Loft"));
+        Assert.Contains("through the solvaDor server", paired.GetField("description"));
+        Assert.Equal("Online", (await Ok("server-status")).GetField("state"));
+        Assert.Equal("True", (await Ok("relay", ("force", "true"))).Result!.Value.ToString());
+        Assert.Contains("through the solvaDor server", (await Ok("connect", ("home", "Loft"), ("wait", "true"))).GetField("note"));
+        Assert.Equal("Tunnelled", Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString());
+
+        await Ok("disconnect");
+        await ClientServiceFixture.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+        await Ok("relay", ("force", "false"));
+        await Ok("unpair", ("home", "Loft"));
+    }
+
+    [Fact]
+    public async Task AppsModeLockAndDnsReachTheViewWfpAndPowerShellAndShutdownRemovesTheDnsRule()
+    {
+        var exe = Path.Combine(fixture.Host.DataDir, "player.exe");
+        File.Copy("/bin/sleep", exe, overwrite: true);
+        using var player = Process.Start(exe, "600");
+        try
+        {
+            var code = (await Host("pair", ("name", "tv"))).GetField("code")!;
+            await Ok("pair", ("code", code), ("name", "tv"), ("home", "Den"));
+            await Ok("connect", ("home", "Den"));
+
+            var rule = (await Ok("apps-add", ("path", exe))).GetField("id")!;
+            await Ok("mode", ("mode", "per-app"));
+            await Ok("lock", ("on", "true"));
+            var view = (await Ok("dns", ("via", "home"))).Result!.Value;
+            Assert.Equal("PerApplication", view.GetProperty("mode").GetString());
+            Assert.True(view.GetProperty("lockEnforced").GetBoolean());
+            Assert.Equal("Den", view.GetProperty("dnsHome").GetString());
+            var app = Single(view.GetProperty("apps"));
+            Assert.Equal(rule, app.GetProperty("id").GetString());
+            Assert.Equal(new[] { player.Id }, app.GetProperty("processIds").EnumerateArray().Select(p => p.GetInt32()));
+            // The stand-in tunnel has no interface of the OS, so the lock keeps the app off every
+            // interface but loopback, and no split-tunnel driver routes it.
+            Assert.Equal("Blocked", app.GetProperty("route").GetString());
+            var filters = File.ReadAllLines(Log("wfp-stub.txt"));
+            Assert.Equal(4, filters.Count(f => f.StartsWith($"solvaDor: block {exe} ", StringComparison.Ordinal)));
+            Assert.Equal(4, filters.Count(f => f.StartsWith("solvaDor: permit loopback ", StringComparison.Ordinal)));
+            var hostAddress = Single((await Ok("status")).Result!.Value).GetProperty("hostTunnelAddress").GetString();
+            Assert.Contains($"Add-DnsClientNrptRule -Namespace '.' -NameServers '{hostAddress}'", LastNrptScript());
+
+            await Ok("disconnect", ("home", "Den"));
+            await ClientServiceFixture.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+            Assert.Equal("Den is not connected.", await Fails("launch", ("pid", player.Id.ToString(CultureInfo.InvariantCulture)), ("home", "Den")));
+
+            await Ok("connect", ("home", "Den"));
+            await ClientServiceFixture.WaitForAsync(() => Task.FromResult(LastNrptScript().Contains("Add-DnsClientNrptRule")), "the DNS rule", fixture.Client!);
+            // Stopped the way a service manager stops it, the service takes the DNS rule away.
+            fixture.Host.Stop(fixture.Client!);
+            Assert.True(fixture.Client!.WaitForExit(TimeSpan.FromSeconds(30)), "the client service did not stop");
+            Assert.DoesNotContain("Add-DnsClientNrptRule", LastNrptScript());
+        }
+        finally
+        {
+            player.Kill();
+            if (fixture.Client!.HasExited)
+            {
+                await fixture.StartClientAsync();
+            }
+            foreach (var (command, key, value) in new[] { ("lock", "on", "false"), ("dns", "via", "local"), ("mode", "mode", "full"), ("apps-remove", "app", "player"), ("disconnect", "home", "Den"), ("unpair", "home", "Den") })
+            {
+                await ClientServiceFixture.SendAsync(fixture.ClientPipe, command, (key, value));
+            }
+        }
+    }
+
+    [Fact]
+    public async Task AnUnknownCommandAndAMissingArgumentFail()
+    {
+        Assert.Equal("Unknown command 'fly'.", await Fails("fly"));
+        Assert.Equal("Missing 'home'.", await Fails("connect"));
+        Assert.Equal("Missing pairing code.", await Fails("pair", ("name", "laptop")));
+    }
+
+    public void Dispose() => output.WriteLine(fixture.Output.ToString());
+
+    private string LastNrptScript() => File.ReadAllText(Log("powershell-stub.log")).Split("--- ").Last(s => s.Contains("NrptRule"));
+
+    private static JsonElement Single(JsonElement array) => Assert.Single(array.EnumerateArray());
+
+    private async Task<PipeResponse> Ok(string command, params (string Key, string Value)[] args)
+    {
+        var response = await ClientServiceFixture.SendAsync(fixture.ClientPipe, command, args);
+        Assert.True(response.Ok, $"{command}: {response.Error}");
+        return response;
+    }
+
+    private async Task<string?> Fails(string command, params (string Key, string Value)[] args)
+    {
+        var response = await ClientServiceFixture.SendAsync(fixture.ClientPipe, command, args);
+        Assert.False(response.Ok, $"{command} succeeded");
+        return response.Error;
+    }
+
+    private async Task<PipeResponse> Host(string command, params (string Key, string Value)[] args)
+    {
+        var response = await ClientServiceFixture.SendAsync(fixture.Host.PipeName, command, args);
+        Assert.True(response.Ok, $"host {command}: {response.Error}");
+        return response;
+    }
+}
