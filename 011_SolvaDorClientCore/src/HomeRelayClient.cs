@@ -1,3 +1,4 @@
+using SolvaDor.Core.Connect;
 using SolvaDor.Core.Control;
 
 namespace SolvaDor.Client.Core;
@@ -7,9 +8,9 @@ namespace SolvaDor.Client.Core;
 /// invite: requests go to its host device there, sealed for the host's key. Null arguments mean
 /// there is no such way (no server connection on this PC, or a home paired directly).
 /// </summary>
-public sealed class HomeRelayClient(RelaySender? send, string? hostDeviceId)
+public sealed class HomeRelayClient(ConnectAgent? agent, string? hostDeviceId)
 {
-    public bool IsAvailable => send is not null && hostDeviceId is not null;
+    public bool IsAvailable => agent is not null && hostDeviceId is not null;
 
     /// <summary>The route the control client sends a home's requests along.</summary>
     public RelayRoute Route(string hostKey) =>

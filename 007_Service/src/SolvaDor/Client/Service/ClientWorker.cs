@@ -41,7 +41,7 @@ internal sealed partial class ClientWorker(ILogger<ClientWorker> logger) : Backg
         ControlClient control = new(TimeProvider.System, relay: connect.RequestAsync, clockOffset: () => connect.ClockOffset);
         PublicIpProbe probe = new();
         using ConnectionSupervisor supervisor = new(store,
-            home => new ConnectionManager(home, connectSettings, wireGuard, new HomeRelayClient(connect.RequestAsync, home.RelayDevice), control, probe, engine,
+            home => new ConnectionManager(home, connectSettings, wireGuard, new HomeRelayClient(connect, home.RelayDevice), control, probe, engine,
                 store.Persist, supervisor => { LogInfo(logger, supervisor); history.Add(DateTimeOffset.UtcNow, supervisor); },
                 revokedFallback: () => ClientPairingService.OfflineStatus(home, connect.Status)),
             log: m => { LogInfo(logger, m); history.Add(DateTimeOffset.UtcNow, m); },
