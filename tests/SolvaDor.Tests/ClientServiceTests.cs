@@ -154,7 +154,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
     {
         await Host("server-set", ("code", fixture.Server.Code));
         await ClientServiceFixture.WaitForAsync(async () => (await Host("server-status")).GetField("state") == "Online", "the host online", fixture.Client!);
-        var invite = (await Host("invite", ("name", "desk"))).GetField("invite")!;
+        var invite = (await Host("invite", ("name", "desk"))).GetField("code")!;
 
         var paired = await Ok("pair", ("code", invite), ("name", "desk"), ("home", "Loft"));
         Assert.Contains("through the solvaDor server", paired.GetField("description"));
