@@ -38,6 +38,13 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             // The powershell stand-in answers like a PC with WinNAT, so Auto picks it.
             Assert.Equal("WinNat", status.Value.GetProperty("dataPlane").GetString());
 
+            // The pipe answers before the control API listens.
+            await WaitForAsync(async () =>
+            {
+                using var probe = new System.Net.Sockets.TcpClient();
+                try { await probe.ConnectAsync("127.0.0.1", host.State.ControlPort); return status; }
+                catch (System.Net.Sockets.SocketException) { return null; }
+            }, "the control port", service);
             // A device pairs with a code from the admin pipe, then acquires over the control port.
             Assert.True(PairingCode.TryParse((await PipeAsync(host, "pair", ("name", "laptop"))).GetField("code"), out var code));
             using var signing = DeviceSigningKey.Generate();
