@@ -78,7 +78,7 @@ internal partial class Program
 				"homes" => await ShowHomes(cts.Token),
 				"rename" => await Rename(cli, cts.Token),
 				"notes" => await Notes(cli, cts.Token),
-				"unpair" => await Unpair(cts.Token),
+				"unpair" => await Unpair(cli, cts.Token),
 				"diagnose" => await Diagnose(cli, cts.Token),
 				"repair" => await Repair(cli, cts.Token),
 				"install-service" => await InstallService(cli),
@@ -102,10 +102,8 @@ internal partial class Program
 		// trimmed so pasted whitespace does not reach the service.
 		var code = cli.Positional.Count > 0 ? cli.Positional[0]
 			: Console2.Ask("Pairing code from the home admin panel");
-		await SendAsync("pair", new Dictionary<string, string> { ["code"] = code.Trim() }, ct);
-		// After a successful "pair" reply, the home that was just paired is read back from the
-		// state store. The null-forgiving operator assumes the service has already saved it.
-		var result = (await StateStore.LoadHomeAsync())!;
+		// The home is named by this PC's name. The "pair" reply carries the home the service saved.
+		var result = await SendAsync("pair", new Dictionary<string, string> { ["code"] = code.Trim(), ["name"] = Environment.MachineName }, ct);
 
 		// A missing config file yields default settings rather than an error, so pairing still
 		// works on a first run.
@@ -115,7 +113,7 @@ internal partial class Program
 			ClientMode.Set(config2, ClientMode.Os);
 			Console2.Success($"This PC is now manageable by everyone on it (mode = {ClientMode.Os}).");
 		}
-		Console2.Success($"Paired with home '{result.HomeName}' ({result.ServerAddress}).");
+		Console2.Success($"Paired with home '{result.GetField("name")}' ({result.GetField("endpoint")}).");
 		await Console.Out.WriteLineAsync("On first connect this PC creates its own WireGuard device on the home and");
 		await Console.Out.WriteLineAsync("keeps it for the lifetime of the pairing.");
 		return 0;
@@ -125,11 +123,11 @@ internal partial class Program
 	{
 		var home = await ResolveHomeAsync(cli, connectedOnly: false, ct: ct);
 		Console2.Info($"Connecting to {home.HomeName}...");
-		// The exit code is 0 only when the service reports Connected. Any other phase returned
-		// from "connect" gives 1 after the status is printed.
-		var resp = ParseStatusOrThrow(await SendAsync("connect", new Dictionary<string, string> { ["home"] = home.HomeId }, ct));
+		// The exit code is 0 only when the service reports Tunnelled. Any other phase of the home
+		// after "connect" gives 1 after the status is printed.
+		var resp = await ParseStatusOrThrow(await SendAsync("connect", new Dictionary<string, string> { ["home"] = home.HomeId }, ct), home.HomeId, ct);
 		PrintStatus(resp);
-		return resp.Phase == ConnectionPhase.Connected ? 0 : 1;
+		return resp.Phase == ConnectionPhase.Tunnelled ? 0 : 1;
 	}
 
 	private static async Task<int> Disconnect(CliArgs cli, CancellationToken ct)
@@ -175,8 +173,8 @@ internal partial class Program
 		// Each poll prints the last N lines again, so output overlaps between polls.
 		for (var first = true; first || follow; first = false)
 		{
-			var resp = await SendAsync("logs", new Dictionary<string, string> { ["lines"] = lines.ToString() }, ct);
-			var log = resp.GetField("log") ?? string.Empty;
+			var resp = await SendAsync("history", new Dictionary<string, string> { ["count"] = lines.ToString() }, ct);
+			var log = string.Concat(resp.DataAs<List<ClientHistoryEntry>>()!.AsEnumerable().Reverse().Select(e => $"{e.Utc.ToLocalTime():yyyy-MM-dd HH:mm:ss}  {e.Message}\n"));
 			Console.Write(log);
 			if (!follow)
 			{
@@ -211,7 +209,7 @@ internal partial class Program
 			case "list":
 			{
 				var resp = await SendAsync("apps", null, ct);
-				PrintAppsView(resp.DataAs<AppsView>() ?? new AppsView());
+				PrintAppsView(resp.DataAs<AppsView>()!);
 				return 0;
 			}
 
@@ -230,12 +228,10 @@ internal partial class Program
 					Console.WriteLine("  PC's normal internet (no driver needed).");
 					return 1;
 				}
-				// Every add creates a new id (32 hex digits in "N" format). Adding the same exe
-				// twice therefore produces two entries rather than updating one.
+				// The service gives the new rule its id and refuses an exe that is already listed.
 				var req = new Dictionary<string, string>
 				{
-					["id"] = Guid.NewGuid().ToString("N"),
-					["exe"] = exe,
+					["path"] = exe,
 				};
 				if (cli.Values.TryGetValue("--name", out var name))
 				{
@@ -270,13 +266,16 @@ internal partial class Program
 
 				if (cli.Has("--no-children"))
 				{
-					req["includeChildren"] = "false";
+					req["children"] = "false";
 				}
 
-				var addResp = await SendAsync("upsertApp", req, ct);
-				// bool.ToString yields "True", so this checks for the service echoing a boolean
-				// helper flag in that form.
-				if (addResp.GetField("helper") == "True")
+				var addResp = await SendAsync("apps-add", req, ct);
+				if (req.TryGetValue("home", out var bound))
+				{
+					await SendAsync("apps-connection", new Dictionary<string, string> { ["app"] = addResp.GetField("id")!, ["home"] = bound }, ct);
+				}
+
+				if (req.ContainsKey("helper"))
 				{
 					Console.WriteLine("No driver home: launch the app via 'solvador-client launch <app>' (or 'solvador-client launch --exe <path> --home <home>'),");
 					Console.WriteLine("or run it directly and it uses this PC's normal internet. On a WFP-driver home it's genuine split tunneling (no helper).");
@@ -296,7 +295,7 @@ internal partial class Program
 				var apps = (await SendAsync("apps", null, ct)).DataAs<AppsView>()!;
 				var match = apps.Apps.FirstOrDefault(a => a.Id == target || string.Equals(a.DisplayName, target, StringComparison.OrdinalIgnoreCase))
 				            ?? throw new ArgumentException($"No application matching '{target}'.");
-				await SendAsync("deleteApp", new Dictionary<string, string> { ["id"] = match.Id }, ct);
+				await SendAsync("apps-remove", new Dictionary<string, string> { ["app"] = match.Id }, ct);
 				Console.WriteLine($"Removed {match.DisplayName}.");
 				return 0;
 			}
@@ -307,7 +306,7 @@ internal partial class Program
 				// turns it off.
 				var on = cli.Positional.Count > 1
 				         && cli.Positional[1].ToLowerInvariant() is "on" or "true" or "yes" or "1";
-				await SendAsync("setLock", new Dictionary<string, string> { ["value"] = on.ToString() }, ct);
+				await SendAsync("lock", new Dictionary<string, string> { ["on"] = on ? "true" : "false" }, ct);
 				Console.WriteLine(on
 					? "Connection lock is on: per-app-routed applications are blocked while their home is disconnected."
 					: "Connection lock is off: apps use this PC's own internet while their home is disconnected.");
@@ -337,48 +336,29 @@ internal partial class Program
 					throw new ArgumentException("Usage: solvador-client apps open <path to .exe> (or --exe <path>)");
 				}
 
-				var connections = await GetAllStatusAsync(ct);
-				var connection = await PickLaunchHomeAsync(connections, ct);
-				string? bind = null;
-				// A null connection also takes this branch, so when no home was picked the local
-				// launch helper is always looked up.
-				if (connection?.DriverBackend != "windows-filtering-platform")
+				// Outside per-application mode everything goes through the connected homes anyway, so
+				// the app is simply started, as the desktop app does.
+				if ((await SendAsync("apps", null, ct)).DataAs<AppsView>()!.Mode != RoutingMode.PerApplication)
 				{
-					// A non-null bind means a running helper for this home was found, and no new
-					// one is started.
-					bind = await LaunchLocalHelper.FindForHomeAsync(connection?.HomeId, ct);
-					if (bind is null)
-					{
-						// The WPF application is disposed when the block ends, including on the
-						// early return when activation fails.
-						using (var app = new WpfNativeApplication("SolvaDorLaunch.App"))
-						{
-							var result = app.StartWaiting(() =>
-							{
-								Console2.Info(connection is null
-									? "No WFP home for true split tunneling: waiting for the launch helper (the entry that started with you)."
-									: $"No WFP home for true split tunneling: bringing up the launch helper over '{connection.HomeName}'.");
-								return ActivateLaunchHelperOrThrowOnMain(connection);
-							});
-							if (!result.App.Success)
-							{
-								Console.WriteLine(result.App.Detail);
-								return 1;
-							}
-
-							bind = result.Data;
-						}
-					}
+					System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = OperatingSystem.IsWindows(), WorkingDirectory = Path.GetDirectoryName(target) })?.Dispose();
+					Console.WriteLine($"Started {target}.");
+					return 0;
 				}
 
-				var resp = await SendAsync("launch", new Dictionary<string, string>
+				var connections = await GetAllStatusAsync(ct);
+				var connection = await PickLaunchHomeAsync(connections, ct);
+				// The service says where the app's sockets are bound (null: no binding needed), and
+				// the started process is registered with the service by its pid.
+				var bind = (await SendAsync("launch-target", new Dictionary<string, string> { ["home"] = connection?.HomeId ?? string.Empty }, ct)).DataAs<LaunchTargetView>()?.Bind;
+				PipeResponse resp = null!;
+				await AppLauncher.LaunchAsync(target, null, async pid => resp = await SendAsync("launch", new Dictionary<string, string>
 				{
-					["exe"] = target,
+					["pid"] = pid.ToString(CultureInfo.InvariantCulture),
 					["home"] = connection?.HomeId ?? string.Empty,
 					["helper"] = bind is null ? "false" : "true",
-				}, ct);
+				}, ct), bind);
 				// The service error is printed if present, otherwise its "note" field.
-				Console.WriteLine(resp.Error ?? resp.GetField("note"));
+				Console.WriteLine(resp.Error ?? resp.GetField("note") ?? $"Started {target} via {connection?.HomeName ?? "this PC's own internet"}.");
 				return resp.Ok ? 0 : 1;
 			}
 
@@ -418,7 +398,7 @@ internal partial class Program
 						return 1;
 					}
 
-					await SendAsync("upsertApp", new Dictionary<string, string> { ["id"] = match.Id, ["icon"] = icon }, ct);
+					await SendAsync("apps-icon", new Dictionary<string, string> { ["app"] = match.Id, ["icon"] = icon }, ct);
 					Console.WriteLine($"Icon set for {match.DisplayName}.");
 					return 0;
 				}
@@ -438,7 +418,7 @@ internal partial class Program
 				var view = all.DataAs<AppsView>()!;
 				var existing = view.Apps.FirstOrDefault(a => a.Id == sub || string.Equals(a.DisplayName, sub, StringComparison.OrdinalIgnoreCase))
 				               ?? throw new ArgumentException($"No application matching '{sub}'.");
-				var req = new Dictionary<string, string> { ["id"] = existing.Id };
+				var req = new Dictionary<string, string> { ["app"] = existing.Id };
 				// --home takes precedence over --unbind when both are given.
 				if (cli.Values.TryGetValue("--home", out var h))
 				{
@@ -448,17 +428,18 @@ internal partial class Program
 				}
 				else if (cli.Has("--unbind"))
 				{
-					req["unbind"] = "true";
+					req["home"] = string.Empty;
 				}
 
-				// An empty connectionName is how clearing is expressed to the service.
+				// A connection name is a home's name; an empty home is how unbinding is expressed to
+				// the service.
 				if (cli.Values.ContainsKey("--connection-name"))
 				{
-					req["connectionName"] = cli.Values["--connection-name"];
+					req["home"] = cli.Values["--connection-name"]!;
 				}
 				else if (cli.Has("--clear-connection-name"))
 				{
-					req["connectionName"] = string.Empty;
+					req["home"] = string.Empty;
 				}
 
 				if (cli.Values.ContainsKey("--helper"))
@@ -466,8 +447,8 @@ internal partial class Program
 					req["helper"] = "true";
 				}
 
-				await SendAsync("upsertApp", req, ct);
-				Console.WriteLine(req.ContainsKey("home") ? $"{existing.DisplayName} now goes via {req["home"]}." : $"{existing.DisplayName} unbound (runs on its own).");
+				await SendAsync("apps-connection", req, ct);
+				Console.WriteLine(req["home"].Length > 0 ? $"{existing.DisplayName} now goes via {req["home"]}." : $"{existing.DisplayName} unbound (runs on its own).");
 				return 0;
 			}
 		}
@@ -542,8 +523,7 @@ internal partial class Program
 
 	private static async Task<int> ShowHomes(CancellationToken ct)
 	{
-		var resp = await SendAsync("homes", null, ct);
-		var homes = resp.DataAs<List<PublicHome>>() ?? [];
+		var homes = await GetAllStatusAsync(ct);
 		if (homes.Count == 0)
 		{
 			Console.WriteLine("No homes saved. Add one with 'solvador-client pair <code>'.");
@@ -552,7 +532,7 @@ internal partial class Program
 
 		foreach (var h in homes)
 		{
-			Console.WriteLine($"{h.Name}  ({h.Id})  {h.ServerAddress}  {(h.TunnelIp is null ? "[not paired yet]" : "tunnel " + h.TunnelIp)}");
+			Console.WriteLine($"{h.HomeName}  ({h.HomeId})  {h.HomeEndpoint}  {(h.TunnelAddress is null ? "[not paired yet]" : "tunnel " + h.TunnelAddress)}");
 		}
 
 		return 0;
@@ -565,7 +545,7 @@ internal partial class Program
 			throw new ArgumentException("Usage: solvador-client rename <new-name>");
 		}
 
-		var result = (await SendAsync("rename", ct, ("name", cli.Positional[0]))).DataAs<NameResult>();
+		var result = (await SendAsync("device-rename", ct, ("name", cli.Positional[0]))).DataAs<NameResult>();
 		if (result?.Name is { Length: > 0 } name)
 		{
 			Console2.Success($"Renamed to '{name}'. Reconnect (or wait a few seconds) for the change to take effect on the home.");
@@ -582,14 +562,14 @@ internal partial class Program
 		return 0;
 	}
 
-	private static async Task<int> Unpair(CancellationToken ct)
+	private static async Task<int> Unpair(CliArgs cli, CancellationToken ct)
 	{
 		if (!Console2.Confirm("Unpair from the home? This PC will be revoked there."))
 		{
 			return 1;
 		}
 
-		await SendAsync("unpair", null, ct);
+		await SendAsync("unpair", new Dictionary<string, string> { ["home"] = (await ResolveHomeAsync(cli, ct: ct)).HomeId }, ct);
 		Console2.Success("Unpaired.");
 		return 0;
 	}
@@ -601,13 +581,13 @@ internal partial class Program
 		try
 		{
 			var installService = new WindowsServiceInstaller();
-			// An unknown state string makes Enum.Parse throw. That is reported as a "warn" row
-			// rather than aborting diagnostics.
-			var service = Enum.Parse<SolvaDor.Client.Core.ServiceState>(installService.QueryState());
+			// A failing query (no sc.exe, say) is reported as a "warn" row rather than aborting
+			// diagnostics.
+			var service = await installService.GetStateAsync(ElevatedCommandClient.ServiceName, ct);
 			checks.Add(("Background service", "info", $"State: {service}"));
 			// The elevated channel is probed only while the service is running. Otherwise that row
 			// is left out.
-			if (service == SolvaDor.Client.Core.ServiceState.Running)
+			if (service == SolvaDor.Core.WireGuard.TunnelServiceState.Running)
 			{
 				try
 				{
@@ -690,9 +670,9 @@ internal partial class Program
 
 		Console.WriteLine();
 		Console2.Info("Now connecting the first available home...");
-		var connect = ParseStatusOrThrow(await SendAsync("connect", new Dictionary<string, string> { ["home"] = home }, ct));
+		var connect = await ParseStatusOrThrow(await SendAsync("connect", new Dictionary<string, string> { ["home"] = home }, ct), home, ct);
 		PrintStatus(connect);
-		return status == 0 && connect.Phase == ConnectionPhase.Connected ? 0 : 1;
+		return status == 0 && connect.Phase == ConnectionPhase.Tunnelled ? 0 : 1;
 	}
 
 	private static async Task<int> InstallService(CliArgs cli)
@@ -704,8 +684,8 @@ internal partial class Program
 
 	internal static void PrintAppsView(AppsView view)
 	{
-		Console.WriteLine("Routing mode    : " + (view.Mode == RoutingMode.SelectedApps ? "per-app (only selected apps via home)" : "full tunnel (everything via home)") + (view.RoutingActive ? " – active" : string.Empty));
-		if (view.Mode == RoutingMode.SelectedApps)
+		Console.WriteLine("Routing mode    : " + (view.Mode == RoutingMode.PerApplication ? "per-app (only selected apps via home)" : "full tunnel (everything via home)") + (view.RoutingActive ? " – active" : string.Empty));
+		if (view.Mode == RoutingMode.PerApplication)
 		{
 			Console.WriteLine("DNS             : " + (view.DnsViaHome ? "via home (all Windows lookups while connected)" : "local network (apps' own DNS still goes via home)"));
 		}
@@ -783,32 +763,44 @@ internal partial class Program
 		return resp;
 	}
 
-	private static ConnectionStatus? ParseStatusOrThrow(PipeResponse resp) => resp.DataAs<ConnectionStatus>();
+	/// <summary>
+	/// After a "connect" reply (its note is shown), the home's status as the service now reports it.
+	/// </summary>
+	private static async Task<ConnectionStatus> ParseStatusOrThrow(PipeResponse resp, string homeId, CancellationToken ct)
+	{
+		if (resp.GetField("note") is { Length: > 0 } note)
+		{
+			Console2.Info(note);
+		}
+
+		return (await GetAllStatusAsync(ct)).FirstOrDefault(s => s.HomeId == homeId)
+			?? throw new InvalidOperationException("The home is no longer paired.");
+	}
 
 	private static void PrintStatus(ConnectionStatus s)
 	{
 		Console.WriteLine($"{s.HomeName}: {s.Phase}");
-		if (s.IsPaired)
+		if (s.Paired)
 		{
-			Console.WriteLine($"  Server:     {s.Server}");
-			Console.WriteLine($"  Tunnel IP:  {s.TunnelIp ?? "-"}");
+			Console.WriteLine($"  Server:     {s.HomeEndpoint}");
+			Console.WriteLine($"  Tunnel IP:  {s.TunnelAddress ?? "-"}");
 			Console.WriteLine($"  Legacy routing: VPN (full tunnel)");
-			Console.WriteLine($"  MTU:        {(s.Mtu is { } m ? m.ToString(CultureInfo.InvariantCulture) : "auto")}");
 			Console.WriteLine($"  Uptime:     {s.UptimeText}");
-			Console.WriteLine($"  Traffic:    ↓ {ConnectionStatus.FormatBytes(s.BytesReceived)}  ↑ {ConnectionStatus.FormatBytes(s.BytesSent)}");
+			Console.WriteLine($"  Traffic:    ↓ {ConnectionStatus.FormatBytes(s.ReceivedBytes)}  ↑ {ConnectionStatus.FormatBytes(s.SentBytes)}");
 			// The address is printed only when it parses as an IP, and then in normalised form.
 			// Anything else shows "-".
-			Console.WriteLine($"  External IP: {(s.ExternalIp is not null && System.Net.IPAddress.TryParse(s.ExternalIp, out var i) ? i.ToString() : "-")}");
+			Console.WriteLine($"  External IP: {(s.NormalPublicIp is not null && System.Net.IPAddress.TryParse(s.NormalPublicIp, out var i) ? i.ToString() : "-")}");
 		}
 		else
 		{
 			Console.WriteLine("  Not paired. Use 'solvador-client pair <code>' with a code from the home admin panel.");
 		}
 
-		Console.WriteLine($"  Service:    {(s.ServicePipeActive ? "running" : "not running")}  (elevation " + (ElevatedCommandClient.IsAvailablePublic() ? "available" : "not available") + ")");
-		if (s.LastError is not null)
+		// The status came over the service's pipe, so the service is running.
+		Console.WriteLine($"  Service:    running  (elevation " + (ElevatedCommandClient.IsAvailablePublic() ? "available" : "not available") + ")");
+		if (s.Phase == ConnectionPhase.Problem)
 		{
-			Console2.Error(s.LastError);
+			Console2.Error(s.Message);
 		}
 	}
 
@@ -836,9 +828,9 @@ internal partial class Program
 				?? throw new InvalidOperationException($"No home called '{wanted}'. Homes: {string.Join(", ", all.Select(s => s.HomeName))}.");
 		}
 
-		// "Connected" here means any phase other than Idle, including phases that are still in
+		// "Connected" here means any phase other than Off, including phases that are still in
 		// progress.
-		var candidates = connectedOnly ? all.Where(s => s.Phase != ConnectionPhase.Idle).ToList() : all;
+		var candidates = connectedOnly ? all.Where(s => s.Phase != ConnectionPhase.Off).ToList() : all;
 		// Without an explicit home, exactly one candidate is required. Zero or several produce the
 		// "Which home?" error, which lists the candidates, or all homes when there are none.
 		if (candidates.Count != 1)

@@ -13,4 +13,7 @@ public sealed class Device
     public DeviceStatus Status { get; set; }
     public DateTimeOffset CreatedUtc { get; init; }
     public DateTimeOffset? LastConnectedUtc { get; set; }
+
+    /// <summary>The device's own note, set by the device through the control API; null when none.</summary>
+    public string? Note { get; set; }
 }

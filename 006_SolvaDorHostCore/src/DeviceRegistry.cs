@@ -53,6 +53,18 @@ public sealed partial class DeviceRegistry
         return updated;
     }
 
+    /// <summary>Sets the device's note; blank clears it.</summary>
+    public Device SetNote(string idOrName, string? note)
+    {
+        var id = Find(idOrName).Id;
+        return repository.Update(s =>
+        {
+            var device = s.Devices.Single(x => x.Id == id);
+            device.Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
+            return device;
+        });
+    }
+
     public async Task<Device> SetStatusAsync(string idOrName, DeviceStatus status,
         CancellationToken cancellationToken = default)
     {

@@ -11,5 +11,6 @@ namespace SolvaDor.Host.Core
         [property: JsonPropertyName("keyFingerprint")] string KeyFingerprint,
         [property: JsonPropertyName("createdUtc")] DateTimeOffset CreatedUtc,
         [property: JsonPropertyName("lastConnectedUtc")] DateTimeOffset? LastConnectedUtc,
-        [property: JsonPropertyName("active")] bool Active);
+        [property: JsonPropertyName("active")] bool Active,
+        [property: JsonPropertyName("note")] string? Note = null);
 }

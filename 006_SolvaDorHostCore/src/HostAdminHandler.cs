@@ -154,7 +154,7 @@ public sealed class HostAdminHandler
         return _services.Devices.List().Select(d => new DeviceView(
             d.Id, d.Name, d.Address, d.Status,
             SolvaDor.Core.Crypto.WireGuardKeys.Fingerprint(d.WireGuardPublicKey),
-            d.CreatedUtc, d.LastConnectedUtc, d.Id == activeId)).ToList();
+            d.CreatedUtc, d.LastConnectedUtc, d.Id == activeId, d.Note)).ToList();
     }
 
     private static string Required(PipeRequest request, string name)

@@ -23,7 +23,7 @@ public sealed class RelayedControlHandler : IDisposable
     public const string RelayFromHeader = "X-SolvaDor-Relay-From";
 
     /// <summary>
-    /// These four and nothing else: pairing and the session calls.
+    /// These and nothing else: pairing, the session calls and the calling device's own name, note and events.
     /// </summary>
     private static readonly HashSet<string> AllowedPaths = new(StringComparer.Ordinal)
     {
@@ -31,6 +31,9 @@ public sealed class RelayedControlHandler : IDisposable
         "/v1/session/acquire",
         "/v1/session/heartbeat",
         "/v1/session/release",
+        "/v1/device/rename",
+        "/v1/device/note",
+        "/v1/device/events",
     };
 
     private readonly Func<(string PrivateBase64, string PublicBase64)> hostKey;

@@ -93,6 +93,9 @@ public static class ControlServer
         app.MapPost("/v1/session/acquire", ctx => SignedAsync(ctx, services, AcquireAsync)).RequireRateLimiting(GeneralPolicy);
         app.MapPost("/v1/session/heartbeat", ctx => SignedAsync(ctx, services, HeartbeatAsync)).RequireRateLimiting(GeneralPolicy);
         app.MapPost("/v1/session/release", ctx => SignedAsync(ctx, services, ReleaseAsync)).RequireRateLimiting(GeneralPolicy);
+        app.MapPost("/v1/device/rename", ctx => SignedAsync(ctx, services, RenameDeviceAsync)).RequireRateLimiting(GeneralPolicy);
+        app.MapPost("/v1/device/note", ctx => SignedAsync(ctx, services, SetDeviceNoteAsync)).RequireRateLimiting(GeneralPolicy);
+        app.MapPost("/v1/device/events", ctx => SignedAsync(ctx, services, DeviceEventsAsync)).RequireRateLimiting(GeneralPolicy);
 
         // An unknown path gets a JSON 404 with no rate-limit policy attached. It never reaches
         // authentication or the failure counter.
@@ -226,6 +229,39 @@ public static class ControlServer
         // released=false, never an error status.
         bool released = req is not null && await services.Sessions.ReleaseAsync(device.Id, req.SessionId, ctx.RequestAborted).ConfigureAwait(false);
         await Results.Json(new { released }, JsonFile.Options).ExecuteAsync(ctx).ConfigureAwait(false);
+    }
+
+    /// <summary>The calling device renames itself, under the same rules (and event) as the admin's rename.</summary>
+    private static async Task RenameDeviceAsync(HttpContext ctx, HostServices services, Device device, byte[] body)
+    {
+        try
+        {
+            Device renamed = services.Devices.Rename(device.Id, Parse<DeviceNameBody>(body)?.Name ?? string.Empty);
+            await Results.Json(new DeviceNameBody(renamed.Name), JsonFile.Options).ExecuteAsync(ctx).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            await WriteErrorAsync(ctx, StatusCodes.Status400BadRequest, new ErrorResponse("bad_request", ex.Message), ctx.RequestAborted).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>The calling device sets its note, shown in the host's device list.</summary>
+    private static async Task SetDeviceNoteAsync(HttpContext ctx, HostServices services, Device device, byte[] body)
+    {
+        Device updated = services.Devices.SetNote(device.Id, Parse<DeviceNoteBody>(body)?.Note);
+        await Results.Json(new DeviceNoteBody(updated.Note), JsonFile.Options).ExecuteAsync(ctx).ConfigureAwait(false);
+    }
+
+    /// <summary>The newest events of the home's log about the calling device (80 when not asked, 1000 at most).</summary>
+    private static async Task DeviceEventsAsync(HttpContext ctx, HostServices services, Device device, byte[] body)
+    {
+        int count = Math.Clamp(Parse<DeviceEventsRequest>(body)?.Count ?? 80, 1, 1_000);
+        List<DeviceEventView> events = services.Events.ReadRecent(int.MaxValue)
+            .Where(e => e.DeviceId == device.Id)
+            .TakeLast(count)
+            .Select(e => new DeviceEventView(e.Utc, e.Type.ToString(), e.DeviceName, e.Detail, e.RemoteAddress))
+            .ToList();
+        await Results.Json(events, JsonFile.Options).ExecuteAsync(ctx).ConfigureAwait(false);
     }
 
     private static SessionGrant Grant(HostServices services, ActiveSession s) =>

@@ -13,4 +13,7 @@ public sealed class AppRule
     public bool IncludeChildProcesses { get; set; } = true;
     public string? Connection { get; set; }
     public DateTimeOffset AddedUtc { get; init; }
+
+    /// <summary>The icon chosen for the app, a PNG data URL (AppIcons); null for none.</summary>
+    public string? Icon { get; set; }
 }

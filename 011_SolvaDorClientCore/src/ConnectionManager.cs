@@ -460,6 +460,12 @@ public sealed class ConnectionManager
         return granted;
     }
 
+    /// <summary>
+    /// A signed control call about this device (its name, note or events on the home), sent the way
+    /// the connection last went.
+    /// </summary>
+    public Task<T> ControlAsync<T>(Func<IControlClient, ControlTarget, Task<T>> call) => call(control, Target());
+
     private ControlTarget Target() => new(home.ControlHost, home.ControlPort, home.CertificatePin, home.DeviceId,
         signingKey ??= home.SigningKey(), viaRelay ? relay.Route(home.RelayKey!) : null);
 

@@ -22,4 +22,26 @@ public sealed record ConnectionStatus(
     string HostTunnelAddress = null,
     string HomeId = null,
     string HomeName = null,
-    string Path = null);
+    string Path = null)
+{
+    /// <summary>How long the tunnel has been up ("1.02:03:04"), or "-" when it is not.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string UptimeText => ConnectedSinceUtc is { } since
+        ? (DateTimeOffset.UtcNow - since).ToString(@"d\.hh\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture)
+        : "-";
+
+    /// <summary>A byte count in the largest unit that keeps it at least 1 ("12.3 MB").</summary>
+    public static string FormatBytes(long bytes)
+    {
+        string[] units = ["B", "KB", "MB", "GB", "TB"];
+        double value = bytes;
+        var unit = 0;
+        for (; value >= 1024 && unit < units.Length - 1; unit++)
+        {
+            value /= 1024;
+        }
+        return unit == 0
+            ? $"{bytes} B"
+            : value.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " " + units[unit];
+    }
+}

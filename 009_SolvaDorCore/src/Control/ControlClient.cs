@@ -28,6 +28,15 @@ public interface IControlClient
     Task<SessionGrant> HeartbeatAsync(ControlTarget target, string sessionId, CancellationToken cancellationToken = default);
     Task ReleaseAsync(ControlTarget target, string sessionId, CancellationToken cancellationToken = default);
 
+    /// <summary>Renames the calling device on the home; answers with the name the home keeps.</summary>
+    Task<DeviceNameBody> RenameDeviceAsync(ControlTarget target, string name, CancellationToken cancellationToken = default);
+
+    /// <summary>Sets (or with null or blank clears) the calling device's note on the home.</summary>
+    Task<DeviceNoteBody> SetDeviceNoteAsync(ControlTarget target, string? note, CancellationToken cancellationToken = default);
+
+    /// <summary>The newest <paramref name="count"/> events of the home's log about the calling device, oldest first.</summary>
+    Task<List<DeviceEventView>> DeviceEventsAsync(ControlTarget target, int count, CancellationToken cancellationToken = default);
+
     /// <summary>
     /// Pairs with a host that is not on the client's network, through a relay route.
     /// Implementations without relay support refuse.
@@ -93,6 +102,15 @@ public sealed class ControlClient(
         CancellationToken cancellationToken = default)
         => await SendSignedAsync<JsonElement>(target, "/v1/session/release", new SessionRequest(sessionId),
             cancellationToken).ConfigureAwait(false);
+
+    public Task<DeviceNameBody> RenameDeviceAsync(ControlTarget target, string name, CancellationToken cancellationToken = default)
+        => SendSignedAsync<DeviceNameBody>(target, "/v1/device/rename", new DeviceNameBody(name), cancellationToken);
+
+    public Task<DeviceNoteBody> SetDeviceNoteAsync(ControlTarget target, string? note, CancellationToken cancellationToken = default)
+        => SendSignedAsync<DeviceNoteBody>(target, "/v1/device/note", new DeviceNoteBody(note), cancellationToken);
+
+    public Task<List<DeviceEventView>> DeviceEventsAsync(ControlTarget target, int count, CancellationToken cancellationToken = default)
+        => SendSignedAsync<List<DeviceEventView>>(target, "/v1/device/events", new DeviceEventsRequest(count), cancellationToken);
 
     async Task<T> SendSignedAsync<T>(ControlTarget target, string path, object body, CancellationToken cancellationToken)
     {

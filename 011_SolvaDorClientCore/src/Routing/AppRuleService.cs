@@ -46,6 +46,16 @@ public sealed class AppRuleService(ClientStateStore store, TimeProvider time)
     public void SetConnection(string idOrName, string? homeIdOrName) => store.Update(state =>
         Find(state, idOrName).Connection = homeIdOrName is null ? null : state.RequireHome(homeIdOrName).Id);
 
+    /// <summary>Keeps <paramref name="icon"/> (a PNG data URL) with the rule.</summary>
+    public void SetIcon(string idOrName, string icon)
+    {
+        if (!icon.StartsWith("data:image/png;base64,", StringComparison.Ordinal))
+        {
+            throw new ArgumentException("An icon is a PNG data URL.");
+        }
+        store.Update(state => Find(state, idOrName).Icon = icon);
+    }
+
     public void SetConnectionLock(bool on) => store.Update(state => state.ConnectionLock = on);
 
     public void SetDnsViaHome(bool viaHome) => store.Update(state => state.DnsViaHome = viaHome);

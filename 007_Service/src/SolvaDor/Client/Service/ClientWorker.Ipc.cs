@@ -2,6 +2,7 @@ using SolvaDor.Client.Core;
 using SolvaDor.Client.Core.Routing;
 using SolvaDor.Connect.Protocol;
 using SolvaDor.Core.Connect;
+using SolvaDor.Core.Control;
 using SolvaDor.Core.Ipc;
 
 namespace SolvaDor.Client.Service;
@@ -50,6 +51,26 @@ partial class ClientWorker
         }
     }
 
+    /// <summary>
+    /// A signed control call about this device to the home named by 'home', or to the only home;
+    /// the home's refusal or absence becomes the failure's message.
+    /// </summary>
+    private static async Task<T> ControlAsync<T>(ConnectionSupervisor supervisor, ClientStateStore store, PipeRequest request, Func<IControlClient, ControlTarget, Task<T>> call)
+    {
+        ClientState state = store.Load();
+        string id = request.Arg("home") is { Length: > 0 } named ? state.RequireHome(named).Id
+            : state.Homes.Count == 1 ? state.Homes[0].Id
+            : throw new ArgumentException(state.Homes.Count == 0 ? "This PC is not paired with a home." : $"Which home? ({string.Join(", ", state.Homes.Select(h => h.Name))})");
+        try
+        {
+            return await (supervisor.Manager(id) ?? throw new InvalidOperationException("The client service is still starting.")).ControlAsync(call).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is ControlException or HttpRequestException)
+        {
+            throw new InvalidOperationException($"The home did not do it: {ex.Message}", ex);
+        }
+    }
+
     private static async Task<PipeResponse> HandleAsync(ConnectionSupervisor supervisor, AppRuleService apps, AppRoutingCoordinator coordinator,
         ClientPairingService pairing, ClientHistory history, ClientStateStore store, PipeRequest request, CancellationToken cancellationToken)
     {
@@ -68,7 +89,7 @@ partial class ClientWorker
                 // Sync runs before Step so the coordinator sees the new home's connection manager.
                 supervisor.Sync();
                 coordinator.Step();
-                return PipeResponse.Success(new { home.Id, home.Name, Description = ClientPairingService.Describe(home) });
+                return PipeResponse.Success(new { home.Id, home.Name, home.Endpoint, Description = ClientPairingService.Describe(home) });
             }
             case "unpair":
             {
@@ -134,6 +155,22 @@ partial class ClientWorker
                 coordinator.Step();
                 return PipeResponse.Success();
 
+            case "apps-icon":
+                apps.SetIcon(request.Arg("app") ?? throw new ArgumentException("Missing 'app'."), request.Arg("icon") ?? throw new ArgumentException("Missing 'icon'."));
+                return PipeResponse.Success();
+
+            case "device-rename":
+                return PipeResponse.Success(await ControlAsync(supervisor, store, request, (control, target) => control.RenameDeviceAsync(target, request.Arg("name") ?? throw new ArgumentException("Missing 'name'."), cancellationToken)).ConfigureAwait(false));
+
+            case "notes":
+                // "-" clears the note, as the command line offers.
+                return PipeResponse.Success(await ControlAsync(supervisor, store, request, (control, target) => control.SetDeviceNoteAsync(target, request.Arg("note") is "-" ? null : request.Arg("note"), cancellationToken)).ConfigureAwait(false));
+
+            case "audit":
+            {
+                List<DeviceEventView> events = await ControlAsync(supervisor, store, request, (control, target) => control.DeviceEventsAsync(target, int.TryParse(request.Arg("lines"), out int lines) ? lines : 80, cancellationToken)).ConfigureAwait(false);
+                return PipeResponse.Success(new { Log = string.Concat(events.Select(e => $"{e.Utc.ToLocalTime():yyyy-MM-dd HH:mm:ss}  {e.Type,-20} {e.DeviceName}{(e.Detail is null ? string.Empty : "  " + e.Detail)}\n")) });
+            }
             case "apps-enable":
             case "apps-disable":
                 apps.SetEnabled(request.Arg("app") ?? throw new ArgumentException("Missing 'app'."), request.Command == "apps-enable");
