@@ -10,38 +10,37 @@ namespace SolvaDor.Tests;
 
 /// <summary>
 /// The built solvador-client run as a user runs it, against the built client service (beside it)
-/// and host service, with the stand-ins. The client's pipe lives in a TMPDIR of the test's own.
+/// and host service, with the stand-ins. Both services' pipes live in the host's data directory,
+/// their TMPDIR.
 /// </summary>
-[Collection(HostProcessCollection.Name)]
 public sealed class ClientCliTests(ITestOutputHelper output)
 {
     [Fact]
     public async Task EveryClientVerbDrivesTheClientServiceAndTheHome()
     {
         using var host = new TestHost();
-        var tmp = Directory.CreateTempSubdirectory("sdc").FullName;
         var client = Path.Combine(host.DataDir, "client");
         // Launching per application shows the launch path; no driver is needed for a direct launch.
         new ClientStateStore(client).Update(s => s.RoutingMode = RoutingMode.PerApplication);
-        var game = Path.Combine(tmp, "game.exe");
+        var game = Path.Combine(host.DataDir, "game.exe");
         File.WriteAllText(game, "#!/bin/sh\nexec sleep 5\n");
         File.SetUnixFileMode(game, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Process? hostService = null, clientService = null;
         try
         {
             hostService = host.StartService();
-            clientService = Start(Binary("solvador-client-service"), host.DataDir, tmp);
-            for (var i = 0; i < 120 && !File.Exists(Path.Combine(tmp, "CoreFxPipe_" + PipeIpc.ClientPipeName)); i++)
+            clientService = Start(Binary("solvador-client-service"), host.DataDir);
+            for (var i = 0; i < 120 && !File.Exists(Path.Combine(host.DataDir, "CoreFxPipe_" + PipeIpc.ClientPipeName)); i++)
             {
                 await Task.Delay(250);
             }
             string? code = null;
             for (var i = 0; i < 120 && code is null; i++, await Task.Delay(250))
             {
-                code = await TryHostPipeAsync("pair") is { Ok: true } reply ? reply.GetField("code") : null;
+                code = await TryHostPipeAsync(host, "pair") is { Ok: true } reply ? reply.GetField("code") : null;
             }
             Assert.NotNull(code);
-            (int, string) Run(params string[] args) => Cli(host.DataDir, tmp, null, args);
+            (int, string) Run(params string[] args) => Cli(host.DataDir, null, args);
 
             Assert.Contains($"Paired with home 'Home' (127.0.0.1:{host.State.ListenPort})", Expect(0, Run("pair", code!)));
             Assert.Contains("tunnel 10.", Expect(0, Run("homes")));
@@ -53,7 +52,7 @@ public sealed class ClientCliTests(ITestOutputHelper output)
             // shows them, and its event log about this device has the rename.
             Expect(0, Run("rename", "office-pc"));
             Expect(0, Run("notes", "desk by the window"));
-            var device = (await TryHostPipeAsync("devices"))!.Result!.Value[0];
+            var device = (await TryHostPipeAsync(host, "devices"))!.Result!.Value[0];
             Assert.Equal("office-pc", device.GetProperty("name").GetString());
             Assert.Equal("desk by the window", device.GetProperty("note").GetString());
             Assert.Contains("DeviceRenamed", Expect(0, Run("audit")));
@@ -81,8 +80,8 @@ public sealed class ClientCliTests(ITestOutputHelper output)
             Expect(0, Run("apps", "remove", "Game"));
             Assert.Empty(new ClientStateStore(client).Load().AppRules);
 
-            Expect(1, Cli(host.DataDir, tmp, "n", "unpair"));
-            Expect(0, Cli(host.DataDir, tmp, "y", "unpair"));
+            Expect(1, Cli(host.DataDir, "n", "unpair"));
+            Expect(0, Cli(host.DataDir, "y", "unpair"));
             Assert.Contains("No homes saved", Expect(0, Run("homes")));
         }
         finally
@@ -97,7 +96,6 @@ public sealed class ClientCliTests(ITestOutputHelper output)
                 process?.Dispose();
             }
             output.WriteLine(host.Output.ToString());
-            Directory.Delete(tmp, recursive: true);
         }
     }
 
@@ -107,11 +105,11 @@ public sealed class ClientCliTests(ITestOutputHelper output)
         var data = Directory.CreateTempSubdirectory("sdc").FullName;
         try
         {
-            Assert.Contains("Unknown command: bogus", Expect(1, Cli(data, data, null, "bogus")));
-            Assert.Contains("Usage: solvador-client rename <new-name>", Expect(1, Cli(data, data, null, "rename")));
+            Assert.Contains("Unknown command: bogus", Expect(1, Cli(data, null, "bogus")));
+            Assert.Contains("Usage: solvador-client rename <new-name>", Expect(1, Cli(data, null, "rename")));
             // No client service: diagnostics still run and say so; driver status finds no source.
-            Assert.Contains("State: NotInstalled", Expect(0, Cli(data, data, null, "diagnose")));
-            Assert.Contains("Driver source on disk  : not found", Expect(0, Cli(data, data, null, "driver")));
+            Assert.Contains("State: NotInstalled", Expect(0, Cli(data, null, "diagnose")));
+            Assert.Contains("Driver source on disk  : not found", Expect(0, Cli(data, null, "driver")));
         }
         finally
         {
@@ -127,9 +125,9 @@ public sealed class ClientCliTests(ITestOutputHelper output)
     }
 
     /// <summary>Runs solvador-client to its end (a minute at most), stdout and stderr together.</summary>
-    private static (int Code, string Output) Cli(string dataDir, string tmp, string? input, params string[] args)
+    private static (int Code, string Output) Cli(string dataDir, string? input, params string[] args)
     {
-        using var process = Start(Binary("solvador-client"), dataDir, tmp, args);
+        using var process = Start(Binary("solvador-client"), dataDir, args);
         if (input is not null)
         {
             process.StandardInput.WriteLine(input);
@@ -145,7 +143,8 @@ public sealed class ClientCliTests(ITestOutputHelper output)
         return (process.ExitCode, stdout.Result + stderr.Result);
     }
 
-    private static Process Start(string exe, string dataDir, string tmp, params string[] args)
+    /// <summary>A program with the run's settings; its pipes go in <paramref name="dataDir"/> (TMPDIR).</summary>
+    private static Process Start(string exe, string dataDir, params string[] args)
     {
         var start = new ProcessStartInfo(exe, args)
         {
@@ -156,7 +155,7 @@ public sealed class ClientCliTests(ITestOutputHelper output)
         start.Environment["SOLVADOR_DATA_DIR"] = dataDir;
         start.Environment["PATH"] = TestHost.StubsWindows + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         start.Environment["LD_LIBRARY_PATH"] = Path.Combine(TestHost.RepoRoot, "stubs", "wfp");
-        start.Environment["TMPDIR"] = tmp;
+        start.Environment["TMPDIR"] = dataDir;
         return Process.Start(start)!;
     }
 
@@ -167,11 +166,11 @@ public sealed class ClientCliTests(ITestOutputHelper output)
         return Path.Combine(TestHost.RepoRoot, "003_SolvaDorClient", "bin", configuration, "net10.0", name);
     }
 
-    private static async Task<PipeResponse?> TryHostPipeAsync(string command)
+    private static async Task<PipeResponse?> TryHostPipeAsync(TestHost host, string command)
     {
         try
         {
-            return await PipeIpc.SendAsync(PipeIpc.HostPipeName, new PipeRequest(command), TimeSpan.FromSeconds(5));
+            return await PipeIpc.SendAsync(host.PipeName, new PipeRequest(command), TimeSpan.FromSeconds(5));
         }
         catch (Exception ex) when (ex is TimeoutException or InvalidOperationException)
         {
