@@ -123,8 +123,8 @@ internal partial class Program
 	{
 		var home = await ResolveHomeAsync(cli, connectedOnly: false, ct: ct);
 		Console2.Info($"Connecting to {home.HomeName}...");
-		// The exit code is 0 only when the service reports Tunnelled. Any other phase of the home
-		// after "connect" gives 1 after the status is printed.
+		// The exit code is 0 only when the service reports Tunnelled. Any other phase returned
+		// from "connect" gives 1 after the status is printed.
 		var resp = await ParseStatusOrThrow(await SendAsync("connect", new Dictionary<string, string> { ["home"] = home.HomeId }, ct), home.HomeId, ct);
 		PrintStatus(resp);
 		return resp.Phase == ConnectionPhase.Tunnelled ? 0 : 1;
@@ -347,9 +347,10 @@ internal partial class Program
 
 				var connections = await GetAllStatusAsync(ct);
 				var connection = await PickLaunchHomeAsync(connections, ct);
+				string? bind = null;
 				// The service says where the app's sockets are bound (null: no binding needed), and
 				// the started process is registered with the service by its pid.
-				var bind = (await SendAsync("launch-target", new Dictionary<string, string> { ["home"] = connection?.HomeId ?? string.Empty }, ct)).DataAs<LaunchTargetView>()?.Bind;
+				bind = (await SendAsync("launch-target", new Dictionary<string, string> { ["home"] = connection?.HomeId ?? string.Empty }, ct)).DataAs<LaunchTargetView>()?.Bind;
 				PipeResponse resp = null!;
 				await AppLauncher.LaunchAsync(target, null, async pid => resp = await SendAsync("launch", new Dictionary<string, string>
 				{
@@ -581,8 +582,8 @@ internal partial class Program
 		try
 		{
 			var installService = new WindowsServiceInstaller();
-			// A failing query (no sc.exe, say) is reported as a "warn" row rather than aborting
-			// diagnostics.
+			// A failing sc.exe query makes GetStateAsync throw. That is reported as a "warn" row
+			// rather than aborting diagnostics.
 			var service = await installService.GetStateAsync(ElevatedCommandClient.ServiceName, ct);
 			checks.Add(("Background service", "info", $"State: {service}"));
 			// The elevated channel is probed only while the service is running. Otherwise that row
