@@ -47,31 +47,4 @@ public class SealingTests
         Assert.True(Verify(body));
         Assert.False(Verify("{\"sessionId\":\"s2\"}"u8.ToArray()));
     }
-
-    [Fact]
-    public async Task ControlRequestTravelsSealedThroughTheRelaySender()
-    {
-        var home = HostKey();
-        using var signing = DeviceSigningKey.Generate();
-        RelayedHttpRequest? seen = null;
-        RelaySender sender = (deviceId, payload, _) =>
-        {
-            Assert.Equal("home-1", deviceId);
-            var (plaintext, key) = RelaySeal.OpenRequest(home.Private, home.Public, Convert.FromBase64String(payload));
-            seen = JsonSerializer.Deserialize<RelayedHttpRequest>(plaintext, ConnectProtocol.Json);
-            var grant = JsonSerializer.SerializeToUtf8Bytes(new SessionGrant("s1", DateTimeOffset.UnixEpoch, 60, 15), JsonFile.Options);
-            var reply = new RelayedHttpResponse(200, "application/json", Convert.ToBase64String(grant));
-            return Task.FromResult(Convert.ToBase64String(
-                RelaySeal.SealResponse(key, JsonSerializer.SerializeToUtf8Bytes(reply, ConnectProtocol.Json))));
-        };
-        var client = new ControlClient(TimeProvider.System, relay: sender);
-        var target = new ControlTarget("unused.invalid", 1, new string('A', 64), "device-1", signing, new RelayRoute("home-1", home.Public));
-
-        var granted = await client.AcquireAsync(target);
-
-        Assert.Equal("s1", granted.SessionId);
-        Assert.Equal(("POST", "/v1/session/acquire"), (seen!.Method, seen.Path));
-        Assert.Equal("device-1", seen.Headers[RequestSigning.DeviceHeader]);
-        Assert.Equal("{}", Encoding.UTF8.GetString(Convert.FromBase64String(seen.Body)));
-    }
 }

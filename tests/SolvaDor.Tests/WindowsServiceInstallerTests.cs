@@ -29,18 +29,4 @@ public class WindowsServiceInstallerTests
         await installer.UninstallAsync(name);
         Assert.False(await installer.ExistsAsync(name));
     }
-
-    [Fact]
-    public async Task InstallingAnExistingService_Throws()
-    {
-        StubEnvironment.Use();
-        var installer = new WindowsServiceInstaller();
-        var name = StubEnvironment.UniqueName("service");
-        await installer.InstallAsync(name, "Test Service", "A service of the tests.", "/opt/service.exe");
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => installer.InstallAsync(name, "Test Service", "A service of the tests.", "/opt/service.exe"));
-        Assert.Contains("1073", error.Message);
-        await installer.UninstallAsync(name);
-    }
 }

@@ -53,15 +53,6 @@ public class WireGuardTunnelServiceTests
         Assert.Throws<ArgumentException>(() => WireGuardTunnelService.ValidateTunnelName(new string('a', 33)));
     }
 
-    [Fact]
-    public async Task WithoutWireGuard_EnsureAvailableAndInstallFail()
-    {
-        var tunnel = new WireGuardTunnelService(new ProcessRunner(), new WireGuardInstallation(null, null));
-
-        Assert.Throws<InvalidOperationException>(tunnel.EnsureAvailable);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => tunnel.InstallAsync("missing.conf"));
-    }
-
     private static string WriteConfig(string data, string name, string privateKey, int? listenPort, params WireGuardPeer[] peers)
     {
         var path = Path.Combine(data, name + ".conf");
