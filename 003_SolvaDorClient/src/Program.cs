@@ -679,7 +679,7 @@ internal partial class Program
 	private static async Task<int> InstallService(CliArgs cli)
 	{
 		var result = await ElevatedCommandClient.InstallServiceAsync(ClientPaths.DataRoot);
-		Console2.Success(result.Detail);
+		if (result.Ok) Console2.Success(result.Detail); else Console2.Error(result.Detail);
 		return result.Ok ? 0 : 1;
 	}
 

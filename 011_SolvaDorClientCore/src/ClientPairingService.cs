@@ -36,12 +36,6 @@ public sealed class ClientPairingService(
         {
             throw new ArgumentException("This is not a solvaDor pairing code or invite.");
         }
-        var existing = store.Load().Homes.FirstOrDefault(h => string.Equals(h.CertificatePin, pairing.CertificatePin, StringComparison.OrdinalIgnoreCase));
-        if (existing is not null)
-        {
-            throw new InvalidOperationException($"This PC is already paired with {existing.Name}. Remove it first to pair again.");
-        }
-
         var keys = WireGuardKeyPair.Generate();
         using var signing = DeviceSigningKey.Generate();
         var request = new PairRequest(pairing.Secret, deviceName.Trim(), keys.PublicKey, signing.PublicKey);

@@ -92,7 +92,11 @@ public sealed class ConnectionManager
     internal DateTimeOffset? ConnectedSinceUtc => connectedSince;
 
     /// <summary>Takes a newer copy of the stored home (after a rename, say).</summary>
-    internal void Refresh(HomeProfile stored) => home = stored;
+    internal void Refresh(HomeProfile stored)
+    {
+        home = stored;
+        status = status with { HomeName = stored.Name };
+    }
 
     /// <summary>
     /// Connects now: acquires the seat and installs the tunnel. Returns a note for the user. With

@@ -54,7 +54,6 @@ public static class ElevatedCommandClient
                 await installer.StopAsync(ServiceName, ct).ConfigureAwait(false);
                 await installer.UninstallAsync(ServiceName, ct).ConfigureAwait(false);
             }
-            SecureDirectory.Ensure(Path.Combine(dataRoot, "client"));
             await installer.InstallAsync(ServiceName, "solvaDor", "solvaDor client: keeps this PC's connections to its homes.", ServiceExecutable, cancellationToken: ct).ConfigureAwait(false);
             await installer.StartAsync(ServiceName, ct).ConfigureAwait(false);
             return new(true, $"{(existed ? "Updated" : "Installed")} and started the {ServiceName} service ({ServiceExecutable}).");

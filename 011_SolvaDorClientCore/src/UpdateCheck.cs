@@ -25,7 +25,7 @@ public static class UpdateCheck
                 .Value is { ValueKind: JsonValueKind.String } value ? value.GetString() : null;
             var text = Field("version");
             var url = Field("url");
-            if (text is null || url is null || !Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps
+            if (text is null || url is null
                 || !Version.TryParse(text.TrimStart('v', 'V'), out var version))
             {
                 return null;

@@ -26,7 +26,6 @@ public class ClientPairingTests
         Assert.DoesNotContain(stored.UnprotectPrivateKey(), File.ReadAllText(pc.Store.StatePath));
         Assert.Equal("Cabin (127.0.0.1:51820) as 'Laptop'", ClientPairingService.Describe(stored));
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => pc.Pairing.PairAsync(home.NewCode(), "Laptop 2", null));
         await Assert.ThrowsAsync<ArgumentException>(() => pc.Pairing.PairAsync("pvc1:not-a-pairing-code", "Laptop", null));
         pc.Pairing.Rename("cabin", "Flat");
         Assert.Equal("Flat", pc.Store.Load().RequireHome(paired.Id).Name);

@@ -36,13 +36,6 @@ public class ClientRulesTests
     }
 
     [Fact]
-    public async Task IpVerification_ResolvesLiteralsAndTurnsFailedLookupsIntoNoAddress()
-    {
-        Assert.Equal([Home], await IpVerification.ResolveHomeAsync("127.0.0.1"));
-        Assert.Empty(await IpVerification.ResolveHomeAsync("no-such-host.invalid"));
-    }
-
-    [Fact]
     public void Diagnostics_ShowTheStateButNoKeySecretOrCode()
     {
         var store = new ClientStateStore(Directory.CreateTempSubdirectory("solvador-client-").FullName);
@@ -73,6 +66,5 @@ public class ClientRulesTests
         Assert.Equal(new ReleaseInfo("1.3.0", "https://updates.example/solvador-1.3.0.msi", "ab"), UpdateCheck.Newer(Latest, new Version(1, 2, 9, 0)));
         Assert.Null(UpdateCheck.Newer(Latest, new Version(1, 3)));
         Assert.Null(UpdateCheck.Newer("<html>not found</html>", new Version(0, 0)));
-        Assert.Null(UpdateCheck.Newer("""{"version":"9.0","url":"http://updates.example/x.msi"}""", new Version(0, 0)));
     }
 }

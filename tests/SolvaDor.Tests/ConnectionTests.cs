@@ -179,9 +179,11 @@ public class ConnectionTests
         Assert.Contains("'Laptop' is using Home", await second.Supervisor.ConnectAsync("Home", wait: true));
         Assert.Equal((ConnectionPhase.Queued, "Laptop"), ((await second.StatusAsync()).Phase, (await second.StatusAsync()).ActiveElsewhere));
 
-        first.Supervisor.Disconnect("Home");
+        // A rename just before the disconnect is kept.
+        first.Pairing.Rename("Home", "Flat");
+        first.Supervisor.Disconnect("Flat");
         await Until(async () => (await second.StatusAsync()).Phase == ConnectionPhase.Tunnelled);
-        Assert.Equal(ConnectionPhase.Off, (await first.StatusAsync()).Phase);
+        Assert.Equal((ConnectionPhase.Off, "Flat", "Flat"), ((await first.StatusAsync()).Phase, (await first.StatusAsync()).HomeName, first.Store.Load().Homes[0].Name));
         Assert.Equal(TunnelServiceState.NotInstalled, await first.WireGuard.GetStateAsync(paired.TunnelName));
         Assert.Equal("Desktop", home.Services.Sessions.Current?.DeviceName);
     }

@@ -22,7 +22,8 @@ public static class AppIcons
             throw new InvalidDataException($"the file is empty, so it is no icon for {Path.GetFileName(executablePath.Replace('\\', '/'))}");
         }
 
-        using var image = SKBitmap.Decode(bytes);
+        using var codec = SKCodec.Create(new SKMemoryStream(bytes));
+        using var image = codec is null ? null : SKBitmap.Decode(codec);
         if (image is null || image.Width == 0 || image.Height == 0)
         {
             return null;

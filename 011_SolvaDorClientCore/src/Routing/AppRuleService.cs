@@ -47,14 +47,7 @@ public sealed class AppRuleService(ClientStateStore store, TimeProvider time)
         Find(state, idOrName).Connection = homeIdOrName is null ? null : state.RequireHome(homeIdOrName).Id);
 
     /// <summary>Keeps <paramref name="icon"/> (a PNG data URL) with the rule.</summary>
-    public void SetIcon(string idOrName, string icon)
-    {
-        if (!icon.StartsWith("data:image/png;base64,", StringComparison.Ordinal))
-        {
-            throw new ArgumentException("An icon is a PNG data URL.");
-        }
-        store.Update(state => Find(state, idOrName).Icon = icon);
-    }
+    public void SetIcon(string idOrName, string icon) => store.Update(state => Find(state, idOrName).Icon = icon);
 
     public void SetConnectionLock(bool on) => store.Update(state => state.ConnectionLock = on);
 
