@@ -55,7 +55,16 @@ public sealed class DnsForwarder(
         var buffer = new byte[MaxMessage];
         while (!cancellationToken.IsCancellationRequested)
         {
-            var received = await listener.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), cancellationToken).ConfigureAwait(false);
+            SocketReceiveFromResult received;
+            try
+            {
+                received = await listener.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), cancellationToken).ConfigureAwait(false);
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                // Windows reports a client that closed before its answer arrived on the next receive.
+                continue;
+            }
             var client = (IPEndPoint)received.RemoteEndPoint;
             if (received.ReceivedBytes < HeaderLength || !subnet.Contains(client.Address))
             {

@@ -81,7 +81,7 @@ public sealed class RelayedControlHandler : IDisposable
         // A body that is not valid JSON yields null here and falls through to the 400 answer
         // below, still sealed with the session key.
         var request = Deserialize(plaintext);
-        // Only POST to one of the four allowed paths is forwarded; anything else, including a null
+        // Only POST to one of the allowed paths is forwarded; anything else, including a null
         // request, gets a sealed 400 rather than silence.
         var answer = request is { Method: "POST" } && AllowedPaths.Contains(request.Path)
             ? await ForwardAsync(request, $"{message.From}@{message.FromAddress}", cancellationToken).ConfigureAwait(false)
