@@ -29,17 +29,10 @@ public sealed class ClientCliTests(ITestOutputHelper output)
         try
         {
             hostService = host.StartService();
-            clientService = Start(Binary("solvador-client-service"), host.DataDir);
-            for (var i = 0; i < 120 && !File.Exists(Path.Combine(host.DataDir, "CoreFxPipe_" + PipeIpc.ClientPipeName)); i++)
-            {
-                await Task.Delay(250);
-            }
+            clientService = Start(TestHost.Built("003_SolvaDorClient", "solvador-client-service"), host.DataDir);
+            await TestHost.WaitForAsync(() => Task.FromResult(File.Exists(Path.Combine(host.DataDir, "CoreFxPipe_" + PipeIpc.ClientPipeName))), "the client service", clientService);
             string? code = null;
-            for (var i = 0; i < 120 && code is null; i++, await Task.Delay(250))
-            {
-                code = await TryHostPipeAsync(host, "pair") is { Ok: true } reply ? reply.GetField("code") : null;
-            }
-            Assert.NotNull(code);
+            await TestHost.WaitForAsync(async () => (code = (await TestHost.TrySendAsync(host.PipeName, "pair"))?.GetField("code")) is not null, "a pairing code", hostService);
             (int, string) Run(params string[] args) => Cli(host.DataDir, null, args);
 
             Assert.Contains($"Paired with home 'Home' (127.0.0.1:{host.State.ListenPort})", Expect(0, Run("pair", code!)));
@@ -52,7 +45,7 @@ public sealed class ClientCliTests(ITestOutputHelper output)
             // shows them, and its event log about this device has the rename.
             Expect(0, Run("rename", "office-pc"));
             Expect(0, Run("notes", "desk by the window"));
-            var device = (await TryHostPipeAsync(host, "devices"))!.Result!.Value[0];
+            var device = (await host.PipeAsync("devices")).Result!.Value[0];
             Assert.Equal("office-pc", device.GetProperty("name").GetString());
             Assert.Equal("desk by the window", device.GetProperty("note").GetString());
             Assert.Contains("DeviceRenamed", Expect(0, Run("audit")));
@@ -69,12 +62,7 @@ public sealed class ClientCliTests(ITestOutputHelper output)
 
             Expect(0, Run("disconnect"));
             // The seat is released and the tunnel removed in the background.
-            var status = "";
-            for (var i = 0; i < 60 && !status.Contains("Home: Off"); i++, await Task.Delay(500))
-            {
-                status = Expect(0, Run("status"));
-            }
-            Assert.Contains("Home: Off", status);
+            await TestHost.WaitForAsync(() => Task.FromResult(Expect(0, Run("status")).Contains("Home: Off")), "the disconnect");
             // No home connected: the app is started on this PC's own internet and registered.
             Assert.Contains("via this PC's own internet", Expect(0, Run("apps", "launch", game)));
             Expect(0, Run("apps", "remove", "Game"));
@@ -127,7 +115,7 @@ public sealed class ClientCliTests(ITestOutputHelper output)
     /// <summary>Runs solvador-client to its end (a minute at most), stdout and stderr together.</summary>
     private static (int Code, string Output) Cli(string dataDir, string? input, params string[] args)
     {
-        using var process = Start(Binary("solvador-client"), dataDir, args);
+        using var process = Start(TestHost.Built("003_SolvaDorClient", "solvador-client"), dataDir, args);
         if (input is not null)
         {
             process.StandardInput.WriteLine(input);
@@ -157,24 +145,5 @@ public sealed class ClientCliTests(ITestOutputHelper output)
         start.Environment["LD_LIBRARY_PATH"] = Path.Combine(TestHost.RepoRoot, "stubs", "wfp");
         start.Environment["TMPDIR"] = dataDir;
         return Process.Start(start)!;
-    }
-
-    /// <summary>A program of the command line's build output, where the client service is built beside it.</summary>
-    private static string Binary(string name)
-    {
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!);
-        return Path.Combine(TestHost.RepoRoot, "003_SolvaDorClient", "bin", configuration, "net10.0", name);
-    }
-
-    private static async Task<PipeResponse?> TryHostPipeAsync(TestHost host, string command)
-    {
-        try
-        {
-            return await PipeIpc.SendAsync(host.PipeName, new PipeRequest(command), TimeSpan.FromSeconds(5));
-        }
-        catch (Exception ex) when (ex is TimeoutException or InvalidOperationException)
-        {
-            return null;
-        }
     }
 }

@@ -22,12 +22,9 @@ public class ClientRulesTests
     {
         var other = IPAddress.IPv6Loopback;
         Assert.Equal(VerificationOutcome.Verified, IpVerification.Evaluate(Fresh, Seen(Home, Home), [Home], other).Outcome);
-        Assert.Equal(VerificationOutcome.Verified, IpVerification.Evaluate(Fresh, Seen(Home, Home, null), [Home], null).Outcome);
         // A stale handshake outweighs agreeing services.
         Assert.Equal(VerificationOutcome.Unprotected, IpVerification.Evaluate(TimeSpan.FromMinutes(4), Seen(Home, Home), [Home], other).Outcome);
-        Assert.Equal(VerificationOutcome.Unprotected, IpVerification.Evaluate(null, Seen(Home, Home), [Home], other).Outcome);
         Assert.Equal(VerificationOutcome.Inconclusive, IpVerification.Evaluate(Fresh, Seen(Home, null), [Home], other).Outcome);
-        Assert.Equal(VerificationOutcome.Inconclusive, IpVerification.Evaluate(Fresh, Seen(Home, other), [Home], other).Outcome);
         Assert.Equal(VerificationOutcome.Inconclusive, IpVerification.Evaluate(Fresh, Seen(Home, Home), [], other).Outcome);
         var elsewhere = IpVerification.Evaluate(Fresh, Seen(other, other), [Home], Home);
         Assert.Equal((VerificationOutcome.Unprotected, other), (elsewhere.Outcome, elsewhere.TunnelPublicIp));

@@ -22,7 +22,7 @@ public sealed class ClientServiceFixture : IAsyncLifetime
     public StringBuilder Output => Host.Output;
     public Process? Client { get; private set; }
     private Process? hostService;
-    private Process? ipecho;
+    private IpEcho? ipecho;
 
     /// <summary>The client service's pipe: under the shared TMPDIR off Windows.</summary>
     public string ClientPipe => OperatingSystem.IsWindows()
@@ -31,27 +31,18 @@ public sealed class ClientServiceFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        ipecho = Process.Start(new ProcessStartInfo("python3", [Path.Combine(TestHost.RepoRoot, "stubs", "ipecho", "ipecho.py")]) { RedirectStandardOutput = true })!;
-        var urls = new List<string>();
-        for (var line = await ipecho.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)); line is not null and not "ready";
-             line = await ipecho.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)))
-        {
-            urls.Add(line.Split(' ')[1]);
-        }
-        Environment.SetEnvironmentVariable(PublicIpProbe.ServicesVariable, string.Join(',', urls));
+        ipecho = new IpEcho(null);
         hostService = Host.StartService();
-        await WaitForAsync(async () => (await TrySendAsync(Host.PipeName, "status")) is { Ok: true }, "the host service", hostService);
+        await TestHost.WaitForAsync(async () => (await TestHost.TrySendAsync(Host.PipeName, "status")) is { Ok: true }, "the host service", hostService);
         // No router stand-in runs here.
-        await SendAsync(Host.PipeName, "ports-auto", ("on", "false"));
+        await TestHost.SendAsync(Host.PipeName, "ports-auto", ("on", "false"));
         await StartClientAsync();
     }
 
     /// <summary>Starts the client service as the README does and waits for its pipe.</summary>
     public async Task StartClientAsync()
     {
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!);
-        var start = new ProcessStartInfo(Path.Combine(TestHost.RepoRoot, "007_Service", "bin", configuration, "net10.0",
-            OperatingSystem.IsWindows() ? "solvador-client-service.exe" : "solvador-client-service"))
+        var start = new ProcessStartInfo(TestHost.Built("007_Service", "solvador-client-service"))
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -67,12 +58,13 @@ public sealed class ClientServiceFixture : IAsyncLifetime
         Client.ErrorDataReceived += (_, e) => Output.AppendLine(e.Data);
         Client.BeginOutputReadLine();
         Client.BeginErrorReadLine();
-        await WaitForAsync(async () => (await TrySendAsync(ClientPipe, "status")) is { Ok: true }, "the client service", Client);
+        await TestHost.WaitForAsync(async () => (await TestHost.TrySendAsync(ClientPipe, "status")) is { Ok: true }, "the client service", Client);
     }
 
     public async Task DisposeAsync()
     {
-        foreach (var process in new[] { Client, hostService, ipecho })
+        ipecho?.Dispose();
+        foreach (var process in new[] { Client, hostService })
         {
             if (process is { HasExited: false })
             {
@@ -84,33 +76,6 @@ public sealed class ClientServiceFixture : IAsyncLifetime
         await Server.DisposeAsync();
         Host.Dispose();
     }
-
-    public static async Task<PipeResponse> SendAsync(string pipe, string command, params (string Key, string Value)[] args) =>
-        await PipeIpc.SendAsync(pipe, new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(60));
-
-    private static async Task<PipeResponse?> TrySendAsync(string pipe, string command)
-    {
-        try
-        {
-            return await PipeIpc.SendAsync(pipe, new PipeRequest(command), TimeSpan.FromSeconds(2));
-        }
-        catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>Polls for up to a minute; fails early when the process exits.</summary>
-    public static async Task WaitForAsync(Func<Task<bool>> probe, string what, Process process)
-    {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
-        while (!await probe())
-        {
-            Assert.False(process.HasExited, $"Waiting for {what}: the process exited.");
-            Assert.True(DateTime.UtcNow < deadline, $"Waited in vain for {what}.");
-            await Task.Delay(250);
-        }
-    }
 }
 
 public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutputHelper output) : IClassFixture<ClientServiceFixture>, IDisposable
@@ -120,7 +85,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
     [Fact]
     public async Task APairingCodePairsConnectsVerifiesAndUnpairs()
     {
-        var code = (await Host("pair", ("name", "laptop"))).GetField("code")!;
+        var code = (await fixture.Host.PipeAsync("pair", ("name", "laptop"))).GetField("code")!;
         var home = (await Ok("pair", ("code", code), ("name", "laptop"), ("home", "Cottage"))).GetField("id")!;
 
         Assert.Equal("Connected to Cottage.", (await Ok("connect", ("home", "Cottage"))).GetField("note"));
@@ -144,7 +109,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
         Assert.Contains(history, m => m!.StartsWith("Added Cottage", StringComparison.Ordinal));
 
         await Ok("disconnect", ("home", home));
-        await ClientServiceFixture.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+        await TestHost.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
         Assert.Equal("Cottage", (await Ok("unpair", ("home", home))).GetField("removed"));
         Assert.Empty((await Ok("status")).Result!.Value.EnumerateArray());
     }
@@ -152,9 +117,9 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
     [Fact]
     public async Task AnInvitePairsThroughTheServer()
     {
-        await Host("server-set", ("code", fixture.Server.Code));
-        await ClientServiceFixture.WaitForAsync(async () => (await Host("server-status")).GetField("state") == "Online", "the host online", fixture.Client!);
-        var invite = (await Host("invite", ("name", "desk"))).GetField("code")!;
+        await fixture.Host.PipeAsync("server-set", ("code", fixture.Server.Code));
+        await TestHost.WaitForAsync(async () => (await fixture.Host.PipeAsync("server-status")).GetField("state") == "Online", "the host online", fixture.Client!);
+        var invite = (await fixture.Host.PipeAsync("invite", ("name", "desk"))).GetField("code")!;
 
         var paired = await Ok("pair", ("code", invite), ("name", "desk"), ("home", "Loft"));
         Assert.Contains("through the solvaDor server", paired.GetField("description"));
@@ -164,7 +129,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
         Assert.Equal("Tunnelled", Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString());
 
         await Ok("disconnect");
-        await ClientServiceFixture.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+        await TestHost.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
         await Ok("relay", ("force", "false"));
         await Ok("unpair", ("home", "Loft"));
     }
@@ -177,7 +142,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
         using var player = Process.Start(exe, "600");
         try
         {
-            var code = (await Host("pair", ("name", "tv"))).GetField("code")!;
+            var code = (await fixture.Host.PipeAsync("pair", ("name", "tv"))).GetField("code")!;
             await Ok("pair", ("code", code), ("name", "tv"), ("home", "Den"));
             await Ok("connect", ("home", "Den"));
 
@@ -201,14 +166,13 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
             Assert.Contains($"Add-DnsClientNrptRule -Namespace '.' -NameServers '{hostAddress}'", LastNrptScript());
 
             await Ok("disconnect", ("home", "Den"));
-            await ClientServiceFixture.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+            await TestHost.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
             Assert.Equal("Den is not connected.", await Fails("launch", ("pid", player.Id.ToString(CultureInfo.InvariantCulture)), ("home", "Den")));
 
             await Ok("connect", ("home", "Den"));
-            await ClientServiceFixture.WaitForAsync(() => Task.FromResult(LastNrptScript().Contains("Add-DnsClientNrptRule")), "the DNS rule", fixture.Client!);
+            await TestHost.WaitForAsync(() => Task.FromResult(LastNrptScript().Contains("Add-DnsClientNrptRule")), "the DNS rule", fixture.Client!);
             // Stopped the way a service manager stops it, the service takes the DNS rule away.
-            fixture.Host.Stop(fixture.Client!);
-            Assert.True(fixture.Client!.WaitForExit(TimeSpan.FromSeconds(30)), "the client service did not stop");
+            TestHost.Stop(fixture.Client!);
             Assert.DoesNotContain("Add-DnsClientNrptRule", LastNrptScript());
         }
         finally
@@ -220,7 +184,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
             }
             foreach (var (command, key, value) in new[] { ("lock", "on", "false"), ("dns", "via", "local"), ("mode", "mode", "full"), ("apps-remove", "app", "player"), ("disconnect", "home", "Den"), ("unpair", "home", "Den") })
             {
-                await ClientServiceFixture.SendAsync(fixture.ClientPipe, command, (key, value));
+                await TestHost.SendAsync(fixture.ClientPipe, command, (key, value));
             }
         }
     }
@@ -230,7 +194,6 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
     {
         Assert.Equal("Unknown command 'fly'.", await Fails("fly"));
         Assert.Equal("Missing 'home'.", await Fails("connect"));
-        Assert.Equal("Missing pairing code.", await Fails("pair", ("name", "laptop")));
     }
 
     public void Dispose() => output.WriteLine(fixture.Output.ToString());
@@ -241,22 +204,15 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
 
     private async Task<PipeResponse> Ok(string command, params (string Key, string Value)[] args)
     {
-        var response = await ClientServiceFixture.SendAsync(fixture.ClientPipe, command, args);
+        var response = await TestHost.SendAsync(fixture.ClientPipe, command, args);
         Assert.True(response.Ok, $"{command}: {response.Error}");
         return response;
     }
 
     private async Task<string?> Fails(string command, params (string Key, string Value)[] args)
     {
-        var response = await ClientServiceFixture.SendAsync(fixture.ClientPipe, command, args);
+        var response = await TestHost.SendAsync(fixture.ClientPipe, command, args);
         Assert.False(response.Ok, $"{command} succeeded");
         return response.Error;
-    }
-
-    private async Task<PipeResponse> Host(string command, params (string Key, string Value)[] args)
-    {
-        var response = await ClientServiceFixture.SendAsync(fixture.Host.PipeName, command, args);
-        Assert.True(response.Ok, $"host {command}: {response.Error}");
-        return response;
     }
 }

@@ -29,16 +29,7 @@ internal sealed class AgentBed : IDisposable
     public ConnectAgent Agent { get; }
     public List<string> Log { get; } = [];
 
-    public Task OnlineAsync() => Until(() => Agent.Status.State == ConnectState.Online);
-
-    public static async Task Until(Func<bool> condition, int seconds = 10)
-    {
-        for (var waited = 0; !condition(); waited += 50)
-        {
-            Assert.True(waited < seconds * 1000, "Timed out waiting.");
-            await Task.Delay(50);
-        }
-    }
+    public Task OnlineAsync() => TestHost.WaitForAsync(() => Task.FromResult(Agent.Status.State == ConnectState.Online), "the agent online");
 
     public void Dispose()
     {
@@ -79,7 +70,7 @@ public sealed class ConnectAgentTests : IAsyncLifetime
     {
         using var bed = new AgentBed(new ServerCode("127.0.0.1", server.Port, new string('A', 64)).Encode());
 
-        await AgentBed.Until(() => bed.Agent.Status.LastError is not null);
+        await TestHost.WaitForAsync(() => Task.FromResult(bed.Agent.Status.LastError is not null));
         await Task.Delay(500);
 
         Assert.Equal(ConnectState.Connecting, bed.Agent.Status.State);
@@ -91,7 +82,7 @@ public sealed class ConnectAgentTests : IAsyncLifetime
     public async Task Pipe_commands_set_report_and_clear_the_server()
     {
         using var bed = new AgentBed(null);
-        await AgentBed.Until(() => bed.Agent.Status.State == ConnectState.Off);
+        await TestHost.WaitForAsync(() => Task.FromResult(bed.Agent.Status.State == ConnectState.Off));
 
         Assert.Null(ConnectPipeCommands.TryHandle(new PipeRequest("status"), bed.Agent, bed.Settings));
         Assert.Throws<ArgumentException>(() => ConnectPipeCommands.TryHandle(
@@ -103,7 +94,7 @@ public sealed class ConnectAgentTests : IAsyncLifetime
         Assert.Equal(("Online", server.Code), (status.GetField("state"), status.GetField("code")));
 
         ConnectPipeCommands.TryHandle(new PipeRequest("server-clear"), bed.Agent, bed.Settings);
-        await AgentBed.Until(() => bed.Agent.Status.State == ConnectState.Off);
+        await TestHost.WaitForAsync(() => Task.FromResult(bed.Agent.Status.State == ConnectState.Off));
         Assert.Null(ConnectPipeCommands.TryHandle(new PipeRequest("server-status"), bed.Agent, bed.Settings)!.GetField("code"));
     }
 
@@ -134,7 +125,7 @@ public sealed class ConnectAgentTests : IAsyncLifetime
         var started = (PunchStartedMessage)await client.Agent.ExchangeAsync(
             new PunchStartMessage("p1", home.Agent.Status.DeviceId!, clientKey), "p1", CancellationToken.None);
 
-        await AgentBed.Until(() => { lock (endpoints) return endpoints.Count == 2; });
+        await TestHost.WaitForAsync(() => { lock (endpoints) return Task.FromResult(endpoints.Count == 2); });
         Assert.Equal(client.Agent.Status.ObservedAddress, started.ClientEndpoint);
         Assert.Contains($"127.0.0.1:{server.Port}", endpoints.Select(e => e.Endpoint));
         Assert.Contains((clientKey, started.ClientEndpoint), endpoints);

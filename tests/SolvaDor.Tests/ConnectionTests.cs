@@ -31,7 +31,7 @@ internal sealed class ClientTestHome : IAsyncDisposable
         StubEnvironment.Use();
         tunnel = new(new ProcessRunner(), WireGuardInstallation.Locate());
         var store = new HostStateStore(Directory.CreateTempSubdirectory("solvador-home-").FullName, secureDirectory: false);
-        state = HostSetup.Init(store, new HostInitOptions("127.0.0.1", ControlPort: HostTestBed.FreePort(), ClientDns: ["127.0.0.1"]), force: false);
+        state = HostSetup.Init(store, new HostInitOptions("127.0.0.1", ControlPort: TestHost.FreePort(), ClientDns: ["127.0.0.1"]), force: false);
         Services = new HostServices(store, new WireGuardPeerGate(tunnel, state.TunnelName), new HostEventLog(store.EventLogPath), TimeProvider.System, options);
         ConfigPath = store.ConfigPath(state);
     }
@@ -109,14 +109,8 @@ internal sealed class IpEcho : IDisposable
 
     public IpEcho(string? address)
     {
-        var script = "ipecho.py";
-        for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
-        {
-            script = Path.Combine(directory.FullName, "stubs", "ipecho", "ipecho.py");
-            if (File.Exists(script)) break;
-        }
         var start = new ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.ArgumentList.Add(script);
+        start.ArgumentList.Add(Path.Combine(TestHost.RepoRoot, "stubs", "ipecho", "ipecho.py"));
         if (address is not null) { start.ArgumentList.Add("--address"); start.ArgumentList.Add(address); }
         process = Process.Start(start)!;
         var urls = new List<string>();
@@ -147,12 +141,6 @@ public class ConnectionTests
     /// <summary>This PC's "normal" internet address in these tests: loopback, but not the home's 127.0.0.1.</summary>
     const string Elsewhere = "127.0.0.2";
 
-    static async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 100 && !await condition(); i++) await Task.Delay(200);
-        Assert.True(await condition());
-    }
-
     [Fact]
     public async Task Connect_TunnelsAndHeartbeats_ASecondPcQueues_DisconnectHandsTheSeatOver()
     {
@@ -182,7 +170,7 @@ public class ConnectionTests
         // A rename just before the disconnect is kept.
         first.Pairing.Rename("Home", "Flat");
         first.Supervisor.Disconnect("Flat");
-        await Until(async () => (await second.StatusAsync()).Phase == ConnectionPhase.Tunnelled);
+        await TestHost.WaitForAsync(async () => (await second.StatusAsync()).Phase == ConnectionPhase.Tunnelled, "the seat handed over");
         Assert.Equal((ConnectionPhase.Off, "Flat", "Flat"), ((await first.StatusAsync()).Phase, (await first.StatusAsync()).HomeName, first.Store.Load().Homes[0].Name));
         Assert.Equal(TunnelServiceState.NotInstalled, await first.WireGuard.GetStateAsync(paired.TunnelName));
         Assert.Equal("Desktop", home.Services.Sessions.Current?.DeviceName);
@@ -207,7 +195,7 @@ public class ConnectionTests
         Assert.Equal(VerificationOutcome.Unprotected, (await manager.VerifyAsync()).Outcome);
 
         pc.Supervisor.DisconnectAll();
-        await Until(async () => (await pc.StatusAsync()).Phase == ConnectionPhase.Off);
+        await TestHost.WaitForAsync(async () => (await pc.StatusAsync()).Phase == ConnectionPhase.Off, "the disconnect");
         await Assert.ThrowsAsync<InvalidOperationException>(() => manager.VerifyAsync());
     }
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using SolvaDor.Stubs.ConnectServer;
@@ -18,7 +17,7 @@ public sealed class HostCliTests : IDisposable
     [Fact]
     public async Task TheHostIsInitialisedRunAsAServiceAndConnectedToItsServer()
     {
-        var (exit, init, _) = Run("init", "--endpoint", "127.0.0.1", "--listen-port", FreePort(SocketType.Dgram), "--control-port", FreePort(SocketType.Stream));
+        var (exit, init, _) = Run("init", "--endpoint", "127.0.0.1", "--listen-port", TestHost.FreePort(SocketType.Dgram).ToString(), "--control-port", TestHost.FreePort().ToString());
         Assert.Equal(0, exit);
         Assert.Equal(64, Json(init).GetProperty("pinSha256").GetString()!.Length);
         var again = Run("init", "--endpoint", "127.0.0.1");
@@ -30,14 +29,14 @@ public sealed class HostCliTests : IDisposable
         try
         {
             service = StartService();
-            await WaitForAsync(() => Run("status") is (0, var status, _) && Json(status).GetProperty("result").GetProperty("tunnel").GetString() == "Running");
+            await TestHost.WaitForAsync(() => Task.FromResult(Run("status") is (0, var status, _) && Json(status).GetProperty("result").GetProperty("tunnel").GetString() == "Running"), "the tunnel running", service);
             var pair = Json(Run("pair", "laptop").Output);
             Assert.StartsWith("pvpn1:", pair.GetProperty("code").GetString());
             Assert.True(pair.TryGetProperty("expiresUtc", out _));
             Assert.True(Json(Run("disconnect").Output).GetProperty("disconnected").GetBoolean());
 
             Assert.Equal(0, Run("server", "set", server.Code).Exit);
-            await WaitForAsync(() => ServerState() == "Online");
+            await TestHost.WaitForAsync(() => Task.FromResult(ServerState() == "Online"), "the server online", service);
             Assert.Equal(0, Run("startup", "--action", "disable").Exit);
             var startup = Json(Run("startup", "--action", "status").Output);
             Assert.False(startup.GetProperty("enabled").GetBoolean());
@@ -53,13 +52,13 @@ public sealed class HostCliTests : IDisposable
             Assert.Contains("Host service", check.Output);
 
             // Started again with autoconnect off, the host stays off its server until connect.
-            Stop(service);
+            TestHost.Stop(service);
             Assert.Contains("solvaDor host stopped", File.ReadAllText(Path.Combine(dataDir, "service.log")));
             service = StartService();
-            await WaitForAsync(() => Run("status").Exit == 0);
+            await TestHost.WaitForAsync(() => Task.FromResult(Run("status").Exit == 0), "the host service", service);
             Assert.Equal("Off", ServerState());
             Assert.Equal(0, Run("connect", "--server-ip", "127.0.0.1", "--server-port", server.Port.ToString(), "--pin", server.Pin).Exit);
-            await WaitForAsync(() => ServerState() == "Online");
+            await TestHost.WaitForAsync(() => Task.FromResult(ServerState() == "Online"), "the server online", service);
         }
         finally
         {
@@ -97,9 +96,7 @@ public sealed class HostCliTests : IDisposable
 
     private ProcessStartInfo StartInfo(params string[] args)
     {
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!);
-        var start = new ProcessStartInfo(Path.Combine(TestHost.RepoRoot, "008_part", "bin", configuration, "net10.0",
-            OperatingSystem.IsWindows() ? "solvador-host.exe" : "solvador-host"), args)
+        var start = new ProcessStartInfo(TestHost.Built("008_part", "solvador-host"), args)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -109,7 +106,7 @@ public sealed class HostCliTests : IDisposable
         start.Environment["TMPDIR"] = dataDir;
         start.Environment["PATH"] = TestHost.StubsWindows + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         start.Environment["SOLVADOR_ROUTER_ADDRESS"] = "127.0.0.1";
-        start.Environment["SOLVADOR_PUBLIC_IP_URLS"] = $"http://127.0.0.1:{FreePort(SocketType.Stream)}/,http://127.0.0.1:{FreePort(SocketType.Stream)}/";
+        start.Environment["SOLVADOR_PUBLIC_IP_URLS"] = $"http://127.0.0.1:{TestHost.FreePort()}/,http://127.0.0.1:{TestHost.FreePort()}/";
         return start;
     }
 
@@ -133,32 +130,5 @@ public sealed class HostCliTests : IDisposable
         return Process.Start(start)!;
     }
 
-    /// <summary>SIGTERM, what a service manager sends; the host service then stops and so does this.</summary>
-    private static void Stop(Process service)
-    {
-        using (var kill = Process.Start("kill", ["-TERM", service.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)]))
-        {
-            kill.WaitForExit();
-        }
-        Assert.True(service.WaitForExit(TimeSpan.FromSeconds(30)), "the host service did not stop");
-    }
-
-    private static async Task WaitForAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "waited in vain");
-            await Task.Delay(500);
-        }
-    }
-
     private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
-
-    private static string FreePort(SocketType type)
-    {
-        using var socket = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp);
-        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)socket.LocalEndPoint!).Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
-    }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
@@ -46,7 +45,7 @@ internal sealed class HostTestBed : IDisposable
     {
         // The secrets in the state are sealed with keys under the data root.
         StubEnvironment.Use();
-        ControlPort = FreePort();
+        ControlPort = TestHost.FreePort();
         Store = new HostStateStore(Directory, secureDirectory: false);
         HostSetup.Init(Store, new HostInitOptions("127.0.0.1", ControlPort: ControlPort, ClientDns: ["127.0.0.1"]), force: false);
         (Services, Admin) = Open();
@@ -78,13 +77,6 @@ internal sealed class HostTestBed : IDisposable
 
     public static PairRequest NewDevice(string secret, string name, DeviceSigningKey key) =>
         new(secret, name, WireGuardKeyPair.Generate().PublicKey, key.PublicKey);
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     public void Dispose()
     {

@@ -9,7 +9,7 @@ namespace SolvaDor.Tests;
 public sealed class HostDoctorTests
 {
     [Fact]
-    public async Task AHostWithWireGuardPassesTheWireGuardAndNatChecks()
+    public async Task TheDoctorChecksAHostWithAndWithoutWireGuard()
     {
         using var host = new TestHost();
 
@@ -24,17 +24,9 @@ public sealed class HostDoctorTests
         // No public-IP service answers on loopback, so the address stays unconfirmed.
         Assert.Equal(CheckStatus.Warn, results[3].Status);
         Assert.Equal(CheckStatus.Info, results[5].Status);
-    }
 
-    [Fact]
-    public async Task AHostWithoutWireGuardFailsTheWireGuardCheck()
-    {
-        using var host = new TestHost();
-
-        var results = await Doctor(new WireGuardInstallation(null, null), host).RunAsync();
-
-        var wireGuard = Assert.Single(results, r => r.Name == "WireGuard");
-        Assert.Equal(CheckStatus.Fail, wireGuard.Status);
+        var without = await Doctor(new WireGuardInstallation(null, null), host).RunAsync();
+        Assert.Equal(CheckStatus.Fail, Assert.Single(without, r => r.Name == "WireGuard").Status);
     }
 
     private static HostDoctor Doctor(WireGuardInstallation installation, TestHost host) =>

@@ -27,26 +27,23 @@ public sealed class HostServiceTests(ITestOutputHelper output)
         Process? service = null;
         try
         {
-            router = TestHost.StartRouter();
+            router = TestHost.StartRouter().Process;
             service = host.StartService();
-            var status = await WaitForAsync(async () =>
-            {
-                var reply = await TryPipeAsync(host, "status");
-                return reply?.Result?.GetProperty("tunnel").ToString() == "Running" ? reply.Result : null;
-            }, "the tunnel running", service);
-            Assert.Equal(host.State.Subnet, status.Value.GetProperty("subnet").GetString());
+            await TestHost.WaitForAsync(async () => (await TestHost.TrySendAsync(host.PipeName, "status"))?.GetField("tunnel") == "Running", "the tunnel running", service);
+            var status = (await host.PipeAsync("status")).Result!.Value;
+            Assert.Equal(host.State.Subnet, status.GetProperty("subnet").GetString());
             // The powershell stand-in answers like a PC with WinNAT, so Auto picks it.
-            Assert.Equal("WinNat", status.Value.GetProperty("dataPlane").GetString());
+            Assert.Equal("WinNat", status.GetProperty("dataPlane").GetString());
 
             // The pipe answers before the control API listens.
-            await WaitForAsync(async () =>
+            await TestHost.WaitForAsync(async () =>
             {
                 using var probe = new System.Net.Sockets.TcpClient();
-                try { await probe.ConnectAsync("127.0.0.1", host.State.ControlPort); return status; }
-                catch (System.Net.Sockets.SocketException) { return null; }
+                try { await probe.ConnectAsync("127.0.0.1", host.State.ControlPort); return true; }
+                catch (System.Net.Sockets.SocketException) { return false; }
             }, "the control port", service);
             // A device pairs with a code from the admin pipe, then acquires over the control port.
-            Assert.True(PairingCode.TryParse((await PipeAsync(host, "pair", ("name", "laptop"))).GetField("code"), out var code));
+            Assert.True(PairingCode.TryParse((await host.PipeAsync("pair", ("name", "laptop"))).GetField("code"), out var code));
             using var signing = DeviceSigningKey.Generate();
             var control = new ControlClient(TimeProvider.System);
             var paired = await control.PairAsync("127.0.0.1", code.Port, code.CertificatePin,
@@ -55,30 +52,25 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             var grant = await control.AcquireAsync(target);
             await control.HeartbeatAsync(target, grant.SessionId);
 
-            var session = (await PipeAsync(host, "status")).Result!.Value.GetProperty("session");
+            var session = (await host.PipeAsync("status")).Result!.Value.GetProperty("session");
             Assert.Equal(paired.DeviceId, session.GetProperty("deviceId").GetString());
 
             // Released by the device, the seat is free; taken again, the administrator's disconnect
             // ends it and the device's next heartbeat is refused.
             await control.ReleaseAsync(target, grant.SessionId);
-            Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
+            Assert.Equal(JsonValueKind.Null, (await host.PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
             grant = await control.AcquireAsync(target);
-            Assert.True((await PipeAsync(host, "disconnect")).Result!.Value.GetProperty("disconnected").GetBoolean());
-            Assert.Equal(JsonValueKind.Null, (await PipeAsync(host, "status")).Result!.Value.GetProperty("session").ValueKind);
+            Assert.True((await host.PipeAsync("disconnect")).Result!.Value.GetProperty("disconnected").GetBoolean());
+            Assert.Equal(JsonValueKind.Null, (await host.PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
             var lost = await Assert.ThrowsAsync<ControlException>(() => control.HeartbeatAsync(target, grant.SessionId));
             Assert.Equal(HttpStatusCode.Gone, lost.Status);
 
             // The port-forwarding loop opened both ports on the router stand-in.
-            var ports = await WaitForAsync(async () =>
-            {
-                var reply = await PipeAsync(host, "ports");
-                return reply.Result!.Value.GetProperty("state").ToString() == "Open" ? reply.Result : null;
-            }, "the ports open", service);
-            Assert.Equal(2, ports.Value.GetProperty("opened").GetArrayLength());
+            await TestHost.WaitForAsync(async () => (await host.PipeAsync("ports")).GetField("state") == "Open", "the ports open", service);
+            Assert.Equal(2, (await host.PipeAsync("ports")).Result!.Value.GetProperty("opened").GetArrayLength());
 
             // Stopped the way a service manager or Ctrl+C stops it, the service takes the tunnel down.
-            host.Stop(service);
-            Assert.True(service.WaitForExit(TimeSpan.FromSeconds(30)), "the service did not stop");
+            TestHost.Stop(service);
             var tunnel = new WireGuardTunnelService(new ProcessRunner(), WireGuardInstallation.Locate());
             Assert.Equal(TunnelServiceState.NotInstalled, await tunnel.GetStateAsync(host.State.TunnelName));
         }
@@ -95,43 +87,6 @@ public sealed class HostServiceTests(ITestOutputHelper output)
             }
             output.WriteLine(host.Output.ToString());
         }
-    }
-
-    private static async Task<PipeResponse> PipeAsync(TestHost host, string command, params (string Key, string Value)[] args)
-    {
-        var response = await PipeIpc.SendAsync(host.PipeName,
-            new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(10));
-        Assert.True(response.Ok, response.Error);
-        return response;
-    }
-
-    /// <summary>Null while the service's pipe is not there yet.</summary>
-    private static async Task<PipeResponse?> TryPipeAsync(TestHost host, string command)
-    {
-        try
-        {
-            return await PipeIpc.SendAsync(host.PipeName, new PipeRequest(command), TimeSpan.FromSeconds(2));
-        }
-        catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>Polls for up to a minute; fails early when the service exits.</summary>
-    private static async Task<JsonElement?> WaitForAsync(Func<Task<JsonElement?>> probe, string what, Process service)
-    {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
-        while (DateTime.UtcNow < deadline && !service.HasExited)
-        {
-            if (await probe() is { } found)
-            {
-                return found;
-            }
-            await Task.Delay(250);
-        }
-        Assert.Fail($"Waited in vain for {what}; the service {(service.HasExited ? $"exited with {service.ExitCode}" : "still runs")}.");
-        return null;
     }
 }
 
@@ -179,10 +134,7 @@ internal sealed class TestHost : IDisposable
     /// </summary>
     public Process StartService()
     {
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!);
-        var exe = Path.Combine(RepoRoot, "005_Service", "bin", configuration, "net10.0",
-            OperatingSystem.IsWindows() ? "solvador-host-service.exe" : "solvador-host-service");
-        var start = new ProcessStartInfo(exe)
+        var start = new ProcessStartInfo(Built("005_Service", "solvador-host-service"))
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -206,24 +158,73 @@ internal sealed class TestHost : IDisposable
 
     public StringBuilder Output { get; } = new();
 
-    /// <summary>SIGTERM, what a service manager sends; the host then runs its stop.</summary>
-    public void Stop(Process service)
+    /// <summary>SIGTERM, what a service manager sends; the service then runs its stop and exits.</summary>
+    internal static void Stop(Process service)
     {
-        using var kill = Process.Start("kill", ["-TERM", service.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
-        kill.WaitForExit();
+        using (var kill = Process.Start("kill", ["-TERM", service.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)]))
+        {
+            kill.WaitForExit();
+        }
+        Assert.True(service.WaitForExit(TimeSpan.FromSeconds(30)), "the service did not stop");
     }
 
-    /// <summary>The NAT-PMP router stand-in on 127.0.0.1:5351, where the port forwarder looks for it.</summary>
-    public static Process StartRouter()
+    /// <summary>
+    /// The NAT-PMP router stand-in, by default on 127.0.0.1:5351 where the port forwarder looks for
+    /// it; Port is where it answers.
+    /// </summary>
+    internal static (Process Process, int Port) StartRouter(params string[] options)
     {
-        var start = new ProcessStartInfo("python3", [Path.Combine(RepoRoot, "stubs", "router", "natpmp.py")])
+        var router = Process.Start(new ProcessStartInfo("python3", [Path.Combine(RepoRoot, "stubs", "router", "natpmp.py"), .. options])
         {
             RedirectStandardOutput = true,
-        };
-        var router = Process.Start(start)!;
+        })!;
         // It prints one line once it answers; a router that never does is not waited for long.
-        router.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromSeconds(10));
-        return router;
+        var ready = router.StandardOutput.ReadLineAsync();
+        return (router, ready.Wait(TimeSpan.FromSeconds(10)) && ready.Result is { } line ? int.Parse(line.Split(':')[^1]) : 0);
+    }
+
+    /// <summary>A program of a project's build output, in this test run's configuration.</summary>
+    internal static string Built(string folder, string exe) => Path.Combine(RepoRoot, folder, "bin",
+        Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!), "net10.0",
+        OperatingSystem.IsWindows() ? exe + ".exe" : exe);
+
+    /// <summary>A command to this host's admin pipe that must succeed.</summary>
+    public async Task<PipeResponse> PipeAsync(string command, params (string Key, string Value)[] args)
+    {
+        var response = await SendAsync(PipeName, command, args);
+        Assert.True(response.Ok, $"host {command}: {response.Error}");
+        return response;
+    }
+
+    internal static async Task<PipeResponse> SendAsync(string pipe, string command, params (string Key, string Value)[] args) =>
+        await PipeIpc.SendAsync(pipe, new PipeRequest(command, args.ToDictionary(a => a.Key, a => a.Value)), TimeSpan.FromSeconds(60));
+
+    /// <summary>Null while the service's pipe is not there yet.</summary>
+    internal static async Task<PipeResponse?> TrySendAsync(string pipe, string command)
+    {
+        try
+        {
+            return await PipeIpc.SendAsync(pipe, new PipeRequest(command), TimeSpan.FromSeconds(5));
+        }
+        catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Polls for up to a minute; fails early when <paramref name="process"/> exits.</summary>
+    internal static async Task WaitForAsync(Func<Task<bool>> condition, string what = "the condition", Process? process = null)
+    {
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+        while (!await condition())
+        {
+            if (process is { HasExited: true })
+            {
+                Assert.Fail($"Waiting for {what}: the process exited with {process.ExitCode}.");
+            }
+            Assert.True(DateTime.UtcNow < deadline, $"Waited in vain for {what}.");
+            await Task.Delay(100);
+        }
     }
 
     public void Dispose()
@@ -241,7 +242,7 @@ internal sealed class TestHost : IDisposable
         }
     }
 
-    private static int FreePort(SocketType type)
+    internal static int FreePort(SocketType type = SocketType.Stream)
     {
         using var socket = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp);
         socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));

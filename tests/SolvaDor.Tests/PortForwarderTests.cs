@@ -13,17 +13,7 @@ public sealed class PortForwarderTests
     {
         private readonly Process process;
 
-        public Router(params string[] options)
-        {
-            var directory = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "stubs", "router", "natpmp.py")))
-                directory = directory.Parent ?? throw new FileNotFoundException("stubs/router/natpmp.py");
-            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-            foreach (var argument in new[] { Path.Combine(directory.FullName, "stubs", "router", "natpmp.py"), "--port", "0" }.Concat(options))
-                start.ArgumentList.Add(argument);
-            process = Process.Start(start)!;
-            Port = int.Parse(process.StandardOutput.ReadLine()!.Split(':')[^1]);
-        }
+        public Router(params string[] options) => (process, Port) = TestHost.StartRouter(["--port", "0", .. options]);
 
         public int Port { get; }
 

@@ -92,7 +92,7 @@ public sealed class RelayTests : IAsyncLifetime
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             device.Agent.RequestAsync(home.Agent.Status.DeviceId!, Convert.ToBase64String(envelope), patience.Token));
 
-        await AgentBed.Until(() => { lock (home.Log) return home.Log.Any(m => m.Contains("not sealed for this home")); });
+        await TestHost.WaitForAsync(() => { lock (home.Log) return Task.FromResult(home.Log.Any(m => m.Contains("not sealed for this home"))); });
     }
 
     [Fact]

@@ -14,15 +14,13 @@ internal static class StubEnvironment
 {
     private static readonly string DataRoot = Directory.CreateTempSubdirectory("solvador-tests-").FullName;
 
-    private static readonly string StubDirectory = FindStubs();
-
     /// <summary>Sets both variables (again, should a test have changed them) and returns the data root.</summary>
     public static string Use()
     {
         var path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-        if (!path.StartsWith(StubDirectory + Path.PathSeparator, StringComparison.Ordinal))
+        if (!path.StartsWith(TestHost.StubsWindows + Path.PathSeparator, StringComparison.Ordinal))
         {
-            Environment.SetEnvironmentVariable("PATH", StubDirectory + Path.PathSeparator + path);
+            Environment.SetEnvironmentVariable("PATH", TestHost.StubsWindows + Path.PathSeparator + path);
         }
         Environment.SetEnvironmentVariable("SOLVADOR_DATA_DIR", DataRoot);
         return DataRoot;
@@ -30,17 +28,4 @@ internal static class StubEnvironment
 
     /// <summary>A name no other test uses, short enough for a tunnel name.</summary>
     public static string UniqueName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-
-    private static string FindStubs()
-    {
-        for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
-        {
-            var stubs = Path.Combine(directory.FullName, "stubs", "windows");
-            if (Directory.Exists(stubs))
-            {
-                return stubs;
-            }
-        }
-        throw new DirectoryNotFoundException("stubs/windows was not found above " + AppContext.BaseDirectory);
-    }
 }
