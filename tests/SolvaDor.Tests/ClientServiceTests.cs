@@ -128,6 +128,10 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
         Assert.Contains("through the solvaDor server", (await Ok("connect", ("home", "Loft"), ("wait", "true"))).GetField("note"));
         Assert.Equal("Tunnelled", Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString());
 
+        // Stopped the way a service manager stops it, the service releases the seat through the relay.
+        TestHost.Stop(fixture.Client!);
+        Assert.Equal(JsonValueKind.Null, (await fixture.Host.PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
+        await fixture.StartClientAsync();
         await Ok("disconnect");
         await TestHost.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
         await Ok("relay", ("force", "false"));

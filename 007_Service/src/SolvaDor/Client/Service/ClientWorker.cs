@@ -75,9 +75,11 @@ internal sealed partial class ClientWorker(ILogger<ClientWorker> logger) : Backg
             return connectResponse ?? await HandleAsync(supervisor, apps, coordinator, pairing, history, store, request, ct).ConfigureAwait(false);
         }
 
-        // These three tasks share stoppingToken and end on their own when the host stops; they are
+        // The pipe and the coordinator end on their own when the host stops; the server connection
+        // ends after the supervisor, whose last releases may go through the relay. All three are
         // only awaited after the supervisor returns.
-        Task run = Task.Run(() => connect.RunAsync(stoppingToken));
+        using CancellationTokenSource agentStopping = new();
+        Task run = Task.Run(() => connect.RunAsync(agentStopping.Token));
         Task pipe = Task.Run(() => PipeIpc.ServeAsync("solvaDor.client.v1", security, HandleIpc, stoppingToken));
         Task apply = Task.Run(() => coordinator.RunAsync(TimeSpan.FromSeconds(2), stoppingToken));
 
@@ -97,6 +99,7 @@ internal sealed partial class ClientWorker(ILogger<ClientWorker> logger) : Backg
             {
                 LogSuspendFailed(logger, ex);
             }
+            await agentStopping.CancelAsync().ConfigureAwait(false);
             // Cancellation is the expected way these tasks end; any other exception still
             // propagates out of ExecuteAsync.
             foreach (Task task in new[] { pipe, apply, run })
