@@ -786,6 +786,7 @@ internal partial class Program
 			Console.WriteLine($"  Server:     {s.HomeEndpoint}");
 			Console.WriteLine($"  Tunnel IP:  {s.TunnelAddress ?? "-"}");
 			Console.WriteLine($"  Legacy routing: VPN (full tunnel)");
+			Console.WriteLine($"  MTU:        {(s.Mtu is { } m ? m.ToString(CultureInfo.InvariantCulture) : "auto")}");
 			Console.WriteLine($"  Uptime:     {s.UptimeText}");
 			Console.WriteLine($"  Traffic:    ↓ {ConnectionStatus.FormatBytes(s.ReceivedBytes)}  ↑ {ConnectionStatus.FormatBytes(s.SentBytes)}");
 			// The address is printed only when it parses as an IP, and then in normalised form.
@@ -799,9 +800,9 @@ internal partial class Program
 
 		// The status came over the service's pipe, so the service is running.
 		Console.WriteLine($"  Service:    running  (elevation " + (ElevatedCommandClient.IsAvailablePublic() ? "available" : "not available") + ")");
-		if (s.Phase == ConnectionPhase.Problem)
+		if (s.LastError is not null)
 		{
-			Console2.Error(s.Message);
+			Console2.Error(s.LastError);
 		}
 	}
 

@@ -505,7 +505,7 @@ public sealed class ConnectionManager
         status = new ConnectionStatus(phase, message, current.DeviceName, current.Endpoint,
             current.Bundle.ClientAddress.Split('/')[0], activeElsewhere!, connectedSince, lastHeartbeat, null, 0, 0,
             normalIp?.ToString()!, latencyMs, Paired: true, HostTunnelAddress: current.Bundle.HostTunnelAddress,
-            HomeId: current.Id, HomeName: current.Name, Path: viaRelay ? "relay" : "direct");
+            HomeId: current.Id, HomeName: current.Name, Path: viaRelay ? "relay" : "direct") { Mtu = current.Bundle.Mtu };
     }
 
     private void GiveUp()

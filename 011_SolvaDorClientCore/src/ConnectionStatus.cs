@@ -24,6 +24,13 @@ public sealed record ConnectionStatus(
     string HomeName = null,
     string Path = null)
 {
+    /// <summary>The tunnel's MTU from the home's bundle.</summary>
+    public int? Mtu { get; init; }
+
+    /// <summary>What went wrong, while the phase is Problem.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? LastError => Phase == ConnectionPhase.Problem ? Message : null;
+
     /// <summary>How long the tunnel has been up ("1.02:03:04"), or "-" when it is not.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public string UptimeText => ConnectedSinceUtc is { } since
