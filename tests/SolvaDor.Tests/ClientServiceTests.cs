@@ -109,7 +109,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
         Assert.Contains(history, m => m!.StartsWith("Added Cottage", StringComparison.Ordinal));
 
         await Ok("disconnect", ("home", home));
-        await TestHost.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+        Assert.Equal("Off", Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString());
         Assert.Equal("Cottage", (await Ok("unpair", ("home", home))).GetField("removed"));
         Assert.Empty((await Ok("status")).Result!.Value.EnumerateArray());
     }
@@ -133,7 +133,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
         Assert.Equal(JsonValueKind.Null, (await fixture.Host.PipeAsync("status")).Result!.Value.GetProperty("session").ValueKind);
         await fixture.StartClientAsync();
         await Ok("disconnect");
-        await TestHost.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+        Assert.Equal("Off", Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString());
         await Ok("relay", ("force", "false"));
         await Ok("unpair", ("home", "Loft"));
     }
@@ -170,7 +170,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
             Assert.Contains($"Add-DnsClientNrptRule -Namespace '.' -NameServers '{hostAddress}'", LastNrptScript());
 
             await Ok("disconnect", ("home", "Den"));
-            await TestHost.WaitForAsync(async () => Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString() == "Off", "the disconnect", fixture.Client!);
+            Assert.Equal("Off", Single((await Ok("status")).Result!.Value).GetProperty("phase").GetString());
             Assert.Equal("Den is not connected.", await Fails("launch", ("pid", player.Id.ToString(CultureInfo.InvariantCulture)), ("home", "Den")));
 
             await Ok("connect", ("home", "Den"));

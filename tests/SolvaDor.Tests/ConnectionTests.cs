@@ -169,7 +169,7 @@ public class ConnectionTests
 
         // A rename just before the disconnect is kept.
         first.Pairing.Rename("Home", "Flat");
-        first.Supervisor.Disconnect("Flat");
+        await first.Supervisor.DisconnectAsync("Flat");
         await TestHost.WaitForAsync(async () => (await second.StatusAsync()).Phase == ConnectionPhase.Tunnelled, "the seat handed over");
         Assert.Equal((ConnectionPhase.Off, "Flat", "Flat"), ((await first.StatusAsync()).Phase, (await first.StatusAsync()).HomeName, first.Store.Load().Homes[0].Name));
         Assert.Equal(TunnelServiceState.NotInstalled, await first.WireGuard.GetStateAsync(paired.TunnelName));
@@ -194,8 +194,8 @@ public class ConnectionTests
         echo.Answer(Elsewhere);
         Assert.Equal(VerificationOutcome.Unprotected, (await manager.VerifyAsync()).Outcome);
 
-        pc.Supervisor.DisconnectAll();
-        await TestHost.WaitForAsync(async () => (await pc.StatusAsync()).Phase == ConnectionPhase.Off, "the disconnect");
+        await pc.Supervisor.DisconnectAllAsync();
+        Assert.Equal(ConnectionPhase.Off, (await pc.StatusAsync()).Phase);
         await Assert.ThrowsAsync<InvalidOperationException>(() => manager.VerifyAsync());
     }
 }

@@ -114,7 +114,7 @@ partial class ClientWorker
             {
                 string? id = request.Arg("home");
                 // With no 'home' argument every connection is disconnected.
-                if (id is null) supervisor.DisconnectAll(); else supervisor.Disconnect(id);
+                await (id is null ? supervisor.DisconnectAllAsync(cancellationToken) : supervisor.DisconnectAsync(id, cancellationToken)).ConfigureAwait(false);
                 return PipeResponse.Success();
             }
             case "verify":
