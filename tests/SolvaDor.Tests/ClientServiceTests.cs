@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using SolvaDor.Core.Diagnostics;
+using SolvaDor.Client.Core.Routing;
 using SolvaDor.Core.Ipc;
 using SolvaDor.Stubs.ConnectServer;
 using Xunit;
@@ -29,6 +30,9 @@ public sealed class ClientServiceFixture : IAsyncLifetime
         ? PipeIpc.ClientPipeName
         : Path.Combine(Host.DataDir, "CoreFxPipe_" + PipeIpc.ClientPipeName);
 
+    /// <summary>Where the client service looks for the split-tunnel driver's stand-in.</summary>
+    public string SplitDevice => Path.Combine(Host.DataDir, "split.sock");
+
     public async Task InitializeAsync()
     {
         ipecho = new IpEcho(null);
@@ -53,6 +57,7 @@ public sealed class ClientServiceFixture : IAsyncLifetime
         }
         start.Environment["LD_LIBRARY_PATH"] = Path.Combine(TestHost.RepoRoot, "stubs", "wfp");
         start.Environment["TMPDIR"] = Host.DataDir;
+        start.Environment[SplitDriverRoutingEngine.DeviceVariable] = SplitDevice;
         Client = Process.Start(start)!;
         Client.OutputDataReceived += (_, e) => Output.AppendLine(e.Data);
         Client.ErrorDataReceived += (_, e) => Output.AppendLine(e.Data);
@@ -147,7 +152,7 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
         try
         {
             var code = (await fixture.Host.PipeAsync("pair", ("name", "tv"))).GetField("code")!;
-            await Ok("pair", ("code", code), ("name", "tv"), ("home", "Den"));
+            var home = (await Ok("pair", ("code", code), ("name", "tv"), ("home", "Den"))).GetField("id")!;
             await Ok("connect", ("home", "Den"));
 
             var rule = (await Ok("apps-add", ("path", exe))).GetField("id")!;
@@ -160,11 +165,12 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
             var app = Single(view.GetProperty("apps"));
             Assert.Equal(rule, app.GetProperty("id").GetString());
             Assert.Equal(new[] { player.Id }, app.GetProperty("processIds").EnumerateArray().Select(p => p.GetInt32()));
-            // The stand-in tunnel has no interface of the OS, so the lock keeps the app off every
-            // interface but loopback, and no split-tunnel driver routes it.
+            // No split-tunnel driver routes the app here, so the lock lets it out only through the
+            // home's tunnel and loopback.
             Assert.Equal("Blocked", app.GetProperty("route").GetString());
             var filters = File.ReadAllLines(Log("wfp-stub.txt"));
             Assert.Equal(4, filters.Count(f => f.StartsWith($"solvaDor: block {exe} ", StringComparison.Ordinal)));
+            Assert.Equal(4, filters.Count(f => f.StartsWith($"solvaDor: permit {exe} on tunnel ", StringComparison.Ordinal)));
             Assert.Equal(4, filters.Count(f => f.StartsWith("solvaDor: permit loopback ", StringComparison.Ordinal)));
             var hostAddress = Single((await Ok("status")).Result!.Value).GetProperty("hostTunnelAddress").GetString();
             Assert.Contains($"Add-DnsClientNrptRule -Namespace '.' -NameServers '{hostAddress}'", LastNrptScript());
@@ -194,6 +200,50 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
     }
 
     [Fact]
+    public async Task PerAppModeRoutesARunningAppAndALaunchThroughTheDriverUntilFullTunnel()
+    {
+        using var driver = Process.Start(new ProcessStartInfo("python3", [Path.Combine(TestHost.RepoRoot, "stubs", "splitdriver", "splitdriver.py"), fixture.SplitDevice])
+        {
+            RedirectStandardOutput = true,
+        })!;
+        driver.StandardOutput.ReadLine();
+        var exe = Path.Combine(fixture.Host.DataDir, "game.exe");
+        File.Copy("/bin/sleep", exe, overwrite: true);
+        using var game = Process.Start(exe, "600");
+        using var other = Process.Start("sleep", "600");
+        try
+        {
+            var code = (await fixture.Host.PipeAsync("pair", ("name", "pc"))).GetField("code")!;
+            await Ok("pair", ("code", code), ("name", "pc"), ("home", "Attic"));
+            await Ok("connect", ("home", "Attic"));
+            await Ok("apps-add", ("path", exe));
+            var app = Single((await Ok("mode", ("mode", "per-app"))).Result!.Value.GetProperty("apps"));
+            Assert.Equal(("Routed", "Attic"), (app.GetProperty("route").GetString(), app.GetProperty("via").GetString()));
+            await Ok("launch", ("pid", other.Id.ToString(CultureInfo.InvariantCulture)), ("home", "Attic"));
+
+            // The driver stand-in holds the plan: the app by its executable and both processes, each
+            // through the home's tunnel address.
+            var tunnel = Single((await Ok("status")).Result!.Value).GetProperty("tunnelAddress").GetString();
+            var plan = await DriverPlanAsync(p => p.GetProperty("processes").GetArrayLength() == 2);
+            Assert.Equal((exe, tunnel), (Single(plan.GetProperty("apps")).GetProperty("executablePath").GetString(), Single(plan.GetProperty("apps")).GetProperty("tunnel").GetString()));
+            Assert.Equal(new[] { (game.Id, tunnel), (other.Id, tunnel) }.Order(), plan.GetProperty("processes").EnumerateArray().Select(p => (p.GetProperty("pid").GetInt32(), p.GetProperty("tunnel").GetString())).Order());
+
+            await Ok("mode", ("mode", "full"));
+            await DriverPlanAsync(p => p.GetProperty("apps").GetArrayLength() == 0 && p.GetProperty("processes").GetArrayLength() == 0);
+        }
+        finally
+        {
+            game.Kill();
+            other.Kill();
+            driver.Kill();
+            foreach (var (command, key, value) in new[] { ("mode", "mode", "full"), ("apps-remove", "app", "game"), ("disconnect", "home", "Attic"), ("unpair", "home", "Attic") })
+            {
+                await TestHost.SendAsync(fixture.ClientPipe, command, (key, value));
+            }
+        }
+    }
+
+    [Fact]
     public async Task AnUnknownCommandAndAMissingArgumentFail()
     {
         Assert.Equal("Unknown command 'fly'.", await Fails("fly"));
@@ -201,6 +251,15 @@ public sealed class ClientServiceTests(ClientServiceFixture fixture, ITestOutput
     }
 
     public void Dispose() => output.WriteLine(fixture.Output.ToString());
+
+    /// <summary>The latest plan the split-tunnel driver stand-in holds, once it fits <paramref name="wanted"/>.</summary>
+    private async Task<JsonElement> DriverPlanAsync(Func<JsonElement, bool> wanted)
+    {
+        JsonElement plan = default;
+        await TestHost.WaitForAsync(() => Task.FromResult(File.Exists(fixture.SplitDevice + ".json")
+            && wanted(plan = JsonDocument.Parse(File.ReadAllText(fixture.SplitDevice + ".json")).RootElement)), "the driver's plan", fixture.Client!);
+        return plan;
+    }
 
     private string LastNrptScript() => File.ReadAllText(Log("powershell-stub.log")).Split("--- ").Last(s => s.Contains("NrptRule"));
 

@@ -1,10 +1,12 @@
+using System.Net.Sockets;
 using System.Text.Json;
 
 namespace SolvaDor.Client.Core.Routing;
 
 /// <summary>
 /// Per-application routing through the solvaDor split-tunnel driver, a device that takes the whole
-/// plan as one JSON document per write. Without the device the engine is unavailable and gives
+/// plan as one JSON document per write. Off Windows the device is the Unix socket that
+/// <see cref="DeviceVariable"/> names. Without the device the engine is unavailable and gives
 /// <see cref="UnavailableRoutingEngine"/>'s reason.
 /// </summary>
 public sealed class SplitDriverRoutingEngine : IAppRoutingEngine
@@ -12,11 +14,14 @@ public sealed class SplitDriverRoutingEngine : IAppRoutingEngine
     /// <summary>The device the driver creates when it is loaded.</summary>
     public const string DevicePath = @"\\.\SolvaDorSplit";
 
+    /// <summary>Off Windows, the setting that names the device's stand-in (a Unix socket); unset, there is none.</summary>
+    public const string DeviceVariable = "SOLVADOR_SPLIT_DEVICE";
+
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public string Name => "split-tunnel driver";
 
-    /// <summary>True when the driver's device can be opened now (only on Windows).</summary>
+    /// <summary>True when the driver's device can be opened now.</summary>
     public bool IsAvailable
     {
         get
@@ -64,7 +69,24 @@ public sealed class SplitDriverRoutingEngine : IAppRoutingEngine
         }
     }
 
-    private static FileStream Open() => OperatingSystem.IsWindows()
-        ? new FileStream(DevicePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, bufferSize: 0)
-        : throw new PlatformNotSupportedException("The split-tunnel driver exists only on Windows.");
+    private static Stream Open()
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            return new FileStream(DevicePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, bufferSize: 0);
+        }
+        var path = Environment.GetEnvironmentVariable(DeviceVariable)
+            ?? throw new PlatformNotSupportedException("The split-tunnel driver exists only on Windows.");
+        var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        try
+        {
+            socket.Connect(new UnixDomainSocketEndPoint(path));
+            return new NetworkStream(socket, ownsSocket: true);
+        }
+        catch (SocketException ex)
+        {
+            socket.Dispose();
+            throw new IOException(ex.Message, ex);
+        }
+    }
 }
