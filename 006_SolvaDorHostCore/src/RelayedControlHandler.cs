@@ -103,13 +103,24 @@ public sealed class RelayedControlHandler : IDisposable
     private async Task<RelayedHttpResponse> ForwardAsync(
         RelayedHttpRequest request, string relayFrom, CancellationToken cancellationToken)
     {
+        byte[] content;
+        try
+        {
+            content = Convert.FromBase64String(request.Body);
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentNullException)
+        {
+            // A missing or malformed body gets the same sealed 400 as any other bad request.
+            return Error(HttpStatusCode.BadRequest, "Not a solvaDor control request.");
+        }
+
         // Port and pin are read per request, so a restarted listener with a new certificate is
         // picked up on the next call.
         var (port, pin) = controlApi();
         var httpClient = Client(pin);
         var forward = new HttpRequestMessage(HttpMethod.Post, $"https://127.0.0.1:{port}{request.Path}")
         {
-            Content = new ByteArrayContent(Convert.FromBase64String(request.Body)),
+            Content = new ByteArrayContent(content),
         };
         try
         {

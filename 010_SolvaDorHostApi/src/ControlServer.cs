@@ -311,9 +311,9 @@ public static class ControlServer
         }
         // Without a usable relay header the key is the raw peer address. MapToIPv4 folds an
         // IPv4-mapped IPv6 address onto its IPv4 form, so a dual-stack socket counts the same
-        // client under one key, never two. A null address returns null, and the rate-limit
-        // policies then fall back to the shared "?" partition.
-        return address?.MapToIPv4().ToString();
+        // client under one key, never two; any other IPv6 address is kept whole. A null address
+        // returns null, and the rate-limit policies then fall back to the shared "?" partition.
+        return (address is { IsIPv4MappedToIPv6: true } ? address.MapToIPv4() : address)?.ToString();
     }
 
     private static Task WriteErrorAsync(HttpContext ctx, int status, ErrorResponse error, CancellationToken cancellationToken)

@@ -82,6 +82,12 @@ public class AppRoutingTests
         var error = Assert.Throws<InvalidOperationException>(() => coordinator.RegisterLaunch(10, "home"));
         Assert.Equal("Home is not connected.", error.Message);
         Assert.Throws<ArgumentException>(() => coordinator.RegisterLaunch(10, "Elsewhere"));
+
+        // A snapshot that lists a pid twice still lets the launch through to its route.
+        processes.Add(processes[2]);
+        connected.Add(Connected(home));
+        coordinator.RegisterLaunch(12, "Home");
+        Assert.Equal(12, Assert.Single(engine.Plans[^1].Processes).Pid);
     }
 
     internal static HomeProfile AddHome(ClientStateStore store, string name)

@@ -226,6 +226,16 @@ public sealed class HostControlTests : IAsyncLifetime
             client.PairAsync(hostName, port, pin, HostTestBed.NewDevice("not-the-secret", "Phone", key)));
         Assert.Contains(host.Services.Events.ReadRecent(5), e => e.Type == HostEventType.PairingFailed && e.RemoteAddress == "127.0.0.1");
 
+        // A client on IPv6 is counted under its whole address.
+        int v6Port = TestHost.FreePort();
+        await using (var v6 = ControlServer.Build(host.Services, new ControlServerOptions(IPAddress.IPv6Loopback, v6Port, certificate)))
+        {
+            await v6.StartAsync();
+            await Assert.ThrowsAsync<ControlException>(() =>
+                client.PairAsync("::1", v6Port, pin, HostTestBed.NewDevice("not-the-secret", "Phone", key)));
+        }
+        Assert.Equal("::1", host.Services.Events.ReadRecent(1).Single().RemoteAddress);
+
         var target = await PairAsync("Phone", "x");
         using var http = new HttpClient(new SocketsHttpHandler
         {

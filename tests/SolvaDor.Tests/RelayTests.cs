@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using SolvaDor.Connect.Protocol;
 using SolvaDor.Core.Control;
@@ -80,6 +81,15 @@ public sealed class RelayTests : IAsyncLifetime
         await control.AcquireAsync(new ControlTarget("relay.invalid", 443, "", paired.DeviceId, key, route));
 
         Assert.Equal(("Phone", paired.DeviceId), (host.Services.Devices.List().Single().Name, host.Services.Sessions.Current?.DeviceId));
+
+        // A body that is not base64 still gets a sealed answer: 400.
+        var (envelope, session) = RelaySeal.SealRequest(homeKey, JsonSerializer.SerializeToUtf8Bytes(
+            new RelayedHttpRequest("POST", "/v1/session/release", [], "not base64!"), ConnectProtocol.Json));
+        using var patience = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var answer = await device.Agent.RequestAsync(home.Agent.Status.DeviceId!, Convert.ToBase64String(envelope), patience.Token);
+        var response = JsonSerializer.Deserialize<RelayedHttpResponse>(
+            RelaySeal.OpenResponse(session, Convert.FromBase64String(answer)), ConnectProtocol.Json);
+        Assert.Equal(400, response!.Status);
     }
 
     [Fact]

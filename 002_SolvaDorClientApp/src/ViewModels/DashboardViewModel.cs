@@ -322,6 +322,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)
         {
+            // As with a result, a failure belongs to the home it was run on.
+            if (home != selectedHomeId) return;
             VerificationText = $"Could not verify: {ex.Message}";
             VerificationKind = "warn";
         }

@@ -125,10 +125,11 @@ public sealed partial class DeviceViewModel : ObservableObject
             _ = Homes.Remove(removed);
         }
 
+        int position = 0;
         foreach (ConnectionStatus status in homes)
         {
             // Existing cards are found by id and updated in place; only unknown ids get a new
-            // card, appended at the end.
+            // card. A card out of place is moved to its position in the push.
             HomeItemViewModel? home = Homes.FirstOrDefault(h => h.Id == status.HomeId);
             if (home is null)
             {
@@ -137,6 +138,8 @@ public sealed partial class DeviceViewModel : ObservableObject
             }
 
             home.Update(status, now);
+            if (Homes.IndexOf(home) is var at && at != position) Homes.Move(at, position);
+            position++;
         }
 
         HasHomes = Homes.Count > 0;
@@ -222,8 +225,9 @@ public sealed partial class DeviceViewModel : ObservableObject
             PairingCode = string.Empty;
             NewHomeName = string.Empty;
             // History is refreshed so the new "Added" entry appears without waiting for the next
-            // poll.
-            await RefreshHistoryAsync().ConfigureAwait(true);
+            // poll; if that fails, the poll fetches it and the pairing still reads as done.
+            try { await RefreshHistoryAsync().ConfigureAwait(true); }
+            catch (Exception ex) when (ex is InvalidOperationException or TimeoutException) { }
         }
         catch (InvalidOperationException error)
         {
@@ -274,11 +278,15 @@ public sealed partial class DeviceViewModel : ObservableObject
         try
         {
             await _proxy.RenameHomeAsync(home.Id, name.Trim()).ConfigureAwait(true);
-            // The card is renamed only after the proxy accepts it; a TimeoutException here is not
-            // caught and escapes.
+            // The card is renamed only after the proxy accepts it.
             home.Name = name.Trim();
         }
         catch (InvalidOperationException error)
+        {
+            PairingMessage = error.Message;
+            PairingKind = "danger";
+        }
+        catch (TimeoutException error)
         {
             PairingMessage = error.Message;
             PairingKind = "danger";

@@ -207,7 +207,8 @@ public sealed class AppRoutingCoordinator
 
         // A launch survives only while a live process has both its pid and its creation time. A
         // pid reused by a new process drops the stale registration before routes are worked out.
-        var alive = snapshot.ToDictionary(p => p.Pid, p => p.CreationTime);
+        // The snapshot may list a pid more than once; the first entry counts, as elsewhere here.
+        var alive = snapshot.GroupBy(p => p.Pid).ToDictionary(g => g.Key, g => g.First().CreationTime);
         foreach (var dead in launches.Values.Where(l => !alive.TryGetValue(l.Pid, out var c) || c != l.CreationTime).ToList())
         {
             launches.Remove(dead.Pid);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SolvaDor.Connect.Protocol;
@@ -115,21 +116,26 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
             services.Time,
             message => LogInfo(logger, message));
 
-        // The key is cached once loaded rather than read again on every use.
+        // The key is cached once loaded rather than read again on every use; the relay and the
+        // pipe may ask at once, so it is loaded under a lock.
         string? keyPkcs8 = null;
         string? keyPublic = null;
         var agentSettings = connectSettings;
+        var keyGate = new object();
         (string Pkcs8, string Public) Identity()
         {
-            // The key object is disposed right after export, so only the exported strings outlive
-            // this block.
-            if (keyPkcs8 == null)
+            lock (keyGate)
             {
-                using var key = agentSettings.LoadOrCreateKey();
-                keyPkcs8 = key.ExportPrivateKey();
-                keyPublic = key.PublicKey;
+                // The key object is disposed right after export, so only the exported strings
+                // outlive this block.
+                if (keyPkcs8 == null)
+                {
+                    using var key = agentSettings.LoadOrCreateKey();
+                    keyPkcs8 = key.ExportPrivateKey();
+                    keyPublic = key.PublicKey;
+                }
+                return (keyPkcs8, keyPublic!);
             }
-            return (keyPkcs8, keyPublic!);
         }
 
         relayed = new RelayedControlHandler(
@@ -228,13 +234,16 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
         await stopping.CancelAsync().ConfigureAwait(false);
         // Disposing the forwarder unblocks its receive so the DNS loop can finish.
         dnsForwarder?.Dispose();
+        ExceptionDispatchInfo? fault = null;
         foreach (var task in new[] { pipeLoop, expiryLoop, dnsLoop, portsLoop, connectLoop })
         {
             if (task == null) continue;
             // Cancellation, disposal and socket errors are the expected ways for a loop to end at
-            // stop; any other exception still surfaces.
+            // stop; any other exception still surfaces, once every loop has ended and the tunnel
+            // is torn down.
             try { await task.ConfigureAwait(false); }
             catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException) { }
+            catch (Exception ex) { fault ??= ExceptionDispatchInfo.Capture(ex); }
         }
 
         if (runtime != null)
@@ -243,6 +252,7 @@ internal sealed partial class HostWorker : IHostedService, IDisposable
             // touches it.
             await runtime.StopAsync(cancellationToken).ConfigureAwait(false);
         }
+        fault?.Throw();
 
         LogInfo(logger, "solvaDor host stopped; tunnel removed.");
     }

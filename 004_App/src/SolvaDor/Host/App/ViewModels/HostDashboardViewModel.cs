@@ -136,6 +136,8 @@ public sealed partial class HostDashboardViewModel : ObservableObject
         }
         catch (Exception e) when (e is System.InvalidOperationException or TimeoutException)
         {
+            // The check did not run, so the panel leaves "Checking…" for the neutral state.
+            ApplyPorts(null);
             RouterMessage = e.Message;
         }
     }
