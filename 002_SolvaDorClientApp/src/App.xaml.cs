@@ -407,7 +407,7 @@ internal sealed class SingleInstance : IDisposable
 
     private SingleInstance(Mutex mutex) => this.mutex = mutex;
 
-    private static string PipeName => @"solvaDor.app." + Id + "." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
+    private static string PipeName => @"solvaDor.app." + Id + "." + Process.GetCurrentProcess().SessionId;
 
     public static SingleInstance? TryStart(string[] args)
     {

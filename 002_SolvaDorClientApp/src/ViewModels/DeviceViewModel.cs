@@ -138,7 +138,8 @@ public sealed partial class DeviceViewModel : ObservableObject
             }
 
             home.Update(status, now);
-            if (Homes.IndexOf(home) is var at && at != position) Homes.Move(at, position);
+            int at = Homes.IndexOf(home);
+            if (at != position) Homes.Move(at, position);
             position++;
         }
 
